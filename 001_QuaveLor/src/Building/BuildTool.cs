@@ -117,7 +117,7 @@ namespace QuaveLor.Building
             if (!IsActive) return;
             // the player switched to a city map mode while building — stop instead of
             // staying armed on a mode where it cannot be used (and cannot be cancelled)
-            if (viewModes != null && viewModes.Mode != WorldMode.Terrain) { Cancel(); return; }
+            if (viewModes != null && viewModes.Mode != ViewMode.Build) { Cancel(); return; }
             var mouse = Mouse.current;
             var keyboard = Keyboard.current;
             if (mouse == null) return;
@@ -747,7 +747,7 @@ namespace QuaveLor.Building
                 // segment no longer exists.
                 if (hoveredRoad != null) hoveredRoad.Highlight(false, graph.Segment(hoveredRoad.SegmentId)?.condition ?? 1f);
                 hoveredRoad = road;
-                if (road != null) road.Highlight(true);
+                if (road != null) road.Highlight(true, 1f);
             }
         }
 

@@ -66,7 +66,7 @@ namespace QuaveLor.Building
             var def = b.Definition;
             if (def == null) return false;
             if (def.prefab != null) return false;          // echtes Modell: übernehmen wir nicht
-            if (def.kind != BuildingKind.Gebaeude && def.kind != BuildingKind.Park && def.kind != BuildingKind.Plaza) return false;
+            if (def.kind != BuildingKind.Building && def.kind != BuildingKind.Park && def.kind != BuildingKind.Plaza) return false;
             // Baustelle: die Pfosten, der Schirm und die Lichter verschwinden beim Fertigwerden,
             // ob einzeln oder in der Menge. Sie werden also am Stück gelassen.
             var site = b.GetComponent<ConstructionSite>();

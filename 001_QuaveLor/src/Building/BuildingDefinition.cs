@@ -39,7 +39,7 @@ namespace QuaveLor.Building
 
         // Fachliche Rolle; leer heißt: einmalig aus dem Asset-Namen ableiten.
         [Tooltip("Fachliche Rolle (Rathaus, Polizeiwache …); leer = wird einmalig aus dem Asset-Namen abgeleitet")]
-        public BuildingRole role = BuildingRole.Auto;
+        public BuildingRole role = BuildingRole.Keine;
 
         [Header("Versorgung (Einwohner-Äquivalente)")]
         public int waterProduction = 0;
@@ -53,13 +53,13 @@ namespace QuaveLor.Building
             get
             {
                 // An explicit role always wins over the name.
-                if (role != BuildingRole.Auto) return role;
+                if (role != BuildingRole.Keine) return role;
                 if (!roleParsed)
                 {
                     roleParsed = true;
                     // Parsed only once per loaded instance; renaming the asset at runtime does not
                     // change the result. If the name matches no role, the result stays Auto.
-                    derivedRole = Enum.TryParse(name, out BuildingRole r) ? r : BuildingRole.Auto;
+                    derivedRole = Enum.TryParse(name, out BuildingRole r) ? r : BuildingRole.Keine;
                 }
                 return derivedRole;
             }
@@ -87,7 +87,7 @@ namespace QuaveLor.Building
         public GameObject windowFigurePrefab;
 
         [Header("Abmessungen")]
-        public BuildingKind kind = BuildingKind.Gebaeude;
+        public BuildingKind kind = BuildingKind.Building;
         [Tooltip("Größe in Rasterzellen (eine Zelle = 4 m)")]
         public Vector2Int footprint = new Vector2Int(2, 2);
         public float height = 8f;
@@ -102,7 +102,7 @@ namespace QuaveLor.Building
 
         /// <summary>Wie lange die Grube braucht, in Spieltagen.</summary>
         public float ConstructionDays =>
-            (kind == BuildingKind.Gebaeude || kind == BuildingKind.Farm)
+            (kind == BuildingKind.Building || kind == BuildingKind.Farm)
                 ? Mathf.Clamp(height / 3f, 2f, 30f)
                 : 1f;
 
@@ -116,7 +116,7 @@ namespace QuaveLor.Building
 
         /// <summary>Wächst aus der Zone; nur Wohnen, Gewerbe und Industrie.</summary>
         public bool Growable =>
-            kind == BuildingKind.Gebaeude && (prefab == null || lotSize > 0)
+            kind == BuildingKind.Building && (prefab == null || lotSize > 0)
             && (category == BuildCategory.Wohnen || category == BuildCategory.Gewerbe
                 || category == BuildCategory.Industrie);
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using UnityEngine;
 using QuaveLor.Building;
 using QuaveLor.Core;
-using QuaveLor.Economy;
 
 namespace QuaveLor.Citizens
 {

@@ -27,7 +27,7 @@ namespace QuaveLor.Citizens
         public int NoBedUntil;
         public int BirthWithoutHelpUntil;
         public float Grade; // Noten 1 (sehr gut) … 5 (ungenügend) — nur bei Schulkindern/Studenten
-        public Education Education = Education.OhneAbschluss;
+        public Education Education = Education.Ohne;
         public int PartnerId;
         public Relationship Relation;
         public bool FamilyKnown;
@@ -61,7 +61,7 @@ namespace QuaveLor.Citizens
         public float Performance = 0.5f; // aktuelle Traglast der Arbeit, 0–1
         public int UnemployedSince = -1; // Tag, an dem die Arbeitslosigkeit begann (-1 = nicht arbeitslos)
         public int AwayUntil = -1;       // Tag, bis zu dem ein Citizen auf Reisen ist (-1 = da)
-        public bool HasCar => Vehicle != Vehicle.OhneFahrzeug;
+        public bool HasCar => Vehicle != Vehicle.Keins;
         public float NeedAverage
         {
             // Mean of all seven needs; with the starting values it is 60.
@@ -102,7 +102,7 @@ namespace QuaveLor.Citizens
         /// <summary>
         /// Studium allows tier 3, no degree allows tier 1, and Abitur or Ausbildung allows tier 2.
         /// </summary>
-        public int MaxJobTier => Education == Education.Studium ? 3 : (Education == Education.OhneAbschluss ? 1 : 2);
+        public int MaxJobTier => Education == Education.Studium ? 3 : (Education == Education.Ohne ? 1 : 2);
         public string EducationName => Education switch
         {
             Education.Studium => "Studium",

@@ -159,7 +159,7 @@ namespace QuaveLor.Citizens
                 }
                 foreach (var m in members)
                 {
-                    if (m.Age < 40 || m.PartnerId != 0 || m.Relation != Relationship.Kein) continue;
+                    if (m.Age < 40 || m.PartnerId != 0 || m.Relation != Relationship.Ledig) continue;
                     float r = Hash01(m.Id * 7 + 3);
                     // At 68 or older, every value below 0.45 means widowed, so divorce from this
                     // step only occurs from 40 to 67, at 30%.
@@ -226,7 +226,7 @@ namespace QuaveLor.Citizens
             {
                 partner.PartnerId = 0;
                 // Only a spouse becomes widowed; a partner falls back to Kein.
-                partner.Relation = partner.Relation == Relationship.Verheiratet ? Relationship.Verwitwet : Relationship.Kein;
+                partner.Relation = partner.Relation == Relationship.Verheiratet ? Relationship.Verwitwet : Relationship.Ledig;
                 partner.GriefUntil = t + 180;
                 partner.Remember(today_date, $"{c.FirstName} ist gestorben");
             }
@@ -300,7 +300,7 @@ namespace QuaveLor.Citizens
             if (o == null)
             {
                 c.PartnerId = 0;  // Partner gibt es nicht mehr
-                c.Relation = c.Relation == Relationship.Verheiratet ? Relationship.Geschieden : Relationship.Kein;
+                c.Relation = c.Relation == Relationship.Verheiratet ? Relationship.Geschieden : Relationship.Ledig;
                 return;
             }
             // Each pair is handled once a day, from the partner with the lower Id.
@@ -379,7 +379,7 @@ namespace QuaveLor.Citizens
             bool married = a.Relation == Relationship.Verheiratet;
             bool together = a.HouseholdId == b.HouseholdId;
             a.PartnerId = b.PartnerId = 0;
-            a.Relation = b.Relation = married ? Relationship.Geschieden : Relationship.Kein;
+            a.Relation = b.Relation = married ? Relationship.Geschieden : Relationship.Ledig;
             a.GriefUntil = b.GriefUntil = today + (married ? 120 : 60);
             a.Remember(today_date, married ? $"Scheidung von {b.FirstName}" : $"Trennung von {b.FirstName}");
             b.Remember(today_date, married ? $"Scheidung von {a.FirstName}" : $"Trennung von {a.FirstName}");

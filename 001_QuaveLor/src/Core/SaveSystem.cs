@@ -233,7 +233,7 @@ namespace QuaveLor.Core
             {
                 // Empty cells are not stored; zone import is expected to treat absent cells as
                 // empty.
-                if (cell.Zone == ZoneType.None) continue;
+                if (cell.Zone == ZoneType.Keine) continue;
                 data.zones.Add(new ZoneState { center = cell.Center, zone = (byte)cell.Zone });
             }
 
@@ -479,7 +479,7 @@ namespace QuaveLor.Core
                 // mod, are skipped and counted rather than aborting the whole load.
                 if (!defByName.TryGetValue(bs.definition ?? "", out var def)) { missing++; continue; }
 
-                var go = BuildingFactory.Create(def, buildingsRoot, quiet: false);
+                var go = BuildingFactory.Create(def, buildingsRoot, asGhost: false);
                 go.transform.SetPositionAndRotation(bs.position, Quaternion.Euler(0f, bs.yaw, 0f));
 
                 var placed = go.GetComponent<PlacedBuilding>();

@@ -204,7 +204,7 @@ namespace QuaveLor.Modding
                             target.name = QualifiedName(req.Mod, req.Id);
                             // Reads Role from the base after cloning; this line only acts when the
                             // clone's role is Residential.
-                            if (target.role == BuildingRole.Residential) target.role = baseDef.Role;
+                            if (target.role == BuildingRole.Keine) target.role = baseDef.Role;
                             created.Add(target);
                         }
                         if (req.Json != null) Apply(req.Mod, target, req.Json);

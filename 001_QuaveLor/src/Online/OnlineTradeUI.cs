@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using QuaveLor.Goods;
 using QuaveLor.Roads;
-using QuaveLor.Trade;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;

@@ -21,7 +21,7 @@ namespace QuaveLor.Player
         private void OnDisable() { if (clock != null) clock.HourPassed -= OnHour; }
 
         private bool Autopilot =>
-            viewModes != null && viewModes.Mode == ViewMode.ThirdPerson
+            viewModes != null && viewModes.Mode == ViewMode.Walk
             && (MayorHome.Instance == null || !MayorHome.Instance.Inside);
 
         private void OnHour()
@@ -47,10 +47,10 @@ namespace QuaveLor.Player
             // Arbeiten: im eigenen Rathaus, sonst am angestellten Arbeitsplatz.
             else if (workday && h >= 8f && h < 17f && life.Job != MayorJob.Arbeitslos && life.Lowest > 20f)
             {
-                life.Activity = life.Job == MayorJob.Rathauschef ? "Arbeitet im Rathaus" : "Bei der Arbeit";
+                life.Activity = life.Job == MayorJob.Buergermeister ? "Arbeitet im Rathaus" : "Bei der Arbeit";
                 // Unemployed and other jobs get null, and GoTo then leaves the mayor where he is.
                 GoTo(life.Job == MayorJob.Angestellt ? life.Workplace
-                    : life.Job == MayorJob.Rathauschef ? FindByRole(BuildingRole.Rathaus) : null);
+                    : life.Job == MayorJob.Buergermeister ? FindByRole(BuildingRole.Rathaus) : null);
                 if (h >= 12f && h < 13f) life.EatOut();
             }
             else if (life.Thirst < 45f)

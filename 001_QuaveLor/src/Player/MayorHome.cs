@@ -495,21 +495,21 @@ namespace QuaveLor.Player
             {
                 case FurnitureKind.Bett: StartSleeping(); break;
                 case FurnitureKind.Kuehlschrank:
-                    if (!life.EatFromStock()) Message?.Invoke("Der Kühlschrank ist leer – im Laden einkaufen.");
+                    if (!life.EatFromStock(cooked: false)) Message?.Invoke("Der Kühlschrank ist leer – im Laden einkaufen.");
                     // Time passes even when the fridge turns out to be empty.
                     Pass(0.3f); break;
                 case FurnitureKind.Herd:
                     // Cooking takes time only if there was food to cook.
-                    if (life.EatFromStock(cooking: true)) Pass(0.8f);
+                    if (life.EatFromStock(cooked: true)) Pass(0.8f);
                     break;
-                case FurnitureKind.Spuele: life.Drink(fromTap: true); Pass(0.05f); break;
-                case FurnitureKind.Dusche: life.Wash(); Pass(0.25f); break;
+                case FurnitureKind.Spuele: life.Drink(tapWater: true); Pass(0.05f); break;
+                case FurnitureKind.Dusche: life.Wash(bath: false); Pass(0.25f); break;
                 case FurnitureKind.Badewanne: life.Wash(bath: true); Pass(0.6f); break;
                 // Comfort (0–10) adds to fun, so a fully furnished flat makes the TV worth up to
                 // 28 instead of 18.
-                case FurnitureKind.Fernseher: life.HaveFun(fun: 18f + Comfort(), note: "Sieht fern"); Pass(1f); break;
+                case FurnitureKind.Fernseher: life.HaveFun(amount: 18f + Comfort(), what: "Sieht fern"); Pass(1f); break;
                 // Relaxing on the sofa also gives back 5 energy, capped at 100.
-                case FurnitureKind.Sofa: life.HaveFun(fun: 8f + Comfort() * 0.5f, note: "Entspannt auf dem Sofa"); life.Energy = Mathf.Min(100, life.Energy + 5); Pass(0.5f); break;
+                case FurnitureKind.Sofa: life.HaveFun(amount: 8f + Comfort() * 0.5f, what: "Entspannt auf dem Sofa"); life.Energy = Mathf.Min(100, life.Energy + 5); Pass(0.5f); break;
             }
         }
 

@@ -202,7 +202,7 @@ namespace QuaveLor.Politics
                 {
                     SetActive(id, false);
                     MediaSystem.Instance?.Report(party.Short + " schafft ab: " + PolicyCatalog.Find(id)?.Name,
-                        "Die neue Stadtregierung macht eine Entscheidung ihres Vorgängers rückgängig.");
+                        "Die neue Stadtregierung macht eine Entscheidung ihres Vorgängers rückgängig.", 0f);
                     return;
                 }
             foreach (string id in party.Favors)
@@ -210,7 +210,7 @@ namespace QuaveLor.Politics
                 {
                     SetActive(id, true);
                     MediaSystem.Instance?.Report(party.Short + " beschließt: " + PolicyCatalog.Find(id)?.Name,
-                        "Die Stadtregierung setzt ihr Wahlprogramm um.");
+                        "Die Stadtregierung setzt ihr Wahlprogramm um.", 0f);
                     return;
                 }
         }

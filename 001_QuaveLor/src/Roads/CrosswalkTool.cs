@@ -58,7 +58,7 @@ namespace QuaveLor.Roads
             if (!IsActive) return;
             // Leaving the playing view ends the tool, so no drag or marker carries over into
             // another mode.
-            if (viewModes != null && viewModes.Mode != QuaveLor.Core.ViewMode.Playing) { Cancel(); return; }
+            if (viewModes != null && viewModes.Mode != QuaveLor.Core.ViewMode.Build) { Cancel(); return; }
             var mouse = Mouse.current;
             var keyboard = Keyboard.current;
             if (mouse == null) return;

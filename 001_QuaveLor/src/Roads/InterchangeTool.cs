@@ -74,7 +74,7 @@ namespace QuaveLor.Roads
             if (overlay == null) overlay = new RoadToolOverlay();
             // Looked up every frame, so a view mode manager created later is still found.
             var modes = FindAnyObjectByType<ViewModeManager>();
-            if (modes != null && modes.Mode != ViewMode.Playing) { Cancel(); return; }
+            if (modes != null && modes.Mode != ViewMode.Build) { Cancel(); return; }
             var mouse = Mouse.current;
             var keyboard = Keyboard.current;
             if (mouse == null || keyboard == null || graph == null || worldCamera == null) return;

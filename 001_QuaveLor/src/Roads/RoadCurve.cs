@@ -229,7 +229,7 @@ namespace QuaveLor.Roads
         }
 
         /// <summary>Umhüllende der Kontrollpunkte mit Rand, in der Höhe großzügig offen.</summary>
-        public Bounds FlatBounds(float margin)
+        public Bounds FlatBounds(float margin = 0f)
         {
             var bounds = new Bounds(A, Vector3.zero);
             bounds.Encapsulate(B);

@@ -156,7 +156,7 @@ namespace QuaveLor.Roads
         {
             // Any view other than Normal leaves the tool, so nothing is built while another view
             // is shown.
-            if (viewModes != null && viewModes.Mode != ViewMode.Normal)
+            if (viewModes != null && viewModes.Mode != ViewMode.Build)
             {
                 Cancel();
                 return;
@@ -618,7 +618,7 @@ namespace QuaveLor.Roads
                 (Vector3 a, Vector3 b) tuple = lines[i];
                 Vector3 item = tuple.a;
                 Vector3 item2 = tuple.b;
-                RoadCurve rect = new RoadCurve(item, (item + item2) * 0.5f, item2);
+                RoadCurve rect = new RoadCurve(item, (item + item2) * 0.5f, item2, 0f, 0f);
                 length2 = rect.ApproxLength();
                 total += length2;
                 // Grid lines are checked at cost 0 and the total cost is checked once afterwards;
@@ -765,12 +765,12 @@ namespace QuaveLor.Roads
             {
                 // When the highlight is removed, the segment's condition is shown again; 1 is used
                 // if the segment no longer exists.
-                hovered.Highlight(value: false, graph.Segment(hovered.SegmentId)?.condition ?? 1f);
+                hovered.Highlight(on: false, graph.Segment(hovered.SegmentId)?.condition ?? 1f);
             }
             hovered = view;
             if (hovered != null)
             {
-                hovered.Highlight(value: true, 1f);
+                hovered.Highlight(on: true, 1f);
             }
         }
 

@@ -71,7 +71,7 @@ namespace QuaveLor.Roads
             if (graph == null)
                 graph = RoadGraph.Instance;
             // Leaving city view ends the tool.
-            if (viewModes != null && viewModes.Mode != ViewMode.City)
+            if (viewModes != null && viewModes.Mode != ViewMode.Build)
             {
                 Cancel();
                 return;

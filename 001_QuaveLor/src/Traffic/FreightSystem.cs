@@ -159,7 +159,7 @@ namespace QuaveLor.Traffic
             route.Track = new GameObject("Gueterbahn");
             if (transit != null)
                 transit.BuildViaductMesh(route.Path, route.Track.transform,
-                                          aerial: false, eisenbahn: true);
+                                          doubleTrack: false, freight: true);
         }
 
         /// <summary>Zug-Zyklus: nach 5 s Vorlauf faehrt eine dunkelrote Lok

@@ -108,6 +108,15 @@ internal sealed class RailNetwork {
         RebuildRigs();
     }
 
+    /// <summary>Blocksignal: belegt den Abschnitt in Fahrtrichtung, wenn kein anderer Zug ihn hält.</summary>
+    public bool TryEnter(Segment seg, bool forward, object train) {
+        if (seg == null) return true;
+        object occ = forward ? seg.OccupiedForward : seg.OccupiedBackward;
+        if (occ != null && occ != train) return false;
+        if (forward) seg.OccupiedForward = train; else seg.OccupiedBackward = train;
+        return true;
+    }
+
     /// <summary>Räumt einen Abschnitt frei, wenn ein Zug ihn wieder verlässt.</summary>
     public void Leave(Segment seg, bool forward, object train) {
         if (seg == null) return;

@@ -41,7 +41,7 @@ namespace QuaveLor.UI
         private static string[] TabsOf(BuildCategory category)
         {
             // The Zonen tab comes first, so zoned categories open on painting zones.
-            if (Zones.KindOf(category) != Zoning.ZoneKind.None) return new[] { "Zonen", "Gebäude" };
+            if (Zones.KindOf(category) != Zoning.ZoneKind.Keine) return new[] { "Zonen", "Gebäude" };
             switch (category)
             {
                 case BuildCategory.Nahverkehr:
@@ -184,7 +184,7 @@ namespace QuaveLor.UI
             var zone = Zones.KindOf(cat.Category);
             // The Zonen tab shows three densities and the erase card only. Buildings of zoned
             // categories appear under "Gebäude", which falls to the final branch.
-            if (zone != Zoning.ZoneKind.None && tab == "Zonen")
+            if (zone != Zoning.ZoneKind.Keine && tab == "Zonen")
             {
                 foreach (var density in new[] { Density.Leicht, Density.Mittel, Density.Stark })
                     AddZoneCard(Zones.Make(zone, density));

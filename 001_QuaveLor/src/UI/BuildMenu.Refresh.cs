@@ -33,7 +33,7 @@ namespace QuaveLor.UI
                 return InterchangeKey;
             if (zoneTool != null && zoneTool.Erasing)
                 return EraseKey;
-            if (zoneTool != null && zoneTool.Current != Zoning.ZoneType.None)
+            if (zoneTool != null && zoneTool.Current != Zoning.ZoneType.Keine)
                 return zoneTool.Current;
             return null;
         }

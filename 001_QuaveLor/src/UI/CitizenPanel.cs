@@ -58,13 +58,13 @@ namespace QuaveLor.UI
 
             b.Add(UiBlocks.Section("Bevölkerung"));
             values["Pop"] = UiBlocks.AddRow(b, "Einwohner");
-            values["Happy"] = UiBlocks.AddRow(b, "Zufriedenheit (Durchschnitt)", good: true);
+            values["Happy"] = UiBlocks.AddRow(b, "Zufriedenheit (Durchschnitt)", bold: true);
             values["Retired"] = UiBlocks.AddRow(b, "Rentnerinnen und Rentner");
 
             b.Add(UiBlocks.Section("Arbeit"));
             values["Adults"] = UiBlocks.AddRow(b, "Erwerbsfähige");
             values["Employed"] = UiBlocks.AddRow(b, "Mit Job");
-            values["Unemployment"] = UiBlocks.AddRow(b, "Arbeitslosenquote", good: true);
+            values["Unemployment"] = UiBlocks.AddRow(b, "Arbeitslosenquote", bold: true);
 
             b.Add(UiBlocks.Section("Bildung"));
             values["Pupils"] = UiBlocks.AddRow(b, "Kinder, Schüler, Studierende");
@@ -73,14 +73,14 @@ namespace QuaveLor.UI
 
             b.Add(UiBlocks.Section("Wohnungsmarkt"));
             values["Flats"] = UiBlocks.AddRow(b, "Wohnungen (frei)");
-            values["Vacancy"] = UiBlocks.AddRow(b, "Leerstand", good: true);
+            values["Vacancy"] = UiBlocks.AddRow(b, "Leerstand", bold: true);
             values["Rent"] = UiBlocks.AddRow(b, "Durchschnittsmiete");
-            values["Burden"] = UiBlocks.AddRow(b, "Mietbelastung (Anteil am Einkommen)", good: true);
+            values["Burden"] = UiBlocks.AddRow(b, "Mietbelastung (Anteil am Einkommen)", bold: true);
             values["Seekers"] = UiBlocks.AddRow(b, "Wohnungssuchende");
             values["Moves"] = UiBlocks.AddRow(b, "Zuzüge / Wegzüge / Umzüge (Monat)");
             values["Trucks"] = UiBlocks.AddRow(b, "Umzugswagen unterwegs");
             values["Brokers"] = UiBlocks.AddRow(b, "Maklerbüros");
-            values["Attract"] = UiBlocks.AddRow(b, "Attraktivität der Stadt", good: true);
+            values["Attract"] = UiBlocks.AddRow(b, "Attraktivität der Stadt", bold: true);
 
             b.Add(UiBlocks.Section("Gesundheit, Sicherheit, Verkehr"));
             values["Beds"] = UiBlocks.AddRow(b, "Krankenhausbetten belegt");

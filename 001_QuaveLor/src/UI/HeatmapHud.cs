@@ -148,7 +148,7 @@ namespace QuaveLor.UI
             if (layerNow == null) return;
             var title = new VisualElement { style = { flexDirection = FlexDirection.Row, justifyContent = Justify.SpaceBetween, alignItems = Align.Center } };
             title.Add(UiBlocks.Text(layerNow.Name, 15, Color.white, true));
-            var off = UiBlocks.SmallButton("Aus", () => heatmaps.Show(null));
+            var off = UiBlocks.SmallButton("Aus", () => heatmaps.Show((HeatmapLayer)null));
             title.Add(off);
             legend.Add(title);
             var desc = UiBlocks.Text(layerNow.Description, 11, UiBlocks.TextDim, false);

@@ -562,7 +562,7 @@ namespace QuaveLor.UI
 
             title.text = def.displayName;
             subtitle.text = CategoryName(def.category)
-                + (def.density != Density.None ? $" · {def.density}" : "");
+                + (def.density != Density.Keine ? $" · {def.density}" : "");
             var ns = World.NeighborhoodSystem.Instance;
             var hood = ns != null ? ns.At(b.transform.position) : null;
             // The neighbourhood is appended only when the position lies inside one.
@@ -945,9 +945,9 @@ namespace QuaveLor.UI
                 var nextUp = transit.NextDepartures(station, 6);
                 if (nextUp.Count == 0) Row("Keine Linie", "hält hier noch nicht");
                 foreach (var dep in nextUp)
-                    Row($"{dep.line.Name} → {dep.terminus}",
-                        dep.secondsAway < 20f ? "jetzt"
-                            : (dep.secondsAway < 60f ? $"in {dep.secondsAway:0} s" : $"in {Mathf.CeilToInt(dep.secondsAway / 60f)} min"),
+                    Row($"{dep.line.Name} → {dep.toward}",
+                        dep.eta < 20f ? "jetzt"
+                            : (dep.eta < 60f ? $"in {dep.eta:0} s" : $"in {Mathf.CeilToInt(dep.eta / 60f)} min"),
                         dep.line.AverageDelay > 60f ? Danger : Good);
             }
             if (def.Role == BuildingRole.Rechenzentrum)
@@ -1156,7 +1156,7 @@ namespace QuaveLor.UI
             var groups = CitizenSystem.GroupsOf(c);
             var inGroups = new List<string>();
             foreach (var pair in Politics.PolicyCatalog.GroupNames)
-                if ((groups & pair.kind) != 0) inGroups.Add(pair.name);
+                if ((groups & pair.Group) != 0) inGroups.Add(pair.Name);
             if (inGroups.Count > 0 || vote != null)
             {
                 Section("Politik");

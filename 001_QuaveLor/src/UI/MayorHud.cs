@@ -275,7 +275,7 @@ namespace QuaveLor.UI
             float bestScore = float.MaxValue;
             foreach (PlacedBuilding b in CityStats.Buildings)
             {
-                if (b == null || !b.IsComplete || b.Definition == null || b.Definition.kind != AssetKind.Building) continue;
+                if (b == null || !b.IsComplete || b.Definition == null || b.Definition.kind != BuildingKind.Building) continue;
                 // This is a cheap squared-distance cull on the building origin, 90 m compared as
                 // 8100, before the exact footprint distance is computed.
                 if ((b.transform.position - pos).sqrMagnitude > 90f * 90f) continue;
@@ -477,8 +477,8 @@ namespace QuaveLor.UI
                 int index = i;
                 var car = MayorLife.Cars[i];
                 // The car already owned is left out of the dealer list.
-                if (life.CarType == car.Name) continue;
-                body.Add(Button($"{car.Name} – {GameSettings.Money(car.Price)} · Platz für {car.Trunk} Möbelkisten" + (life.HasCar ? " (altes Auto wird angerechnet)" : ""), () =>
+                if (life.CarType == car.name) continue;
+                body.Add(Button($"{car.name} – {GameSettings.Money(car.price)} · Platz für {car.boxes} Möbelkisten" + (life.HasCar ? " (altes Auto wird angerechnet)" : ""), () =>
                 {
                     life.BuyCar(index);
                     Refresh();

@@ -13,7 +13,7 @@ namespace QuaveLor.UI
         {
             // Draws nothing until a ViewModeManager is assigned, and nothing in the Production
             // view.
-            if (viewModes == null || viewModes.Mode == ViewMode.Production) return;
+            if (viewModes == null || viewModes.Mode == ViewMode.Build) return;
             // Steps aside whenever any MayorHud exists in the scene, so the two panels never
             // overlap; this scene search runs on every OnGUI call.
             if (FindAnyObjectByType<MayorHud>() != null) return;

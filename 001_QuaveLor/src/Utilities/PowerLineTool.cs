@@ -59,7 +59,7 @@ namespace QuaveLor.Utilities
             if (!IsActive) return;
             if (grid == null) grid = PowerGrid.Instance;
 
-            if (viewModes != null && viewModes.Mode != ViewModeType.City)
+            if (viewModes != null && viewModes.Mode != ViewMode.Build)
             {
                 Cancel();
                 return;

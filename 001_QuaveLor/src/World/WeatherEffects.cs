@@ -287,7 +287,7 @@ namespace QuaveLor.World
             if (num == 0)
                 return;
             Message?.Invoke(string.Format("Hochwasser! {0} tief gelegene Gebäude am Wasser stehen unter Wasser.", num));
-            MediaSystem.Instance?.Report("Hochwasser nach Dauerregen", string.Format("{0} Gebäude in Ufernähe sind vollgelaufen. Die Feuerwehr pumpt Keller aus.", num), -0.2f, primary: true);
+            MediaSystem.Instance?.Report("Hochwasser nach Dauerregen", string.Format("{0} Gebäude in Ufernähe sind vollgelaufen. Die Feuerwehr pumpt Keller aus.", num), -0.2f, toast: true);
         }
 
         // Aktuelles Wetter: Kurzhinweise

@@ -404,7 +404,7 @@ namespace QuaveLor.Zoning
             bool powered = utilities == null || utilities.IsPowered(b);
             TelecomSystem telecom = TelecomSystem.Instance;
             bool internet = telecom == null || telecom.HasInternet(b);
-            bool mobile = telecom == null || telecom.MobileAt(b) != TelecomSystem.Signal.Kein;
+            bool mobile = telecom == null || telecom.MobileAt(b) != TelecomSystem.Signal.Keins;
             RoadSegment seg = RoadGraph.Instance != null ? RoadGraph.Instance.Segment(b.RoadSegmentId) : null;
             bool roadOk = seg == null || seg.condition >= 0.6f;
             // With no citizens an average city happiness of 60 is assumed, which just meets the
@@ -539,7 +539,7 @@ namespace QuaveLor.Zoning
             ZoneKind kind = Zones.Kind(zone);
             // Density falls back step by step down to Dorf, so a dense zone may get a
             // lower-density building when none matches.
-            for (Density density = Zones.DensityOf(zone); density >= Density.Dorf; density--)
+            for (Density density = Zones.DensityOf(zone); density >= Density.Leicht; density--)
             {
                 matches.Clear();
                 foreach (BuildingDefinition d in catalog)
@@ -583,7 +583,7 @@ namespace QuaveLor.Zoning
                 if (b == null || !b.gameObject.activeInHierarchy || b.ZoneCells.Count == 0) continue;
                 BuildingDefinition def = b.Definition;
                 ZoneType zone = b.ZoneCells[0].Zone;
-                if (zone == ZoneType.None) continue;
+                if (zone == ZoneType.Keine) continue;
 
                 bool canGrow = def.level < 5 && CanReach(b, def.level + 1) && Demand(Zones.Kind(zone)) > -0.2f;
                 // Each day of growth adds 1/7, so a building reaches 1.0 after seven qualifying

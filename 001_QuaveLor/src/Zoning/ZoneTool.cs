@@ -135,7 +135,7 @@ namespace QuaveLor.Zoning
             if (!IsActive) return;
 
             // Solange ein anderer Baumodus aktiv ist, ist die Ausweisung weg: beide wollen dieselbe Eingabe.
-            if (viewModes != null && viewModes.Mode != BuildMode.Aus) { Cancel(); return; }
+            if (viewModes != null && viewModes.Mode != ViewMode.Build) { Cancel(); return; }
 
             var mouse = Mouse.current;
             var keyboard = Keyboard.current;

@@ -47,7 +47,7 @@ namespace QuaveLor.World.Heatmaps
                 // other roles is ignored here and there.
                 if (Extra != null)
                     foreach (PlacedBuilding b in CityStats.Complete)
-                        if (b.Definition != null && b.Definition.Role == BuildingRole.Wohnhaus && Extra(b.Definition) > 0f) return null;
+                        if (b.Definition != null && b.Definition.Role == BuildingRole.Keine && Extra(b.Definition) > 0f) return null;
                 return UnlockManager.IsUnlocked(unlockKey) ? $"Noch keine {missingName} gebaut." : "Noch nicht verfügbar – kommt, wenn die Stadt wächst.";
             }
         }
@@ -68,7 +68,7 @@ namespace QuaveLor.World.Heatmaps
                 {
                     // Residential buildings with their own catchment (e.g. student capacity gives
                     // 700 m) add coverage like a service building.
-                    float r = b.Definition != null && b.Definition.Role == BuildingRole.Wohnhaus ? Extra(b.Definition) : 0f;
+                    float r = b.Definition != null && b.Definition.Role == BuildingRole.Keine ? Extra(b.Definition) : 0f;
                     if (r > 0f) g.Splat(b.transform.position, r, 1f, true);
                 }
 

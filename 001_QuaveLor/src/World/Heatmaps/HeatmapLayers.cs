@@ -278,7 +278,7 @@ namespace QuaveLor.World.Heatmaps
         {
             bool sick = c.HospitalDays > 0 || c.WaitingForDoctor;
             // Sick citizens or those waiting for a doctor count as 0.15 whatever their need level.
-            return sick ? 0.15f : c.Needs[(int)NeedType.Gesundheit] / 100f;
+            return sick ? 0.15f : c.Needs[(int)NeedKind.Gesundheit] / 100f;
         }
     }
 

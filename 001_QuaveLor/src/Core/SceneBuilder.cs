@@ -1,0 +1,145 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using QuaveLor.Building;
+using QuaveLor.Roads;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.UIElements;
+
+namespace QuaveLor.Core
+{
+    /// <summary>
+    /// Füllt die Szenen "Hauptmenue" und "Stadt" mit ihren Objekten, wie es sonst die Szenendatei tut:
+    /// jedes Objekt entsteht inaktiv, bekommt seine Komponenten und die Verweise, die im Inspector
+    /// gesetzt wären, und wird erst dann aktiviert.
+    /// </summary>
+    public static class SceneBuilder
+    {
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        private static void Hook()
+        {
+            SceneManager.sceneLoaded -= OnSceneLoaded;
+            SceneManager.sceneLoaded += OnSceneLoaded;
+        }
+
+        private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            if (scene.name == "Hauptmenue") BuildMainMenu();
+            else if (scene.name == "Stadt") BuildCity();
+        }
+
+        private static void BuildMainMenu()
+        {
+            var objects = new List<GameObject>();
+            if (GameSettings.Instance == null) objects.Add(Make("Einstellungen", typeof(GameSettings)));
+            GameObject ui = Make("Hauptmenue", typeof(UIDocument), typeof(UI.MainMenu), typeof(UI.PauseMenu));
+            Set(ui.GetComponent<UI.PauseMenu>(), "menuMode", true);
+            objects.Add(ui);
+            Finish(objects, new Dictionary<string, UnityEngine.Object>());
+        }
+
+        private static void BuildCity()
+        {
+            var objects = new List<GameObject>();
+            if (GameSettings.Instance == null) objects.Add(Make("Einstellungen", typeof(GameSettings)));
+
+            // Engine objects: camera, terrain, light, the roots the systems look for.
+            GameObject cam = Make("Main Camera", typeof(Camera), typeof(Cameras.BuildCameraController), typeof(Cameras.ThirdPersonCamera));
+            cam.tag = "MainCamera";
+            cam.transform.position = new Vector3(0f, 120f, -160f);
+            cam.transform.rotation = Quaternion.Euler(45f, 0f, 0f);
+            GameObject land = Make("Gelaende", typeof(Terrain), typeof(TerrainCollider));
+            var data = new TerrainData { heightmapResolution = 513, alphamapResolution = 256 };
+            data.size = new Vector3(World.MapGenerator.WorldSize, 220f, World.MapGenerator.WorldSize);
+            data.terrainLayers = new[] { new TerrainLayer(), new TerrainLayer(), new TerrainLayer(), new TerrainLayer() };
+            land.GetComponent<Terrain>().terrainData = data;
+            land.GetComponent<TerrainCollider>().terrainData = data;
+            land.transform.position = new Vector3(-World.MapGenerator.WorldSize / 2f, -24f, -World.MapGenerator.WorldSize / 2f);
+            GameObject core = Make("Stadtkern");
+            new GameObject("Baeume").transform.SetParent(core.transform, false);
+            GameObject buildings = Make("Gebaeude");
+            GameObject sun = Make("Sonne", typeof(Light));
+            sun.GetComponent<Light>().type = LightType.Directional;
+            GameObject moon = Make("Mond", typeof(Light));
+            moon.GetComponent<Light>().type = LightType.Directional;
+            objects.AddRange(new[] { cam, land, core, buildings, sun, moon });
+
+            objects.Add(Make("Kern", typeof(GameClock), typeof(CityEconomy), typeof(SaveSystem), typeof(MilestoneSystem),
+                typeof(UnlockManager), typeof(ResearchSystem), typeof(ViewModeManager)));
+            objects.Add(Make("Strassen", typeof(RoadGraph), typeof(RoadTool), typeof(CrosswalkTool), typeof(RoundaboutTool),
+                typeof(InterchangeTool), typeof(TerrainSculptor), typeof(StreetLighting), typeof(RoundaboutIslands)));
+            objects.Add(Make("Werkzeuge", typeof(BuildTool), typeof(Zoning.ZoneTool), typeof(Zoning.ZoneMap), typeof(Zoning.ZoneGrowth),
+                typeof(Zoning.ZoningRules), typeof(Utilities.PowerLineTool), typeof(Traffic.LineTool)));
+            objects.Add(Make("Systeme",
+                typeof(Traffic.TrafficSystem), typeof(Traffic.ParkingSystem), typeof(Traffic.PedestrianSystem), typeof(Traffic.TransitSystem),
+                typeof(Traffic.FreightSystem), typeof(Traffic.AirportSystem), typeof(Traffic.HarborSystem), typeof(DamageSystem),
+                typeof(Utilities.UtilityNetwork), typeof(Utilities.PowerGrid), typeof(Utilities.TelecomSystem), typeof(Utilities.BlackoutLights),
+                typeof(Goods.GoodsSystem), typeof(Goods.ProductionSystem),
+                typeof(Citizens.CitizenSystem), typeof(Citizens.CareerSystem), typeof(Citizens.LifeCycleSystem), typeof(Citizens.HealthSystem),
+                typeof(Citizens.HousingMarket), typeof(Citizens.LandlordSystem), typeof(Citizens.VacationSystem),
+                typeof(Politics.PoliticsSystem), typeof(Politics.CouncilSystem), typeof(Politics.MediaSystem), typeof(Politics.PartySystem),
+                typeof(Politics.ReferendumSystem), typeof(Politics.CampaignSystem),
+                typeof(World.WeatherSystem), typeof(World.WeatherEffects), typeof(World.SeasonSystem), typeof(World.DayNightCycle),
+                typeof(World.SkyBodies), typeof(World.WaterSurface), typeof(World.CrimeSystem), typeof(World.CityServices),
+                typeof(World.CultureSystem), typeof(World.NeighborhoodSystem), typeof(World.NightlifeSystem), typeof(World.EmergencyServices),
+                typeof(World.Heatmaps.HeatmapSystem), typeof(World.BuildOverlay), typeof(World.WildlifeSystem), typeof(World.PerformanceManager),
+                typeof(Audio.SoundSystem), typeof(Audio.MusicSystem)));
+            objects.Add(Make("Buergermeister", typeof(CharacterController), typeof(Player.MayorController), typeof(Player.MayorLife),
+                typeof(Player.MayorAI), typeof(Player.MayorHome), typeof(Player.ShopVisit), typeof(Player.MayorAppearance)));
+            objects.Add(Make("Spielstart", typeof(UIDocument), typeof(GameBootstrap), typeof(ScenarioSystem)));
+            objects.Add(Make("Dialoge", typeof(UIDocument), typeof(Citizens.DialogueSystem)));
+            objects.Add(Make("Modusanzeige", typeof(UI.ModeHud)));
+            objects.Add(Make("Oberflaeche", typeof(UIDocument), typeof(UI.BuildMenu), typeof(UI.MayorHud), typeof(UI.NavigationHud),
+                typeof(UI.InfoInspector), typeof(UI.PauseMenu)));
+
+            var named = new Dictionary<string, UnityEngine.Object>
+            {
+                ["buildingsRoot"] = buildings.transform,
+                ["cameraTransform"] = cam.transform,
+                ["sun"] = sun.GetComponent<Light>(),
+                ["moon"] = moon.GetComponent<Light>(),
+                ["moonLight"] = moon.GetComponent<Light>(),
+            };
+            Finish(objects, named);
+        }
+
+        private static GameObject Make(string name, params Type[] components)
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            foreach (Type t in components)
+                if (go.GetComponent(t) == null) go.AddComponent(t);
+            return go;
+        }
+
+        /// <summary>Sets the references an inspector would set, then wakes the objects in order.</summary>
+        private static void Finish(List<GameObject> objects, Dictionary<string, UnityEngine.Object> named)
+        {
+            var components = new List<Component>();
+            foreach (GameObject go in objects) components.AddRange(go.GetComponentsInChildren<Component>(true));
+            var buildings = new List<BuildingDefinition>(Resources.LoadAll<BuildingDefinition>("Gebaeude"));
+            var roads = new List<RoadTypeDefinition>(Resources.LoadAll<RoadTypeDefinition>("Strassen"));
+            foreach (Component c in components)
+            {
+                if (!(c is MonoBehaviour)) continue;
+                for (Type t = c.GetType(); t != typeof(MonoBehaviour); t = t.BaseType)
+                    foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        if (!f.IsPublic && !f.IsDefined(typeof(SerializeField))) continue;
+                        object value = null;
+                        if (named.TryGetValue(f.Name, out UnityEngine.Object n) && f.FieldType.IsInstanceOfType(n)) value = n;
+                        else if (f.FieldType == typeof(List<BuildingDefinition>)) value = new List<BuildingDefinition>(buildings);
+                        else if (f.FieldType == typeof(List<RoadTypeDefinition>)) value = new List<RoadTypeDefinition>(roads);
+                        else if (typeof(Component).IsAssignableFrom(f.FieldType) && f.FieldType != typeof(Transform))
+                            value = components.Find(f.FieldType.IsInstanceOfType);
+                        if (value != null) f.SetValue(c, value);
+                    }
+            }
+            foreach (GameObject go in objects) go.SetActive(true);
+        }
+
+        private static void Set(object target, string field, object value) =>
+            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);
+    }
+}

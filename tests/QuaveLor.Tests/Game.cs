@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Runtime.CompilerServices;
+using QuaveLor.Player.Host;
+using UnityEngine;
+using UnityEngine.UIElements;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuaveLor.Tests
+{
+    /// <summary>Starts the game as stubs/Player does and drives it with the player's commands.</summary>
+    public static class Game
+    {
+        public static readonly string DataFolder = Path.Combine(Path.GetTempPath(), "quavelor-tests-" + Environment.ProcessId);
+
+        [ModuleInitializer]
+        internal static void PointDataFolder()
+        {
+            if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
+            Environment.SetEnvironmentVariable("QUAVELOR_DATA", DataFolder);
+        }
+
+        /// <summary>A fresh engine with the main menu loaded and one frame run.</summary>
+        public static void Start()
+        {
+            EngineHost.Reset();
+            EngineHost.Boot("Hauptmenue", typeof(Core.SceneBuilder).Assembly);
+            Program.Frames(1);
+        }
+
+        public static void Run(params string[] commands)
+        {
+            foreach (string c in commands) Program.Run(c);
+        }
+
+        public static string Ui => UIHost.Print();
+
+        public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
+    }
+}
