@@ -49,7 +49,13 @@ namespace QuaveLor.Player.Host
                     if (!UIHost.Type(arg)) Console.WriteLine("(no text field)");
                     Frames(1);
                     break;
-                case "key": EngineHost.SetKey(arg, true); Frames(1); EngineHost.SetKey(arg, false); Frames(1); break;
+                case "key":
+                    EngineHost.SetKey(arg, true);
+                    UIHost.PressKey(KeyCodeOf(arg));
+                    Frames(1);
+                    EngineHost.SetKey(arg, false);
+                    Frames(1);
+                    break;
                 case "hold": EngineHost.SetKey(arg, true); Frames(1); break;
                 case "release": EngineHost.SetKey(arg, false); Frames(1); break;
                 case "mouse": EngineHost.SetMouse(Num(parts[0]), Num(parts[1])); Frames(1); break;
@@ -85,6 +91,18 @@ namespace QuaveLor.Player.Host
             if (cam == null) { Console.WriteLine("(no main camera)"); return; }
             Vector3 s = cam.WorldToScreenPoint(p);
             EngineHost.SetMouse(s.x, s.y);
+        }
+
+        /// <summary>The UI's key code for an Input System key name (Enter is Return, Digit1 is Alpha1).</summary>
+        private static KeyCode KeyCodeOf(string key)
+        {
+            string name = key.ToLowerInvariant() switch
+            {
+                "enter" => "Return",
+                "numpadenter" => "KeypadEnter",
+                _ => key.StartsWith("digit", StringComparison.OrdinalIgnoreCase) ? "Alpha" + key.Substring(5) : key,
+            };
+            return Enum.TryParse(name, true, out KeyCode code) ? code : KeyCode.None;
         }
 
         private static float Num(string s) => float.Parse(s, CultureInfo.InvariantCulture);

@@ -199,7 +199,7 @@ namespace QuaveLor.Building
                 // grid-snapped pose places at once.
                 dragging = pose.Segment >= 0;
                 dragSegment = pose.Segment;
-                dragOutward = pose.Rotation * Vector3.forward;
+                dragOutward = pose.Rotation * Quaternion.Euler(0f, -roadTurn * 90f, 0f) * Vector3.forward;
                 dragStartAlong = AlongRoad(pose.Segment, pose.Center);
                 if (!dragging) PlaceRow();
             }
@@ -244,9 +244,9 @@ namespace QuaveLor.Building
             float depth = rotated ? fp.x : fp.y;
             float width = rotated ? fp.y : fp.x;
             float toRoad = 0f; int segment = -1;
-            // Road alignment applies only to Road and Farm kinds; every other kind always
+            // Road alignment applies only to Building and Farm kinds; every other kind always
             // grid-snaps.
-            if (graph != null && !free && (Current.kind == BuildingKind.Road || Current.kind == BuildingKind.Farm))
+            if (graph != null && !free && (Current.kind == BuildingKind.Building || Current.kind == BuildingKind.Farm))
             {
                 segment = graph.FindSegment(point, depth + 10f, out toRoad, out _);
             }
@@ -498,7 +498,7 @@ namespace QuaveLor.Building
             }
 
             // services only run to buildings that front a road
-            if (Current.kind == BuildingKind.Road)
+            if (Current.kind != BuildingKind.Road)
             {
                 // parks need no road access
                 bool frontsRoad = Current.category == BuildCategory.Parks || pose.Segment >= 0

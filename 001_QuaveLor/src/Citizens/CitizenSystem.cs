@@ -229,7 +229,8 @@ namespace QuaveLor.Citizens
             return g;
         }
 
-        /// <summary>Ein Bürger, der gerade draußen unterwegs ist (Freizeit, Ausgehen, Kirche), sonst null.</summary>
+        /// <summary>Ein Bürger, der gerade draußen unterwegs ist (Freizeit, Ausgehen, Kirche), sonst irgendeiner
+        /// auf dem Weg (DialogueSystem hat für jede Tätigkeit eine Antwort); null nur in einer leeren Stadt.</summary>
         public Citizen PickOutdoor()
         {
             if (all.Count == 0) return null;
@@ -240,7 +241,7 @@ namespace QuaveLor.Citizens
                 if (c.Activity == Activity.Freizeit || c.Activity == Activity.Nachtleben || c.Activity == Activity.Gottesdienst)
                     return c;
             }
-            return null;
+            return all[Random.Range(0, all.Count)];
         }
 
         // ---------------------------------------------------------------- Wohnen

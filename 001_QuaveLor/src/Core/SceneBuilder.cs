@@ -16,7 +16,7 @@ namespace QuaveLor.Core
     /// </summary>
     public static class SceneBuilder
     {
-        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void Hook()
         {
             SceneManager.sceneLoaded -= OnSceneLoaded;
@@ -35,6 +35,7 @@ namespace QuaveLor.Core
             if (GameSettings.Instance == null) objects.Add(Make("Einstellungen", typeof(GameSettings)));
             GameObject ui = Make("Hauptmenue", typeof(UIDocument), typeof(UI.MainMenu), typeof(UI.PauseMenu));
             Set(ui.GetComponent<UI.PauseMenu>(), "menuMode", true);
+            Set(ui.GetComponent<UI.MainMenu>(), "characters", People());
             objects.Add(ui);
             Finish(objects, new Dictionary<string, UnityEngine.Object>());
         }
@@ -85,8 +86,10 @@ namespace QuaveLor.Core
                 typeof(World.CultureSystem), typeof(World.NeighborhoodSystem), typeof(World.NightlifeSystem), typeof(World.EmergencyServices),
                 typeof(World.Heatmaps.HeatmapSystem), typeof(World.BuildOverlay), typeof(World.WildlifeSystem), typeof(World.PerformanceManager),
                 typeof(Audio.SoundSystem), typeof(Audio.MusicSystem)));
-            objects.Add(Make("Buergermeister", typeof(CharacterController), typeof(Player.MayorController), typeof(Player.MayorLife),
-                typeof(Player.MayorAI), typeof(Player.MayorHome), typeof(Player.ShopVisit), typeof(Player.MayorAppearance)));
+            GameObject mayor = Make("Buergermeister", typeof(CharacterController), typeof(Player.MayorController), typeof(Player.MayorLife),
+                typeof(Player.MayorAI), typeof(Player.MayorHome), typeof(Player.ShopVisit), typeof(Player.MayorAppearance));
+            Set(mayor.GetComponent<Player.MayorAppearance>(), "library", People());
+            objects.Add(mayor);
             objects.Add(Make("Spielstart", typeof(UIDocument), typeof(GameBootstrap), typeof(ScenarioSystem)));
             objects.Add(Make("Dialoge", typeof(UIDocument), typeof(Citizens.DialogueSystem)));
             objects.Add(Make("Modusanzeige", typeof(UI.ModeHud)));
@@ -131,12 +134,30 @@ namespace QuaveLor.Core
                         if (named.TryGetValue(f.Name, out UnityEngine.Object n) && f.FieldType.IsInstanceOfType(n)) value = n;
                         else if (f.FieldType == typeof(List<BuildingDefinition>)) value = new List<BuildingDefinition>(buildings);
                         else if (f.FieldType == typeof(List<RoadTypeDefinition>)) value = new List<RoadTypeDefinition>(roads);
+                        else if (f.FieldType == typeof(RoadTypeDefinition) && f.Name == "ringType") value = roads.Find(r => r.roundabout);
+                        else if (f.FieldType == typeof(RoadTypeDefinition) && f.Name == "ringType") value = roads.Find(r => r.roundabout);
                         else if (typeof(Component).IsAssignableFrom(f.FieldType) && f.FieldType != typeof(Transform))
                             value = components.Find(f.FieldType.IsInstanceOfType);
                         if (value != null) f.SetValue(c, value);
                     }
             }
             foreach (GameObject go in objects) go.SetActive(true);
+        }
+
+        /// <summary>
+        /// The character asset (AdvancedPeopleSystem) as a prefab: an active template under an inactive holder, so it
+        /// does not run itself and its copies come out active.
+        /// </summary>
+        private static Traffic.CharacterLibrary People()
+        {
+            var holder = new GameObject("Vorlagen");
+            holder.SetActive(false);
+            var figure = new GameObject("Figur");
+            figure.transform.SetParent(holder.transform, false);
+            figure.AddComponent<AdvancedPeopleSystem.CharacterCustomization>();
+            var library = ScriptableObject.CreateInstance<Traffic.CharacterLibrary>();
+            library.customizablePrefab = figure;
+            return library;
         }
 
         private static void Set(object target, string field, object value) =>

@@ -274,6 +274,7 @@ namespace QuaveLor.Online
             Runner.Ensure().StartCoroutine(Post("sync", body,
                 reply => {
                     Syncing = false;
+                    LastSync = DateTime.Now;
                     Message?.Invoke((string)reply["message"]);
                     ApplyTransactions(reply["tx"]?.ToObject<List<OnlineTx>>());
                     SetNeighbors(reply["neighbors"]);

@@ -329,11 +329,10 @@ namespace QuaveLor.UI
             var shown = 0;
             foreach (var card in cards.Values)
             {
-                // Locked cards are hidden even without a search. A blank query after trimming
+                // Locked cards stay visible with their reason. A blank query after trimming
                 // matches every title.
-                var fits = UnlockManager.Satisfied(card.Unlock)
-                           && (string.IsNullOrEmpty(query)
-                               || card.Title.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0);
+                var fits = string.IsNullOrEmpty(query)
+                           || card.Title.IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0;
                 card.Element.style.display = fits ? DisplayStyle.Flex : DisplayStyle.None;
                 if (fits) shown++;
             }

@@ -568,7 +568,7 @@ namespace QuaveLor.UI
                 // "Fertig" saves immediately and returns to the main page without closing the
                 // menu.
                 GameSettings.Save();
-                Show("Hauptmenü");
+                if (menuMode) Close(); else Show("Hauptmenü");
             }, false, Look.Primary);
             done.style.minWidth = 120;
             bottom.Add(done);

@@ -98,6 +98,7 @@ namespace UnityEngine
                     if (r != null && GetComponent(r) is null) AddComponent(r);
             }
             Component c = AddComponentRaw(componentType);
+            if (c is BoxCollider box) box.FitToMesh();
             EngineLoop.Refresh(c);
             return c;
         }

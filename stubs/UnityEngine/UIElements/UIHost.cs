@@ -47,11 +47,11 @@ namespace UnityEngine.UIElements
 
         static string OneLine(string s) => s.Replace("\r", "").Replace("\n", " / ");
 
-        /// The text UIHost.Click matches on an element: a text element's text, a field's caption.
+        /// The text UIHost.Click matches on an element: a text element's text, a field's caption and value as printed.
         static string OwnText(VisualElement e)
         {
             if (e.isPart) return null;
-            if (e is IHostField f) return f.Caption;
+            if (e is IHostField f) return f.Caption + " " + f.ValueText;
             if (e is TextElement te) return te.text;
             return null;
         }
@@ -86,7 +86,8 @@ namespace UnityEngine.UIElements
         }
 
         /// Clicks the first visible element whose text contains `text`: one that is clickable itself is preferred,
-        /// then one inside a clickable element, then any; the exact case is tried before ignoring case. It gets
+        /// then one inside a clickable element, then any (a caption: the field printed right after it gets focus);
+        /// the exact case is tried before ignoring case. It gets
         /// focus (or the focus is cleared), then PointerDownEvent and PointerUpEvent; a Button's clicked fires or a
         /// Toggle flips; then ClickEvent. False if no element matches.
         public static bool Click(string text)
@@ -95,11 +96,26 @@ namespace UnityEngine.UIElements
             var all = Candidates();
             foreach (var comparison in new[] { StringComparison.Ordinal, StringComparison.OrdinalIgnoreCase })
             {
-                var matching = all.FindAll(e => OwnText(e) is string s && s.IndexOf(text, comparison) >= 0);
-                var target = matching.Find(IsClickable) ?? matching.Find(HasClickableAncestor) ?? (matching.Count > 0 ? matching[0] : null);
+                // An element without text of its own is found by its tooltip (a map field the pointer hovers).
+                var matching = all.FindAll(e => OwnText(e) is string s && s.Length > 0
+                    ? s.IndexOf(text, comparison) >= 0 : e.tooltip != null && e.tooltip.IndexOf(text, comparison) >= 0);
+                var target = matching.Find(IsClickable) ?? matching.Find(HasClickableAncestor);
                 if (target != null)
                 {
                     ClickElement(target);
+                    return true;
+                }
+                if (matching.Count > 0)
+                {
+                    // A plain caption: clicked as it is; if the next printed element is a field (an unlabelled
+                    // slider under its caption), that field gets focus so that Type sets it.
+                    ClickElement(matching[0]);
+                    for (int i = all.IndexOf(matching[0]) + 1; i < all.Count; i++)
+                    {
+                        if (all[i].isPart || Line(all[i]) == null) continue;
+                        if (all[i] is IHostField) all[i].Focus();
+                        break;
+                    }
                     return true;
                 }
             }

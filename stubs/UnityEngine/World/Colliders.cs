@@ -241,6 +241,16 @@ namespace UnityEngine
         public Vector3 center { get; set; } = Vector3.zero;
         public Vector3 size { get; set; } = Vector3.one;
 
+        /// <summary>As Unity does when the collider is added: fits the box to the mesh already on the object.</summary>
+        internal void FitToMesh()
+        {
+            Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
+            if (mesh == null || mesh.vertexCount == 0) return;
+            Bounds b = mesh.bounds;
+            center = b.center;
+            size = b.size;
+        }
+
         internal OrientedBox WorldBox() => OrientedBox.FromMatrix(transform.localToWorldMatrix, center, size);
 
         internal override Bounds WorldBounds() => WorldBox().WorldBounds();

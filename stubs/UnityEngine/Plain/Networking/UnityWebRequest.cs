@@ -113,12 +113,19 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation : AsyncOperation
     {
         internal volatile bool finished;
+        internal readonly ManualResetEventSlim ended = new ManualResetEventSlim(false);
 
         public UnityWebRequest webRequest { get; internal set; }
 
+        /// <summary>The host runs frames faster than real time; while the request is under way,
+        /// each poll waits up to one frame (1/30 s) of real time for it, as a frame would take.</summary>
         public override bool isDone
         {
-            get { return finished; }
+            get
+            {
+                if (!finished) ended.Wait(TimeSpan.FromSeconds(1.0 / 30.0));
+                return finished;
+            }
         }
     }
 
@@ -368,6 +375,7 @@ namespace UnityEngine.Networking
             failure = message;
             state = (int)outcome;
             operation.finished = true;
+            operation.ended.Set();
         }
 
         public void Abort()
