@@ -888,6 +888,8 @@ namespace QuaveLor.Citizens
                     missing -= size;
                 }
             }
+            // The new residents look for school places and jobs as they move in, not only at midnight.
+            if (fresh.Count > 0) { AssignSchools(); SearchJobs(Today); }
 
             RememberHomes();
             indexDirty = true;

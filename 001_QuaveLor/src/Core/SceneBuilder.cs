@@ -103,8 +103,17 @@ namespace QuaveLor.Core
                 ["sun"] = sun.GetComponent<Light>(),
                 ["moon"] = moon.GetComponent<Light>(),
                 ["moonLight"] = moon.GetComponent<Light>(),
+                ["policeModel"] = Vehicle("Streifenwagen", 1.8f, 1.5f, 4.8f),
+                ["ambulanceModel"] = Vehicle("Rettungswagen", 2.1f, 2.6f, 6.5f),
+                ["fireModel"] = Vehicle("Loeschfahrzeug", 2.4f, 3f, 8.5f),
+                ["towModel"] = Vehicle("Abschleppwagen", 2.2f, 2.4f, 7f),
             };
             Finish(objects, named);
+            Set(objects.Find(o => o.name == "Systeme").GetComponent<Traffic.TransitSystem>(), "busModels",
+                new[] { Vehicle("Bus", 2.5f, 3.2f, 12f) });
+            var wildlife = objects.Find(o => o.name == "Systeme").GetComponent<World.WildlifeSystem>();
+            Set(wildlife, "goatPrefabs", new[] { Vehicle("Ziege", 0.5f, 0.8f, 1.1f) });
+            Set(wildlife, "sheepPrefabs", new[] { Vehicle("Schaf", 0.6f, 0.9f, 1.3f) });
         }
 
         private static GameObject Make(string name, params Type[] components)
@@ -135,7 +144,6 @@ namespace QuaveLor.Core
                         else if (f.FieldType == typeof(List<BuildingDefinition>)) value = new List<BuildingDefinition>(buildings);
                         else if (f.FieldType == typeof(List<RoadTypeDefinition>)) value = new List<RoadTypeDefinition>(roads);
                         else if (f.FieldType == typeof(RoadTypeDefinition) && f.Name == "ringType") value = roads.Find(r => r.roundabout);
-                        else if (f.FieldType == typeof(RoadTypeDefinition) && f.Name == "ringType") value = roads.Find(r => r.roundabout);
                         else if (typeof(Component).IsAssignableFrom(f.FieldType) && f.FieldType != typeof(Transform))
                             value = components.Find(f.FieldType.IsInstanceOfType);
                         if (value != null) f.SetValue(c, value);
@@ -158,6 +166,19 @@ namespace QuaveLor.Core
             var library = ScriptableObject.CreateInstance<Traffic.CharacterLibrary>();
             library.customizablePrefab = figure;
             return library;
+        }
+
+        /// <summary>A vehicle model as a prefab: a plain box of the given size under an inactive holder.</summary>
+        private static GameObject Vehicle(string name, float width, float height, float length)
+        {
+            var holder = new GameObject("Vorlagen");
+            holder.SetActive(false);
+            GameObject body = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            UnityEngine.Object.DestroyImmediate(body.GetComponent<Collider>());
+            body.name = name;
+            body.transform.SetParent(holder.transform, false);
+            body.transform.localScale = new Vector3(width, height, length);
+            return body;
         }
 
         private static void Set(object target, string field, object value) =>

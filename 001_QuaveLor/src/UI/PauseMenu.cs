@@ -566,7 +566,7 @@ namespace QuaveLor.UI
             var done = MenuButton(T("Fertig"), () =>
             {
                 // "Fertig" saves immediately and returns to the main page without closing the
-                // menu.
+                // menu; in the main menu, which has no main page, it closes the window.
                 GameSettings.Save();
                 if (menuMode) Close(); else Show("Hauptmenü");
             }, false, Look.Primary);

@@ -99,7 +99,10 @@ namespace UnityEngine.UIElements
                 // An element without text of its own is found by its tooltip (a map field the pointer hovers).
                 var matching = all.FindAll(e => OwnText(e) is string s && s.Length > 0
                     ? s.IndexOf(text, comparison) >= 0 : e.tooltip != null && e.tooltip.IndexOf(text, comparison) >= 0);
-                var target = matching.Find(IsClickable) ?? matching.Find(HasClickableAncestor);
+                // What the user reads comes before a tooltip: a captioned button wins over a tile whose tooltip matches.
+                var shown = matching.FindAll(e => OwnText(e) is string s && s.Length > 0);
+                var target = shown.Find(IsClickable) ?? shown.Find(HasClickableAncestor)
+                    ?? matching.Find(IsClickable) ?? matching.Find(HasClickableAncestor);
                 if (target != null)
                 {
                     ClickElement(target);
