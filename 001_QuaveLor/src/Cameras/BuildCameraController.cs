@@ -91,6 +91,8 @@ namespace QuaveLor.Cameras
                 Vector3 step = turn * new Vector3(move.x, 0f, move.y).normalized;
                 target = Ground(target + step * panSpeed * s.buildCameraSpeed * (distance / 220f) * dt);
             }
+            // The ground may have been reshaped since (a new map), so the target stays on it.
+            target = Ground(target);
             Focus = Vector3.Lerp(Focus, target, 1f - Mathf.Exp(-8f * dt));
         }
 

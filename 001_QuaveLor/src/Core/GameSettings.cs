@@ -96,6 +96,16 @@ namespace QuaveLor.Core
             var s = Data;
             var cam = Camera.main;
             if (cam != null) cam.fieldOfView = s.fieldOfView;
+            Application.targetFrameRate = s.fpsLimit > 0 ? s.fpsLimit : -1;
+            QualitySettings.vSyncCount = s.vSync ? 1 : 0;
+            QualitySettings.lodBias = s.lodBias;
+            QualitySettings.shadowDistance = s.shadows ? s.shadowDistance : 0f;
+            // windowMode: 0 full screen, 1 borderless, 2 window; resolution -1 keeps the current size.
+            FullScreenMode mode = s.windowMode == 0 ? FullScreenMode.ExclusiveFullScreen
+                : s.windowMode == 1 ? FullScreenMode.FullScreenWindow : FullScreenMode.Windowed;
+            Resolution[] sizes = Screen.resolutions;
+            if (s.resolution >= 0 && s.resolution < sizes.Length) Screen.SetResolution(sizes[s.resolution].width, sizes[s.resolution].height, mode);
+            else Screen.fullScreenMode = mode;
         }
 
         // ----------------------------------------------------------------- Texte und Formate

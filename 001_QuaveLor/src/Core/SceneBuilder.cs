@@ -114,6 +114,11 @@ namespace QuaveLor.Core
             var wildlife = objects.Find(o => o.name == "Systeme").GetComponent<World.WildlifeSystem>();
             Set(wildlife, "goatPrefabs", new[] { Vehicle("Ziege", 0.5f, 0.8f, 1.1f) });
             Set(wildlife, "sheepPrefabs", new[] { Vehicle("Schaf", 0.6f, 0.9f, 1.3f) });
+            // The herds stand in the landscape, which exists only once the map is generated.
+            wildlife.enabled = false;
+            Action wake = null;
+            wake = () => { GameBootstrap.CityReady -= wake; if (wildlife != null) wildlife.enabled = true; };
+            GameBootstrap.CityReady += wake;
         }
 
         private static GameObject Make(string name, params Type[] components)

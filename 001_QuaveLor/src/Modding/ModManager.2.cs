@@ -213,6 +213,7 @@ namespace QuaveLor.Modding
             // Abhängigkeiten müssen bereits geladen sein.
             foreach (var dep in mod.Manifest.dependencies)
             {
+                if (dep == null || string.IsNullOrEmpty(dep.id)) continue;
                 var p = mods.Find(o => o.Id == dep.id);
                 if (p == null || !p.Active) { mod.Error = "Abhängigkeit „" + dep.id + "“ läuft nicht"; return; }
             }

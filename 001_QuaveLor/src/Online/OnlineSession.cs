@@ -289,7 +289,7 @@ namespace QuaveLor.Online
                         // Server hat den Stand nicht angenommen: Online-Modus beenden.
                         Active = false;
                         if (SceneManager.GetActiveScene().name == "Stadt")
-                            SceneManager.LoadScene("Hauptmenue");
+                            QuaveLor.UI.PauseMenu.GoToMenu();
                     }
                 }));
         }

@@ -23,6 +23,8 @@ namespace UnityEngine
 
         public static string version => "1.0";
 
+        public static int targetFrameRate { get; set; } = -1;
+
         public static string unityVersion => "6000.0.0f1";
 
         public static event Action quitting;
@@ -99,6 +101,15 @@ namespace UnityEngine
             Make(1920, 1080)
         };
 
+        public static FullScreenMode fullScreenMode { get; set; }
+
+        public static void SetResolution(int w, int h, FullScreenMode mode)
+        {
+            width = w;
+            height = h;
+            fullScreenMode = mode;
+        }
+
         private static Resolution Make(int w, int h) =>
             new Resolution { width = w, height = h, refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 } };
 
@@ -107,6 +118,22 @@ namespace UnityEngine
             width = 1920;
             height = 1080;
         }
+    }
+
+    public enum FullScreenMode
+    {
+        ExclusiveFullScreen = 0,
+        FullScreenWindow = 1,
+        MaximizedWindow = 2,
+        Windowed = 3
+    }
+
+    /// <summary>Stand-in for the engine's quality settings: kept values only.</summary>
+    public static class QualitySettings
+    {
+        public static int vSyncCount { get; set; } = 1;
+        public static float lodBias { get; set; } = 1f;
+        public static float shadowDistance { get; set; } = 150f;
     }
 
     public enum CursorLockMode

@@ -11,6 +11,11 @@ namespace UnityEngine
         internal Vector3 m_LocalPosition = Vector3.zero;
         internal Quaternion m_LocalRotation = Quaternion.identity;
         internal Vector3 m_LocalScale = Vector3.one;
+        // The world matrix is kept until this transform or one above it changes (physics reads it for every collider).
+        private Matrix4x4 m_World;
+        private bool m_WorldValid;
+        private long m_WorldStamp;
+        private static long s_Stamps;
 
         internal Transform()
         {
@@ -55,12 +60,14 @@ namespace UnityEngine
             m_Parent = parent is null || parent.m_Destroyed ? null : parent;
             if (!(m_Parent is null)) m_Parent.m_Children.Add(this);
             else m_GameObject.m_Scene = scene;
+            Dirty();
             if (worldPositionStays)
             {
                 position = pos;
                 rotation = rot;
                 Vector3 ps = m_Parent is null ? Vector3.one : m_Parent.lossyScale;
                 m_LocalScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+                Dirty();
             }
             if (wasActive != m_GameObject.activeInHierarchy) EngineLoop.RefreshTree(m_GameObject);
         }
@@ -108,25 +115,25 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get { return m_LocalPosition; }
-            set { m_LocalPosition = value; }
+            set { m_LocalPosition = value; Dirty(); }
         }
 
         public Quaternion localRotation
         {
             get { return m_LocalRotation; }
-            set { m_LocalRotation = value; }
+            set { m_LocalRotation = value; Dirty(); }
         }
 
         public Vector3 localScale
         {
             get { return m_LocalScale; }
-            set { m_LocalScale = value; }
+            set { m_LocalScale = value; Dirty(); }
         }
 
         public Vector3 localEulerAngles
         {
             get { return m_LocalRotation.eulerAngles; }
-            set { m_LocalRotation = Quaternion.Euler(value.x, value.y, value.z); }
+            set { m_LocalRotation = Quaternion.Euler(value.x, value.y, value.z); Dirty(); }
         }
 
         // ----------------------------------------------------------------- world values
@@ -134,13 +141,13 @@ namespace UnityEngine
         public Vector3 position
         {
             get { return m_Parent is null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition); }
-            set { m_LocalPosition = m_Parent is null ? value : m_Parent.InverseTransformPoint(value); }
+            set { m_LocalPosition = m_Parent is null ? value : m_Parent.InverseTransformPoint(value); Dirty(); }
         }
 
         public Quaternion rotation
         {
             get { return m_Parent is null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation; }
-            set { m_LocalRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value; }
+            set { m_LocalRotation = m_Parent is null ? value : Quaternion.Inverse(m_Parent.rotation) * value; Dirty(); }
         }
 
         public Vector3 eulerAngles
@@ -173,8 +180,7 @@ namespace UnityEngine
 
         public Vector3 TransformPoint(Vector3 p)
         {
-            Vector3 local = m_LocalPosition + m_LocalRotation * Vector3.Scale(m_LocalScale, p);
-            return m_Parent is null ? local : m_Parent.TransformPoint(local);
+            return localToWorldMatrix.MultiplyPoint3x4(p);
         }
 
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -188,8 +194,22 @@ namespace UnityEngine
         {
             get
             {
+                if (m_WorldValid) return m_World;
                 Matrix4x4 local = Matrix4x4.TRS(m_LocalPosition, m_LocalRotation, m_LocalScale);
-                return m_Parent is null ? local : m_Parent.localToWorldMatrix * local;
+                m_World = m_Parent is null ? local : m_Parent.localToWorldMatrix * local;
+                m_WorldValid = true;
+                m_WorldStamp = ++s_Stamps;
+                return m_World;
+            }
+        }
+
+        /// <summary>Changes whenever the world matrix is computed anew.</summary>
+        internal long WorldStamp
+        {
+            get
+            {
+                if (!m_WorldValid) _ = localToWorldMatrix;
+                return m_WorldStamp;
             }
         }
 
@@ -215,6 +235,15 @@ namespace UnityEngine
         public void Rotate(float xAngle, float yAngle, float zAngle)
         {
             m_LocalRotation = m_LocalRotation * Quaternion.Euler(xAngle, yAngle, zAngle);
+            Dirty();
+        }
+
+        /// <summary>A valid world matrix implies valid ones above it, so an invalid one has only invalid ones below.</summary>
+        internal void Dirty()
+        {
+            if (!m_WorldValid) return;
+            m_WorldValid = false;
+            foreach (Transform c in m_Children) c.Dirty();
         }
 
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;

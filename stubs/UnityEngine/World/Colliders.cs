@@ -238,8 +238,16 @@ namespace UnityEngine
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; } = Vector3.zero;
-        public Vector3 size { get; set; } = Vector3.one;
+        private Vector3 m_Center = Vector3.zero, m_Size = Vector3.one;
+        // The world box, its bounds and the inverse matrix are kept while the transform's world matrix and the shape stay.
+        private Matrix4x4 m_ToLocal;
+        private long m_Stamp;
+        private OrientedBox m_Box;
+        private Bounds m_Bounds;
+        private bool m_Valid;
+
+        public Vector3 center { get => m_Center; set { m_Center = value; m_Valid = false; } }
+        public Vector3 size { get => m_Size; set { m_Size = value; m_Valid = false; } }
 
         /// <summary>As Unity does when the collider is added: fits the box to the mesh already on the object.</summary>
         internal void FitToMesh()
@@ -251,14 +259,32 @@ namespace UnityEngine
             size = b.size;
         }
 
-        internal OrientedBox WorldBox() => OrientedBox.FromMatrix(transform.localToWorldMatrix, center, size);
+        internal OrientedBox WorldBox()
+        {
+            long stamp = transform.WorldStamp;
+            if (!m_Valid || stamp != m_Stamp)
+            {
+                Matrix4x4 m = transform.localToWorldMatrix;
+                m_Stamp = stamp;
+                m_ToLocal = m.inverse;
+                m_Box = OrientedBox.FromMatrix(m, center, size);
+                m_Bounds = m_Box.WorldBounds();
+                m_Valid = true;
+            }
+            return m_Box;
+        }
 
-        internal override Bounds WorldBounds() => WorldBox().WorldBounds();
+        internal override Bounds WorldBounds()
+        {
+            WorldBox();
+            return m_Bounds;
+        }
 
         internal override bool RaycastShape(Vector3 origin, Vector3 direction, float maxDistance, out RaycastHit hit)
         {
             hit = default;
-            Matrix4x4 toLocal = transform.localToWorldMatrix.inverse;
+            if (!Physics.RayReaches(WorldBounds(), origin, direction, maxDistance)) return false;
+            Matrix4x4 toLocal = m_ToLocal;
             Vector3 o = toLocal.MultiplyPoint3x4(origin), d = toLocal.MultiplyVector(direction);
             Vector3 halfSize = new Vector3(Math.Abs(size.x), Math.Abs(size.y), Math.Abs(size.z)) * 0.5f;
             if (!RayBox(o, d, center - halfSize, center + halfSize, out float t, out int axis, out float sign)) return false;
@@ -269,7 +295,7 @@ namespace UnityEngine
             return true;
         }
 
-        internal override bool OverlapsBox(OrientedBox box) => WorldBox().Intersects(box);
+        internal override bool OverlapsBox(OrientedBox box) => WorldBounds().Intersects(box.WorldBounds()) && m_Box.Intersects(box);
     }
 
     public class MeshCollider : Collider

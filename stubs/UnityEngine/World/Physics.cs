@@ -80,6 +80,27 @@ namespace UnityEngine
             return found;
         }
 
+        /// <summary>Whether the ray (unit direction) meets the box within maxDistance: a cheap test before the shape's own.</summary>
+        internal static bool RayReaches(Bounds b, Vector3 origin, Vector3 direction, float maxDistance)
+        {
+            float near = 0f, far = maxDistance;
+            Vector3 min = b.min, max = b.max;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(direction[i]) < 1e-9f)
+                {
+                    if (origin[i] < min[i] || origin[i] > max[i]) return false;
+                    continue;
+                }
+                float t1 = (min[i] - origin[i]) / direction[i], t2 = (max[i] - origin[i]) / direction[i];
+                if (t1 > t2) { float t = t1; t1 = t2; t2 = t; }
+                near = Math.Max(near, t1);
+                far = Math.Min(far, t2);
+                if (near > far) return false;
+            }
+            return true;
+        }
+
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
             => Overlaps(center, halfExtents, orientation, layerMask, queryTriggerInteraction).ToArray();
