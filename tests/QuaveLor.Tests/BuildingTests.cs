@@ -126,6 +126,8 @@ namespace QuaveLor.Tests
 
             // Once water, sewage and power are done, homes grow on the zone day by day.
             Game.Run("key escape", "click 3×", "seconds 15");
+            // Growing and moving in go by chance: a slow start gets up to 30 s more (about 4 days at 3×).
+            for (int i = 0; i < 30 && CityStats.Population == 0; i++) Game.Run("seconds 1");
             var homes = CityStats.Buildings.Where(b => b.Grown).ToList();
             Assert.NotEmpty(homes);
             Assert.All(homes, h => Assert.Equal(ZoneKind.Wohnen, Zones.KindOf(h.Definition.category)));

@@ -26,6 +26,7 @@ namespace QuaveLor.Tests
         public static void Start()
         {
             EngineHost.Reset();
+            UnityEngine.Random.InitState(20261213); // the same weather and chances in every run
             EngineHost.Boot("Hauptmenue", typeof(Core.SceneBuilder).Assembly);
             Program.Frames(1);
         }
