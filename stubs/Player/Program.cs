@@ -4,6 +4,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -42,7 +43,9 @@ namespace QuaveLor.Player.Host
                 case "seconds": Frames(Mathf.CeilToInt(Num(arg) / Step)); break;
                 case "ui": Console.WriteLine(UIHost.Print()); break;
                 case "click":
-                    if (!UIHost.Click(arg)) Console.WriteLine("(nothing visible shows \"" + arg + "\")");
+                    Match nth = Regex.Match(arg, @"^(.*\S)\s+#(\d+)$");
+                    if (!(nth.Success ? UIHost.Click(nth.Groups[1].Value, int.Parse(nth.Groups[2].Value)) : UIHost.Click(arg)))
+                        Console.WriteLine("(nothing visible shows \"" + arg + "\")");
                     Frames(1);
                     break;
                 case "type":
@@ -56,8 +59,8 @@ namespace QuaveLor.Player.Host
                     EngineHost.SetKey(arg, false);
                     Frames(1);
                     break;
-                case "hold": EngineHost.SetKey(arg, true); Frames(1); break;
-                case "release": EngineHost.SetKey(arg, false); Frames(1); break;
+                case "hold": Hold(arg, true); break;
+                case "release": Hold(arg, false); break;
                 case "mouse": EngineHost.SetMouse(Num(parts[0]), Num(parts[1])); Frames(1); break;
                 case "point": Point(Num(parts[0]), Num(parts[1])); Frames(1); break;
                 case "lmb": Button(0); break;
@@ -78,6 +81,15 @@ namespace QuaveLor.Player.Host
             EngineHost.SetMouseButton(button, true);
             Frames(1);
             EngineHost.SetMouseButton(button, false);
+            Frames(1);
+        }
+
+        /// <summary>Keeps a key, or the left (lmb) or right (rmb) mouse button, down or lets it go.</summary>
+        private static void Hold(string name, bool down)
+        {
+            int button = Array.IndexOf(new[] { "lmb", "rmb" }, name.ToLowerInvariant());
+            if (button >= 0) EngineHost.SetMouseButton(button, down);
+            else EngineHost.SetKey(name, down);
             Frames(1);
         }
 

@@ -6,7 +6,6 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
@@ -17,7 +16,6 @@ using QuaveLor.Modding;
 using QuaveLor.Online;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using UnityEngine.UIElements;
 using Xunit;
 
 namespace QuaveLor.Tests
@@ -108,16 +106,6 @@ namespace QuaveLor.Tests
 
         static string Root([CallerFilePath] string self = null) => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(self), "..", ".."));
 
-        /// <summary>A user's click on this very button (the player's "click" takes the first match only).</summary>
-        static void Press(string text, bool last)
-        {
-            var buttons = UnityEngine.Object.FindObjectsByType<UIDocument>(FindObjectsSortMode.None)
-                .SelectMany(d => d.rootVisualElement.Query<Button>().ToList()).Where(b => b.text == text).ToList();
-            Button b = last ? buttons.Last() : buttons.First();
-            typeof(Button).GetMethod("InvokeClicked", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(b, null);
-            Game.Run("frames 1");
-        }
-
         /// <summary>Runs frames until the portal's list has come (the request takes real time, a frame waits 1/30 s for it).</summary>
         static void AwaitList()
         {
@@ -194,7 +182,7 @@ namespace QuaveLor.Tests
             Game.Run("click Aktualisieren");
             AwaitList();
             Assert.Contains("Installiert: 1.0.0 – Update verfügbar", Game.Ui);
-            Press("Aktualisieren", last: true);
+            Game.Run("click Aktualisieren #2");
             Game.Run("seconds 2");
             Assert.Equal("1.1.0", ModManager.Find("stadtfest").Manifest.version);
             Assert.True(ModManager.RestartRequired);

@@ -89,8 +89,10 @@ namespace UnityEngine.UIElements
         /// then one inside a clickable element, then any (a caption: the field printed right after it gets focus);
         /// the exact case is tried before ignoring case. It gets
         /// focus (or the focus is cleared), then PointerDownEvent and PointerUpEvent; a Button's clicked fires or a
-        /// Toggle flips; then ClickEvent. False if no element matches.
-        public static bool Click(string text)
+        /// Toggle flips; then ClickEvent. With `nth` (from 1) only the nth element whose text contains `text`, in the
+        /// order the ui print lists the enabled ones, is taken (counted in the exact case where that matches). False if
+        /// no element matches.
+        public static bool Click(string text, int nth = 0)
         {
             if (string.IsNullOrEmpty(text)) return false;
             var all = Candidates();
@@ -101,6 +103,11 @@ namespace UnityEngine.UIElements
                     ? s.IndexOf(text, comparison) >= 0 : e.tooltip != null && e.tooltip.IndexOf(text, comparison) >= 0);
                 // What the user reads comes before a tooltip: a captioned button wins over a tile whose tooltip matches.
                 var shown = matching.FindAll(e => OwnText(e) is string s && s.Length > 0);
+                if (nth > 0)
+                {
+                    if (shown.Count > 0 && shown.Count < nth) return false; // the exact case counts where it matches
+                    matching = shown = shown.Count >= nth ? shown.GetRange(nth - 1, 1) : shown;
+                }
                 var target = shown.Find(IsClickable) ?? shown.Find(HasClickableAncestor)
                     ?? matching.Find(IsClickable) ?? matching.Find(HasClickableAncestor);
                 if (target != null)
