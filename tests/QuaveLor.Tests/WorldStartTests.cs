@@ -126,6 +126,11 @@ namespace QuaveLor.Tests
             Game.Run("hold w", "seconds 2", "release w", "seconds 0.5");
             Assert.True(Vector3.Distance(start, mayor.transform.position) > 2f);
             Assert.InRange(Vector3.Distance(cam.position, mayor.transform.position), 4f, 9f);
+            // Past 09:00 on a workday: in the walk view the mayor stays where he was walked.
+            Vector3 walked = mayor.transform.position;
+            GameClock.Instance.Advance(1.5f);
+            Game.Run("frames 1");
+            Assert.True(Vector3.Distance(walked, mayor.transform.position) < 0.5f);
 
             // Phone and map block the camera until closed.
             Game.Run("key h", "click Wohnen");

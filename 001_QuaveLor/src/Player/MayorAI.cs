@@ -21,7 +21,7 @@ namespace QuaveLor.Player
         private void OnDisable() { if (clock != null) clock.HourPassed -= OnHour; }
 
         private bool Autopilot =>
-            viewModes != null && viewModes.Mode == ViewMode.Walk
+            viewModes != null && viewModes.Mode == ViewMode.Build
             && (MayorHome.Instance == null || !MayorHome.Instance.Inside);
 
         private void OnHour()
