@@ -161,7 +161,16 @@ namespace QuaveLor.Tests
             Assert.Equal(wallet - 14, MayorLife.Instance.Wallet);
             Game.Run("key e", "frames 2");
             Assert.True(ShopVisit.Instance.Inside);
-            Game.Run("key e", "frames 2");
+            // Inside: a basket at the entrance, a product from the first shelf, paid at the till.
+            Vector3 room = mayor.transform.position - new Vector3(0f, 0f, -4.3f);
+            foreach (Vector3 spot in new[] { new Vector3(-4.9f, 0f, -4.5f), new Vector3(-3.3f, 0f, -1.75f), new Vector3(4f, 0f, -4.9f) })
+            {
+                mayor.Teleport(room + spot);
+                Game.Run("frames 2", "key e");
+            }
+            Assert.Contains("Bezahlt:", Game.Ui);
+            mayor.Teleport(room + new Vector3(0f, 0f, -4.3f));
+            Game.Run("frames 2", "key e", "frames 2");
             Assert.False(ShopVisit.Instance.Inside);
 
             // E beside a citizen opens the dialogue, which blocks the camera; Esc ends it.

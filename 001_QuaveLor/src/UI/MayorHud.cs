@@ -39,6 +39,7 @@ namespace QuaveLor.UI
             if (MayorLife.Instance != null) MayorLife.Instance.Message += Toast;
             if (MayorHome.Instance != null) MayorHome.Instance.Message += Toast;
             if (LandlordSystem.Instance != null) LandlordSystem.Instance.Message += Toast;
+            if (ShopVisit.Instance != null) ShopVisit.Instance.Message += Toast;
         }
 
         void Build()
