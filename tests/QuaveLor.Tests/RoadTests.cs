@@ -1,6 +1,7 @@
 using System.Linq;
 using QuaveLor.Core;
 using QuaveLor.Roads;
+using QuaveLor.Traffic;
 using UnityEngine;
 using Xunit;
 
@@ -109,8 +110,10 @@ namespace QuaveLor.Tests
         {
             NewCity();
             Game.Run("click Verkehr", "click Stadtstraße", "frames 1");
-            // A crossing at (0, -150) with four arms of 60 m.
+            // A crossing at (0, -150) with four arms of 60 m, and a road of 100 m on to the west.
             Draw(0, -210, 0, -90);
+            Game.Run("rmb");
+            Draw(-160, -150, -60, -150);
             Game.Run("rmb");
             Draw(-60, -150, 60, -150);
             Game.Run("rmb", "rmb");
@@ -121,6 +124,12 @@ namespace QuaveLor.Tests
             Assert.Contains(Graph.Crosswalks, c => c.manual);
             Game.Run("rmb", "rmb");
 
+            // A car from the west road across the crossing: the ring takes its next step away, which ends its trip.
+            var traffic = Game.Find<TrafficSystem>();
+            Assert.True(traffic.SpawnCar(Graph.FindNode(new Vector3(-160f, 0f, -150f), 1f), Graph.FindNode(new Vector3(60f, 0f, -150f), 1f), null));
+            var log = new System.IO.StringWriter();
+            System.IO.TextWriter console = System.Console.Out;
+            System.Console.SetOut(log);
             // The Kreisverkehr card waits for 500 inhabitants; the tool is what it selects.
             int before = Money;
             Game.Find<RoundaboutTool>().Select();
@@ -129,6 +138,9 @@ namespace QuaveLor.Tests
             Game.Run("lmb", "frames 1");
             Assert.Equal(before - RoundaboutTool.Cost, Money);
             Assert.Contains(Graph.Segments, s => s.type.roundabout);
+            Game.Run("seconds 10");
+            System.Console.SetOut(console);
+            Assert.DoesNotContain("Exception", log.ToString());
             Game.Run("rmb");
 
             // An Autobahn (unlocked at 2500 inhabitants) along z = 150, then Anschlussstelle on it.

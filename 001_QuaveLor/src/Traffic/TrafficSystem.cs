@@ -534,9 +534,10 @@ namespace QuaveLor.Traffic
 
         void Step(Car car, float dt)
         {
-            // A path step whose segment has been deleted from the graph ends the trip at once.
-            // This happens when a road is removed under a driving car.
-            if (car.Index >= car.Path.Count || car.Path[car.Index].seg == null || graph.Segment(car.Path[car.Index].seg.id) == null)
+            // A path step whose segment has been deleted from the graph ends the trip at once, the
+            // current one or the next. This happens when a road is removed under or ahead of a driving car.
+            if (car.Index >= car.Path.Count || car.Path[car.Index].seg == null || graph.Segment(car.Path[car.Index].seg.id) == null
+                || (car.Index + 1 < car.Path.Count && graph.Segment(car.Path[car.Index + 1].seg.id) == null))
             {
                 Despawn(car);
                 return;
