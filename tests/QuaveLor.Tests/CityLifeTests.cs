@@ -1,5 +1,8 @@
+using System.Collections.Generic;
+using QuaveLor.Building;
 using QuaveLor.Core;
 using QuaveLor.Goods;
+using QuaveLor.Player;
 using QuaveLor.Traffic;
 using QuaveLor.World;
 using QuaveLor.World.Heatmaps;
@@ -123,8 +126,22 @@ namespace QuaveLor.Tests
             Assert.True(Game.Find<PedestrianSystem>().PeopleCount > 0, "people");
             Assert.True(goods.TotalShops > 0 && goods.DemandPerDay > 0, "shops");
             Assert.True(goods.TrucksOnRoad > 0, "trucks");
-            for (int i = 0; i < 18 && emergency.AverageResponse <= 0f; i++) Game.Run("seconds 10");
+            // The mayor steps onto the road right in front of a car near a hospital: the ambulance answers and
+            // drives him there, and he is discharged.
+            var mayor = Game.Find<MayorController>();
+            var near = new List<TrafficSystem.VehicleSound>();
+            for (int i = 0; i < 30 && !mayor.Downed; i++)
+            {
+                near.Clear();
+                traffic.CollectSounds(CityStats.First(BuildingRole.Krankenhaus).transform.position, 250f, near);
+                var car = near.Find(v => !v.Emergency && !v.Truck && v.Speed > 10f);
+                if (car.Transform != null) mayor.Teleport(car.Transform.position + car.Transform.forward * 2f);
+                Game.Run("frames 2");
+            }
+            Assert.True(mayor.Downed, "hit");
+            for (int i = 0; i < 24 && mayor.Downed; i++) Game.Run("seconds 5");
             Assert.True(emergency.AverageResponse > 0f, "response");
+            Assert.Equal("Aus dem Krankenhaus entlassen", MayorLife.Instance.Activity);
         }
 
         [Fact]

@@ -1046,7 +1046,7 @@ namespace QuaveLor.Traffic
                 mayor = found.transform;
             }
             Vector3 d = mayor.position - car.Transform.position;
-            if (Mathf.Abs(d.y) > 2.5f) return;
+            if (Mathf.Abs(d.y) > 2.5f || mayor.GetComponent<QuaveLor.Player.MayorController>().InAmbulance) return;
             float ahead = Vector3.Dot(d, car.Transform.forward);
             float side = Mathf.Abs(Vector3.Dot(d, car.Transform.right));
             // Look-ahead grows with speed: 12 m plus 2.5 s of travel inside a 1.6 m corridor.
