@@ -534,9 +534,10 @@ namespace QuaveLor.Traffic
 
         void Step(Car car, float dt)
         {
-            // A path step whose segment has been deleted from the graph ends the trip at once.
-            // This happens when a road is removed under a driving car.
-            if (car.Index >= car.Path.Count || car.Path[car.Index].seg == null || graph.Segment(car.Path[car.Index].seg.id) == null)
+            // A path step whose segment has been deleted from the graph ends the trip at once, the
+            // current one or the next. This happens when a road is removed under or ahead of a driving car.
+            if (car.Index >= car.Path.Count || car.Path[car.Index].seg == null || graph.Segment(car.Path[car.Index].seg.id) == null
+                || (car.Index + 1 < car.Path.Count && graph.Segment(car.Path[car.Index + 1].seg.id) == null))
             {
                 Despawn(car);
                 return;
@@ -1045,7 +1046,7 @@ namespace QuaveLor.Traffic
                 mayor = found.transform;
             }
             Vector3 d = mayor.position - car.Transform.position;
-            if (Mathf.Abs(d.y) > 2.5f) return;
+            if (Mathf.Abs(d.y) > 2.5f || mayor.GetComponent<QuaveLor.Player.MayorController>().InAmbulance) return;
             float ahead = Vector3.Dot(d, car.Transform.forward);
             float side = Mathf.Abs(Vector3.Dot(d, car.Transform.right));
             // Look-ahead grows with speed: 12 m plus 2.5 s of travel inside a 1.6 m corridor.
