@@ -153,6 +153,20 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
+        public void J22_ALawsModifierReachesItsSystem()
+        {
+            var home = Game.Find<CitizenSystem>().Homes.First();
+            Calm();
+            Days(4f);   // a tier a day, and with the tier "Stadt" the law
+            PoliticsSystem.Instance.SetActive("sozialwohnungen", false);   // not brought in by a council motion meanwhile
+            int rent = HousingMarket.Instance.RentOf(home);
+            Game.Run("click Politik", "click Sozialer Wohnungsbau");
+            Assert.Contains("Wirkung: Mieten −8 %, Nachfrage Wohnen +5 %", Game.Ui);
+            Assert.InRange(HousingMarket.Instance.RentOf(home), rent * 0.9f, rent * 0.94f);
+            Game.Run("click ✕");
+        }
+
+        [Fact]
         public void J23_ClickingAHomeOpensTheInspectorWithItsTabsPeopleAndActions()
         {
             var cs = Game.Find<CitizenSystem>();
