@@ -14,7 +14,9 @@ namespace QuaveLor.OnlineServer
     /// The actions OnlineSession sends (login, logout, region, claim, open, sync, market, offer, buy,
     /// cancel). Each city keeps the last state its client sent; offers and purchases become
     /// transactions that the cities involved get at their next sync until they acknowledge them.
-    /// As the game's rules say, it checks time, money and population, not the goods of an offer.
+    /// It checks time, money and population, as the game's rules say, and an offer against the
+    /// sellable stock the city last reported, counting the goods still to be booked there (its
+    /// offers not yet handed over, returns and purchases not yet delivered).
     /// </summary>
     public sealed class OnlineApi
     {
@@ -46,6 +48,7 @@ namespace QuaveLor.OnlineServer
             public long Money;
             public int Population;
             public JObject Links = new JObject();
+            public int[] Stock = Array.Empty<int>();
             public DateTime LastSeen = DateTime.MinValue;
             public readonly List<Tx> Pending = new List<Tx>();
             public bool Online => Session != null && DateTime.UtcNow - LastSeen < OnlineFor;
@@ -179,6 +182,7 @@ namespace QuaveLor.OnlineServer
             city.Day = day;
             city.Population = population;
             if (body["links"] is JObject links) city.Links = links;
+            if (body["stock"] is JArray stock) city.Stock = stock.Select(w => (int)w).ToArray();
             city.LastSeen = DateTime.UtcNow;
             if (body["ack"] is JArray ack)
             {
@@ -223,6 +227,8 @@ namespace QuaveLor.OnlineServer
             if (amount <= 0 || amount % Lot != 0) throw new ApiError(400, "input", $"Menge nur in Lkw-Ladungen zu {Lot}.");
             int low = (BasePrices[ware] + 1) / 2, high = BasePrices[ware] * 3;
             if (price < low || price > high) throw new ApiError(400, "input", $"Preis für {WareNames[ware]} zwischen {low} und {high} € je Stück.");
+            int free = city.Stock.ElementAtOrDefault(ware) + city.Pending.Where(t => t.ware == ware).Sum(t => t.amount);
+            if (amount > free) throw new ApiError(400, "input", $"Nicht genug {WareNames[ware]} im Lager: {Math.Max(0, free)} verfügbar.");
             var offer = new Offer { Id = nextOffer++, Seller = city, Ware = ware, Amount = amount, Price = price };
             offers.Add(offer);
             // The goods leave the city's stock for the server's trade store at the next sync.

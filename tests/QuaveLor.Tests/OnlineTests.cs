@@ -153,7 +153,7 @@ namespace QuaveLor.Tests
             return JObject.Parse(Http.Send(request).Content.ReadAsStringAsync().Result);
         }
 
-        /// <summary>A second player who founds a city east of `beside`, with a road at its west edge, and reports its money.</summary>
+        /// <summary>A second player who founds a city east of `beside`, with a road at its west edge, and reports its money and 40 wood.</summary>
         static string Neighbour(string beside, long money)
         {
             string token = (string)Call(null, "login", new { name = Name("nachbar") })["token"];
@@ -166,7 +166,7 @@ namespace QuaveLor.Tests
             Call(token, "sync", new
             {
                 session = (string)open["session"], hash = (string)open["hash"], state = Convert.ToBase64String(ms.ToArray()),
-                day = 0d, money, population = 0, links = new { w = new { road = true, highway = false, rail = false } },
+                day = 0d, money, population = 0, stock = new[] { 40, 0, 0, 0, 0, 0, 0 }, links = new { w = new { road = true, highway = false, rail = false } },
             });
             return token;
         }
@@ -260,10 +260,10 @@ namespace QuaveLor.Tests
             Login(Name("j31"));
             Game.Run("click Freies Land", "click Name der Stadt", "type Handelsdorf", "click Hier gründen", "seconds 2");
             string other = Neighbour("Handelsdorf", 100000);
-            Call(other, "offer", new { ware = (int)Ware.Stein, amount = 40, price = 5 });
+            Call(other, "offer", new { ware = (int)Ware.Holz, amount = 40, price = 5 });
             Game.Run("click Meine Stadt öffnen", "seconds 5", "click Handel", "seconds 1");
             Assert.Contains("Nachbarstadt · ohne Anschluss (8 %)", Game.Ui);
-            Assert.Contains("40 Stein · 5 €/Stück", Game.Ui);
+            Assert.Contains("40 Holz · 5 €/Stück", Game.Ui);
 
             // A road to the east edge, where the neighbour has one too: after the next sync the route is the road.
             Game.Run("click Handel", "hold d", "seconds 12", "release d", "click Verkehr", "click Stadtstraße", "frames 1",
@@ -276,7 +276,18 @@ namespace QuaveLor.Tests
             long money = Game.Find<CityEconomy>().Money;
             Game.Run("click Kaufen (210", "seconds 4");
             Assert.Equal(money - 210, Game.Find<CityEconomy>().Money);
-            Assert.Equal(40, ProductionSystem.Instance.TradeStock(Ware.Stein));
+            Assert.Equal(40, ProductionSystem.Instance.TradeStock(Ware.Holz));
+
+            // An offer beyond the store is refused with the reason.
+            Game.Run("click Menge", "type 80", "click Anbieten", "seconds 1");
+            Assert.Contains("Nicht genug Holz im Lager: 40 verfügbar.", Game.Ui);
+            Assert.DoesNotContain("Zurückziehen", Game.Ui);
+
+            // Cancelling: the own offer leaves the market and the goods come back.
+            Game.Run("click Menge", "type 40", "click Anbieten", "seconds 1", "click Zurückziehen", "seconds 4");
+            Assert.Contains("Angebot zurückgezogen", Game.Ui);
+            Assert.DoesNotContain("Zurückziehen", Game.Ui);
+            Assert.Equal(40, ProductionSystem.Instance.TradeStock(Ware.Holz));
 
             // Offering: the neighbour buys it and the money comes in.
             Game.Run("click Anbieten", "seconds 1");
@@ -285,12 +296,6 @@ namespace QuaveLor.Tests
             Assert.Equal(true, (bool?)Call(other, "buy", new { offer })["ok"]);
             SaveNow();
             Assert.Equal(money - 210 + 40 * 6, Game.Find<CityEconomy>().Money);
-
-            // Cancelling: the own offer leaves the market and the goods come back.
-            Game.Run("click Anbieten", "seconds 1", "click Zurückziehen", "seconds 4");
-            Assert.Contains("Angebot zurückgezogen", Game.Ui);
-            Assert.DoesNotContain("Zurückziehen", Game.Ui);
-            Assert.Equal(40, ProductionSystem.Instance.TradeStock(Ware.Holz));
             LeaveCity();
         }
     }
