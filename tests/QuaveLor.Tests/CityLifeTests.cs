@@ -112,7 +112,7 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
-        public void CarsDriveIncidentsAreAnsweredAndTheShopsDemandGoods()
+        public void CarsDriveIncidentsAreAnsweredAndTheShopsKeepTheirGoods()
         {
             var traffic = Game.Find<TrafficSystem>();
             var emergency = Game.Find<EmergencyServices>();
@@ -125,6 +125,11 @@ namespace QuaveLor.Tests
             Assert.True(goods.TrucksOnRoad > 0, "trucks");
             for (int i = 0; i < 18 && emergency.AverageResponse <= 0f; i++) Game.Run("seconds 10");
             Assert.True(emergency.AverageResponse > 0f, "response");
+
+            // Households move away every day; their lorries stay within the moving-lorry allowance, so the
+            // goods still go out and no shop runs dry.
+            GameClock.Instance.Advance(12f);
+            Assert.Equal(goods.TotalShops, goods.SuppliedShops);
         }
 
         [Fact]

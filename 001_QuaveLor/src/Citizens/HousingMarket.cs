@@ -459,12 +459,14 @@ namespace QuaveLor.Citizens
                 if (h.Count > 0 && h[0].HouseholdId == household) { hh = h; break; }
             if (hh == null) return;
             var from = hh[0].Home;
-            // The departing lorry is cosmetic: it is not tracked in driving, and the household is
-            // removed at once whether or not a lorry spawns.
+            // The departing lorry is cosmetic: the household is removed at once whether or not a
+            // lorry spawns. It counts in driving until it arrives, so departures stay within
+            // maxMovingTrucks too.
             if (traffic != null && from != null && driving + dispatch.Count < maxMovingTrucks)
             {
                 int fromNode = NodeFor(from), toNode = EntryNode();
-                if (fromNode >= 0 && toNode >= 0 && fromNode != toNode) traffic.SpawnTruck(fromNode, toNode, null);
+                if (fromNode >= 0 && toNode >= 0 && fromNode != toNode
+                    && traffic.SpawnTruck(fromNode, toNode, () => driving = Mathf.Max(0, driving - 1))) driving++;
             }
             citizens.RemoveHousehold(household);
             DeparturesThisMonth++;
