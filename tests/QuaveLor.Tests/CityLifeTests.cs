@@ -115,7 +115,7 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
-        public void CarsDriveIncidentsAreAnsweredAndTheShopsDemandGoods()
+        public void CarsDriveIncidentsAreAnsweredAndTheShopsKeepTheirGoods()
         {
             var traffic = Game.Find<TrafficSystem>();
             var emergency = Game.Find<EmergencyServices>();
@@ -142,6 +142,11 @@ namespace QuaveLor.Tests
             for (int i = 0; i < 24 && mayor.Downed; i++) Game.Run("seconds 5");
             Assert.True(emergency.AverageResponse > 0f, "response");
             Assert.Equal("Aus dem Krankenhaus entlassen", MayorLife.Instance.Activity);
+
+            // Households move away every day; their lorries stay within the moving-lorry allowance, so the
+            // goods still go out and no shop runs dry.
+            GameClock.Instance.Advance(12f);
+            Assert.Equal(goods.TotalShops, goods.SuppliedShops);
         }
 
         [Fact]
