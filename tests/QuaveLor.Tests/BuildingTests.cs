@@ -1,7 +1,10 @@
+using System.Collections.Generic;
 using System.Linq;
 using QuaveLor.Building;
+using QuaveLor.Citizens;
 using QuaveLor.Core;
 using QuaveLor.Roads;
+using QuaveLor.Traffic;
 using QuaveLor.Utilities;
 using QuaveLor.Zoning;
 using UnityEngine;
@@ -167,6 +170,63 @@ namespace QuaveLor.Tests
             Assert.Equal("0", Line("Hochspannungsleitungen"));
         }
     
+
+        [Fact]
+        public void ABauamtMakesConstructionFaster()
+        {
+            NewCityWithRoad();
+            var tool = Game.Find<BuildTool>();
+            Assert.Null(tool.TryPlaceAt(Resources.Load<BuildingDefinition>("Gebaeude/Laden"), new Vector3(-30f, 0f, 17f)));
+            var shop = tool.LastPlaced.GetComponent<ConstructionSite>();
+            Game.Run("frames 2");
+            // Progress over a tenth of a day.
+            float Step()
+            {
+                float before = shop.Progress;
+                GameClock.Instance.Advance(0.1f);
+                Game.Run("frames 2");
+                return shop.Progress - before;
+            }
+            float without = Step();
+            Put("Bauamt", new Vector3(0f, 0f, -60f), true);
+            Game.Run("frames 2");
+            Assert.Equal(without / 0.75f, Step(), 4);
+        }
+
+        [Fact]
+        public void ResidentsComplainAboutNoParkingAndUntreatedSewageUntilBothAreFixed()
+        {
+            NewCityByTheWater();
+            var cs = Game.Find<CitizenSystem>();
+            var tool = Game.Find<BuildTool>();
+            Game.Find<CityEconomy>().Add(1000000);
+            foreach (var (name, x) in new[] { ("Wohnblock", 440f), ("Wohnblock", 470f), ("Kaufhaus", 510f) })
+            {
+                Assert.Null(tool.TryPlaceAt(Resources.Load<BuildingDefinition>("Gebaeude/" + name), new Vector3(x, 0f, -165f)));
+                tool.LastPlaced.Occupants = -1;   // moves in full, as in a generated town
+                tool.LastPlaced.GetComponent<ConstructionSite>().SetProgress(1f);
+            }
+            Game.Run("frames 2");
+            // From 13:00 on hour by hour, as the store's staff drive home; the poll is once a day, about once an hour.
+            while ((int)GameClock.Instance.TimeOfDay != 13) GameClock.Instance.Advance(0.5f);
+            void Hours(System.Func<bool> done)
+            {
+                for (int h = 0; h < 3 && !done(); h++) { GameClock.Instance.Advance(1.05f); Game.Run("seconds 1"); }
+                Assert.True(done(), string.Join(", ", cs.ComplaintCounts.Select(kv => kv.Key + " " + kv.Value)));
+            }
+
+            // The outlet lets the sewage out untreated; every space within reach is taken, so who drives home finds none.
+            var parking = ParkingSystem.Instance;
+            var taken = new List<ParkingSystem.Spot>();
+            for (var s = parking.Reserve(cs.Homes[0].transform.position); s != null; s = parking.Reserve(cs.Homes[0].transform.position)) taken.Add(s);
+            Hours(() => cs.ComplaintCounts.ContainsKey("parken") && cs.ComplaintCounts.ContainsKey("abwasser"));
+
+            // Free spaces and a treatment plant end both complaints.
+            foreach (var s in taken) parking.Release(s);
+            Assert.Null(tool.TryPlaceAt(Resources.Load<BuildingDefinition>("Gebaeude/Klaerwerk"), new Vector3(560f, 0f, -165f)));
+            tool.LastPlaced.GetComponent<ConstructionSite>().SetProgress(1f);
+            Hours(() => !cs.ComplaintCounts.ContainsKey("parken") && !cs.ComplaintCounts.ContainsKey("abwasser"));
+        }
 
         private static PlacedBuilding Put(string name, Vector3 at, bool complete)
         {

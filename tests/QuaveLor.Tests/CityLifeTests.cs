@@ -1,3 +1,4 @@
+using System.Linq;
 using QuaveLor.Core;
 using QuaveLor.Goods;
 using QuaveLor.Traffic;
@@ -125,6 +126,18 @@ namespace QuaveLor.Tests
             Assert.True(goods.TrucksOnRoad > 0, "trucks");
             for (int i = 0; i < 18 && emergency.AverageResponse <= 0f; i++) Game.Run("seconds 10");
             Assert.True(emergency.AverageResponse > 0f, "response");
+        }
+
+        [Fact]
+        public void CitizensDriveTheirTripsAndTheBuergerPanelCountsTheParkedCars()
+        {
+            var parking = ParkingSystem.Instance;
+            GameClock.Instance.Advance(1.1f);   // the next hour: the citizens set out, those with a car by car
+            Game.Run("key space", "seconds 2");
+            Assert.True(parking.ParkedNow > 0);
+            Game.Run("click Bürger", "seconds 1");
+            var lines = Game.Ui.Split('\n').Select(l => l.Trim()).ToList();
+            Assert.True(int.Parse(lines[lines.IndexOf("Geparkte Autos / Parksuche heute") + 1].Split(' ')[0]) > 0);
         }
 
         [Fact]

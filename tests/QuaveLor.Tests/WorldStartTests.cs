@@ -158,6 +158,8 @@ namespace QuaveLor.Tests
             Assert.True(ShopVisit.Instance.Inside);
             Game.Run("key e", "frames 2");
             Assert.False(ShopVisit.Instance.Inside);
+            // The same E also greets a passer-by who happens to stand at the door.
+            if (DialogueSystem.IsOpen) Game.Run("key escape");
 
             // E beside a citizen opens the dialogue, which blocks the camera; Esc ends it.
             var people = Game.Find<PedestrianSystem>();

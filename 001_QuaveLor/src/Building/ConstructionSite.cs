@@ -8,7 +8,8 @@ namespace QuaveLor.Building
     /// <summary>
     /// Baustelle eines Gebäudes: Pfosten, Schirm und ein Warnlicht stehen, bis der Bau fertig ist.
     /// Der Fortschritt wächst mit der Spielzeit (BuildingDefinition.ConstructionDays, mit eigenem
-    /// Beton 25 % schneller); bei 100 % wird das Gebäude fertig und die Baustelle abgeschaltet.
+    /// Beton und mit einem Bauamt je 25 % schneller); bei 100 % wird das Gebäude fertig und die
+    /// Baustelle abgeschaltet.
     /// </summary>
     public class ConstructionSite : MonoBehaviour
     {
@@ -71,7 +72,9 @@ namespace QuaveLor.Building
             double passed = now - lastDay;
             lastDay = now;
             if (passed <= 0d) return;
-            float days = Mathf.Max(0.01f, placed.Definition.ConstructionDays * ProductionSystem.ConstructionFactor);
+            var office = World.CityServices.Instance;
+            float days = Mathf.Max(0.01f, placed.Definition.ConstructionDays * ProductionSystem.ConstructionFactor
+                                          * (office != null ? office.ConstructionFactor : 1f));
             SetProgress(progress + (float)(passed / days));
         }
 

@@ -67,7 +67,8 @@ namespace QuaveLor.Cameras
                 lastPointer = pointer;
 
                 float scroll = mouse.scroll.ReadValue().y;
-                if (scroll != 0f) distance = Mathf.Clamp(distance * (1f - Mathf.Sign(scroll) * zoomStep), minDistance, maxDistance);
+                // With Ctrl held the wheel belongs to the tool (ZoneTool's brush size).
+                if (scroll != 0f && !(keyboard != null && keyboard.ctrlKey.isPressed)) distance = Mathf.Clamp(distance * (1f - Mathf.Sign(scroll) * zoomStep), minDistance, maxDistance);
             }
 
             Vector2 move = Vector2.zero;

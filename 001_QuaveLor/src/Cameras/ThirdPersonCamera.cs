@@ -6,7 +6,8 @@ using UnityEngine.InputSystem;
 namespace QuaveLor.Cameras
 {
     /// <summary>
-    /// Gehkamera: folgt dem Bürgermeister von hinten und dreht sich mit der Maus.
+    /// Gehkamera: folgt dem Bürgermeister von hinten und dreht sich mit der Maus; das Mausrad
+    /// stellt den Abstand (2–15 m).
     /// Solange ein Menü, das Handy, die Karte oder ein Gespräch offen ist, ist
     /// <see cref="InputBlocked"/> gesetzt und die Maus dreht nicht mit.
     /// </summary>
@@ -42,6 +43,8 @@ namespace QuaveLor.Cameras
                     Vector2 delta = (pointer - lastPointer) * turnSpeed * s.mouseSensitivity;
                     yaw += delta.x;
                     pitch = Mathf.Clamp(pitch + (s.invertMouseY ? delta.y : -delta.y), -20f, 70f);
+                    float scroll = mouse.scroll.ReadValue().y;
+                    if (scroll != 0f) distance = Mathf.Clamp(distance - Mathf.Sign(scroll), 2f, 15f);
                 }
                 lastPointer = pointer;
             }

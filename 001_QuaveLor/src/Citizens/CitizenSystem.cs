@@ -23,6 +23,7 @@ namespace QuaveLor.Citizens
         private GameClock clock;
         private CityEconomy economy;
         private UtilityNetwork utilities;
+        private Traffic.TrafficSystem traffic;
 
         private readonly List<Citizen> all = new List<Citizen>();
         private readonly List<List<Citizen>> households = new List<List<Citizen>>();
@@ -44,6 +45,11 @@ namespace QuaveLor.Citizens
         private readonly HashSet<PlacedBuilding> knownHomes = new HashSet<PlacedBuilding>();
         private readonly Dictionary<PlacedBuilding, Vector3> homePos = new Dictionary<PlacedBuilding, Vector3>();
         private readonly Dictionary<PlacedBuilding, HomeInfo> homeInfo = new Dictionary<PlacedBuilding, HomeInfo>();
+        // Car trips of this hour that wait for room on the road, and the homes whose residents
+        // last found no parking space on coming home by car
+        private readonly List<(Citizen who, PlacedBuilding from, PlacedBuilding to)> carTrips
+            = new List<(Citizen, PlacedBuilding, PlacedBuilding)>();
+        private readonly HashSet<PlacedBuilding> noParking = new HashSet<PlacedBuilding>();
         private bool placesDirty = true;
 
         // Wer wo wohnt, arbeitet und lernt; neu gezählt nach jeder Änderung
@@ -60,7 +66,7 @@ namespace QuaveLor.Citizens
         private class HomeInfo
         {
             public bool Served = true, Powered = true, Internet = true;
-            public bool Park, Shop, Police, Hospital, Doctor, Culture, Noise;
+            public bool Park, Shop, Police, Hospital, Doctor, Culture, Noise, NoParking;
             public float Pollution, Crime = 1f, Road = 1f, Mood;
             public PlacedBuilding Leisure, Night, Church;
         }
@@ -115,6 +121,7 @@ namespace QuaveLor.Citizens
             clock = GameClock.Instance;
             economy = FindAnyObjectByType<CityEconomy>();
             utilities = FindAnyObjectByType<UtilityNetwork>();
+            traffic = FindAnyObjectByType<Traffic.TrafficSystem>();
             if (clock != null)
             {
                 clock.DayPassed += OnDay;
@@ -136,6 +143,7 @@ namespace QuaveLor.Citizens
             // Keeps the occupant count on the buildings current, which the utility network,
             // telecom and the save read.
             Index();
+            Drive();
         }
 
         // ---------------------------------------------------------------- Abfragen
@@ -671,6 +679,7 @@ namespace QuaveLor.Citizens
                     Leisure = Nearest(leisure, p, 800f) ?? Nearest(shops, p, 600f),
                     Night = Nearest(nightlife, p, 1500f),
                     Church = Nearest(churches, p, 2000f),
+                    NoParking = noParking.Contains(b),
                 };
                 var seg = graph != null && b.RoadSegmentId >= 0 ? graph.Segment(b.RoadSegmentId) : null;
                 if (seg != null) info.Road = seg.condition;
@@ -783,12 +792,14 @@ namespace QuaveLor.Citizens
             if (c.DebtUntil > today || CareerSystem.MoodOf(c, today) < -3f) issues.Add(("karriere", 15f));
             if (c.Age >= 18 && VacationSystem.MoodOf(c, today) < -2f) issues.Add(("urlaub", 8f));
             if (tax > 11) issues.Add(("steuern", (tax - 9) * 4f));
+            if (utilities != null && utilities.UntreatedSewage > 0f) issues.Add(("abwasser", 10f));
             if (h == null) return;
             if (!h.Served) issues.Add(("wasser", 35f));
             if (!h.Powered) issues.Add(("strom", 35f));
             if (!h.Internet) issues.Add(("netz", 8f));
             if (c.Home.Condition < 0.5f) issues.Add(("zustand", (0.5f - c.Home.Condition) * 60f));
             if (h.Road < 0.5f) issues.Add(("strassen", 12f));
+            if (h.NoParking && c.HasCar) issues.Add(("parken", 15f));
             if (h.Noise) issues.Add(("laerm", 15f));
             if (!h.Park) issues.Add(("park", 8f));
             if (!h.Shop) issues.Add(("laeden", 10f));
@@ -805,6 +816,7 @@ namespace QuaveLor.Citizens
             if (clock == null) return;
             int hour = Mathf.FloorToInt(clock.TimeOfDay);
             if (hour == 0) TripsToday = 0;
+            carTrips.Clear();
             int today = Today;
             int weekday = today % 7;
             foreach (var c in all) Schedule(c, hour, today, weekday);
@@ -831,9 +843,37 @@ namespace QuaveLor.Citizens
             { act = Activity.Gottesdienst; at = h.Church; }
             else if (h != null && h.Leisure != null && c.Age >= 3 && hour >= 16 && hour < 21 && mood < 0.4f)
             { act = Activity.Freizeit; at = h.Leisure; }
-            if (at != c.Location && at != null) TripsToday++;
+            if (at != c.Location && at != null)
+            {
+                TripsToday++;
+                if (c.HasCar && (c.Location ?? c.Home) != at) carTrips.Add((c, c.Location ?? c.Home, at));
+            }
             c.Activity = act;
             c.Location = at;
+        }
+
+        /// <summary>
+        /// Die Autofahrten der Stunde, in zufälliger Reihenfolge, solange der Verkehr noch Autos
+        /// zulässt; am Ziel wird geparkt. So nehmen echte Fahrten den Platz vor dem Zufallsverkehr.
+        /// </summary>
+        private void Drive()
+        {
+            var parking = Traffic.ParkingSystem.Instance;
+            while (traffic != null && carTrips.Count > 0 && traffic.CarCount < traffic.CarLimit)
+            {
+                int i = Random.Range(0, carTrips.Count);
+                var (c, from, to) = carTrips[i];
+                carTrips[i] = carTrips[carTrips.Count - 1];
+                carTrips.RemoveAt(carTrips.Count - 1);
+                if (from == null || to == null) continue;
+                int parked = parking != null ? parking.ParkedNow : 0;
+                if (!traffic.SpawnTrip(from.transform.position, from.RoadSegmentId, to.transform.position,
+                        to.RoadSegmentId, c.Vehicle == Vehicle.Motorrad, c.Id, null, park: true)
+                    || to != c.Home || parking == null) continue;
+                // A car on its way has reserved its space; without one the search near home failed.
+                if (parking.ParkedNow > parked) noParking.Remove(to);
+                else noParking.Add(to);
+            }
         }
 
         // ---------------------------------------------------------------- Gebäude der Stadt

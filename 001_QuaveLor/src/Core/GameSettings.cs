@@ -106,6 +106,16 @@ namespace QuaveLor.Core
             Resolution[] sizes = Screen.resolutions;
             if (s.resolution >= 0 && s.resolution < sizes.Length) Screen.SetResolution(sizes[s.resolution].width, sizes[s.resolution].height, mode);
             else Screen.fullScreenMode = mode;
+            // speakerMode: 0 Stereo, 1 Mono, 2 Surround 5.1; mono audio sends the same to both ears.
+            // Reset restarts the audio output, so only on a change.
+            AudioConfiguration audio = AudioSettings.GetConfiguration();
+            AudioSpeakerMode speakers = s.monoAudio || s.speakerMode == 1 ? AudioSpeakerMode.Mono
+                : s.speakerMode == 2 ? AudioSpeakerMode.Mode5point1 : AudioSpeakerMode.Stereo;
+            if (audio.speakerMode != speakers)
+            {
+                audio.speakerMode = speakers;
+                AudioSettings.Reset(audio);
+            }
         }
 
         // ----------------------------------------------------------------- Texte und Formate

@@ -111,6 +111,9 @@ namespace QuaveLor.Core
             Finish(objects, named);
             Set(objects.Find(o => o.name == "Systeme").GetComponent<Traffic.TransitSystem>(), "busModels",
                 new[] { Vehicle("Bus", 2.5f, 3.2f, 12f) });
+            // The citizens' own trips (TrafficSystem.SpawnTrip) need car models.
+            Set(objects.Find(o => o.name == "Systeme").GetComponent<Traffic.TrafficSystem>(), "carModels",
+                new[] { Vehicle("Pkw", 1.8f, 1.5f, 4.5f) });
             var wildlife = objects.Find(o => o.name == "Systeme").GetComponent<World.WildlifeSystem>();
             Set(wildlife, "goatPrefabs", new[] { Vehicle("Ziege", 0.5f, 0.8f, 1.1f) });
             Set(wildlife, "sheepPrefabs", new[] { Vehicle("Schaf", 0.6f, 0.9f, 1.3f) });
@@ -151,6 +154,8 @@ namespace QuaveLor.Core
                         else if (f.FieldType == typeof(RoadTypeDefinition) && f.Name == "ringType") value = roads.Find(r => r.roundabout);
                         else if (typeof(Component).IsAssignableFrom(f.FieldType) && f.FieldType != typeof(Transform))
                             value = components.Find(f.FieldType.IsInstanceOfType);
+                        else if (f.FieldType == typeof(AudioClip)) value = Silence(f.Name);
+                        else if (f.FieldType == typeof(AudioClip[])) value = new[] { Silence(f.Name) };
                         if (value != null) f.SetValue(c, value);
                     }
             }
@@ -185,6 +190,9 @@ namespace QuaveLor.Core
             body.transform.localScale = new Vector3(width, height, length);
             return body;
         }
+
+        /// <summary>A sound the scene would hold, as a placeholder: one second of silence.</summary>
+        private static AudioClip Silence(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
 
         private static void Set(object target, string field, object value) =>
             target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(target, value);

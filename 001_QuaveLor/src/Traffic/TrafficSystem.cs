@@ -154,6 +154,9 @@ namespace QuaveLor.Traffic
         /// </summary>
         public int CarCount => cars.Count - truckCount - parkedAtSpot;
         public int ParkedCount => parkedAtSpot;
+        /// <summary>Autos, die zu dieser Stunde fahren sollen: nach Einwohnern und Tageszeit, höchstens maxCars.</summary>
+        public int CarLimit => Mathf.Min(maxCars, Mathf.RoundToInt(QuaveLor.Building.CityStats.Population * carsPerResident
+            * LaneMath.HourFactor(clock != null ? clock.TimeOfDay : 12f)) + 3);
         public int TruckCount => truckCount;
         public IReadOnlyList<TrafficIncident> Incidents => incidents;
         public event Action<TrafficIncident> IncidentOccurred;
@@ -222,7 +225,7 @@ namespace QuaveLor.Traffic
             float hour = clock != null ? clock.TimeOfDay : 12f;
 
             // Zufallsverkehr innerhalb der Stadt je nach Tageszeit
-            int target = Mathf.Min(maxCars, Mathf.RoundToInt(QuaveLor.Building.CityStats.Population * carsPerResident * LaneMath.HourFactor(hour)) + 3);
+            int target = CarLimit;
             if (randomTraffic)
             {
                 // Spawns or removes at most one car per frame. The band of 10 above the target

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine: audio (AudioClip keeping its samples, AudioSource keeping its play state, AudioListener); nothing is heard.
+// Stand-in for the Unity engine: audio (AudioClip keeping its samples, AudioSource keeping its play state, AudioListener,
+// AudioSettings keeping its configuration); nothing is heard.
 using System;
 
 namespace UnityEngine
@@ -8,6 +9,31 @@ namespace UnityEngine
         Logarithmic = 0,
         Linear = 1,
         Custom = 2,
+    }
+
+    public enum AudioSpeakerMode
+    {
+        Mono = 1,
+        Stereo = 2,
+        Mode5point1 = 5,
+    }
+
+    public struct AudioConfiguration
+    {
+        public AudioSpeakerMode speakerMode;
+    }
+
+    public static class AudioSettings
+    {
+        private static AudioConfiguration configuration = new AudioConfiguration { speakerMode = AudioSpeakerMode.Stereo };
+
+        public static AudioConfiguration GetConfiguration() => configuration;
+
+        public static bool Reset(AudioConfiguration config)
+        {
+            configuration = config;
+            return true;
+        }
     }
 
     public class AudioClip : Object
