@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using QuaveLor.Building;
 using QuaveLor.Core;
 using QuaveLor.Goods;
@@ -147,6 +148,18 @@ namespace QuaveLor.Tests
             // goods still go out and no shop runs dry.
             GameClock.Instance.Advance(12f);
             Assert.Equal(goods.TotalShops, goods.SuppliedShops);
+        }
+
+        [Fact]
+        public void CitizensDriveTheirTripsAndTheBuergerPanelCountsTheParkedCars()
+        {
+            var parking = ParkingSystem.Instance;
+            GameClock.Instance.Advance(1.1f);   // the next hour: the citizens set out, those with a car by car
+            Game.Run("key space", "seconds 2");
+            Assert.True(parking.ParkedNow > 0);
+            Game.Run("click Bürger", "seconds 1");
+            var lines = Game.Ui.Split('\n').Select(l => l.Trim()).ToList();
+            Assert.True(int.Parse(lines[lines.IndexOf("Geparkte Autos / Parksuche heute") + 1].Split(' ')[0]) > 0);
         }
 
         [Fact]

@@ -172,6 +172,8 @@ namespace QuaveLor.Tests
             mayor.Teleport(room + new Vector3(0f, 0f, -4.3f));
             Game.Run("frames 2", "key e", "frames 2");
             Assert.False(ShopVisit.Instance.Inside);
+            // The same E also greets a passer-by who happens to stand at the door.
+            if (DialogueSystem.IsOpen) Game.Run("key escape");
 
             // E beside a citizen opens the dialogue, which blocks the camera; Esc ends it.
             var people = Game.Find<PedestrianSystem>();
