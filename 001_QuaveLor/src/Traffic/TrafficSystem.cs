@@ -1049,11 +1049,12 @@ namespace QuaveLor.Traffic
                 mayor = found.transform;
             }
             Vector3 d = mayor.position - car.Transform.position;
-            if (Mathf.Abs(d.y) > 2.5f || mayor.GetComponent<QuaveLor.Player.MayorController>().InAmbulance) return;
+            if (Mathf.Abs(d.y) > 2.5f) return;
             float ahead = Vector3.Dot(d, car.Transform.forward);
             float side = Mathf.Abs(Vector3.Dot(d, car.Transform.right));
             // Look-ahead grows with speed: 12 m plus 2.5 s of travel inside a 1.6 m corridor.
-            if (ahead < 0f || ahead > car.Speed * 2.5f + 12f || side > 1.6f) return;
+            if (ahead < 0f || ahead > car.Speed * 2.5f + 12f || side > 1.6f
+                || mayor.GetComponent<QuaveLor.Player.MayorController>().InAmbulance) return;
             if (attentive || car.Emergency)
                 desired = Mathf.Min(desired, Mathf.Max(0f, (ahead - car.Length * 0.5f - 2.5f) * 1.2f));
             // Treffer nur auf der Fahrbahn und nicht im Unverwundbar-Modus
