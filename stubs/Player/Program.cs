@@ -63,6 +63,7 @@ namespace QuaveLor.Player.Host
                 case "release": Hold(arg, false); break;
                 case "mouse": EngineHost.SetMouse(Num(parts[0]), Num(parts[1])); Frames(1); break;
                 case "point": Point(Num(parts[0]), Num(parts[1])); Frames(1); break;
+                case "wheel": EngineHost.Scroll(Num(arg)); Frames(1); break;
                 case "lmb": Button(0); break;
                 case "rmb": Button(1); break;
                 case "quit": return false;

@@ -146,6 +146,20 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
+        public void AFinishedFarmBlocksANewBuildingOnItAndAClickOpensItsInspector()
+        {
+            NewCityWithRoad();
+            Game.Run("click Agrar", "click Bauernhof", "point 0 15", "lmb", "frames 2");
+            PlacedBuilding farm = Game.Find<BuildTool>().LastPlaced;
+            farm.GetComponent<ConstructionSite>().SetProgress(1f);
+            // A Kita onto the farmhouse (the house stands in the lot's front left corner).
+            Game.Run("frames 2", "key escape", "key digit7", "click Kita", "point -14 12", "frames 2");
+            Assert.Contains("Bauernhof im Weg", Game.Ui);
+            Game.Run("key escape", "point 0 15", "lmb", "frames 2");
+            Assert.Contains("Hof mit Stall und Scheune", Game.Ui);
+        }
+
+        [Fact]
         public void UtilitiesSupplyTheirStreetOnlyAndThePanelShowsThem()
         {
             NewCityByTheWater();

@@ -140,7 +140,8 @@ namespace QuaveLor.Tests
                 Game.Run("frames 2");
             }
             Assert.True(mayor.Downed, "hit");
-            for (int i = 0; i < 24 && mayor.Downed; i++) Game.Run("seconds 5");
+            // An ambulance whose way passes the wreck waits until the tow truck has cleared it.
+            for (int i = 0; i < 40 && mayor.Downed; i++) Game.Run("seconds 5");
             Assert.True(emergency.AverageResponse > 0f, "response");
             Assert.Equal("Aus dem Krankenhaus entlassen", MayorLife.Instance.Activity);
 

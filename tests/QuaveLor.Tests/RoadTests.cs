@@ -106,6 +106,36 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
+        public void ACrossingGetsTrafficLightsAndACarWaitsAtRedUntilGreen()
+        {
+            NewCity();
+            Game.Run("click Verkehr", "click Stadtstraße", "frames 1");
+            Draw(0, -210, 0, -90);
+            Game.Run("rmb");
+            Draw(-60, -150, 60, -150);
+            Game.Run("rmb", "rmb");
+            TrafficLight lights = Graph.JunctionAt(Graph.FindNode(new Vector3(0f, 0f, -150f), 1f)).Lights;
+            Assert.NotNull(lights);
+            int west = Graph.FindSegment(new Vector3(-30f, 0f, -150f), 5f, out _, out _);
+            for (int i = 0; i < 900 && lights.StateForSegment(west) != SignalState.Gelb; i++) Game.Run("frames 1");
+            for (int i = 0; i < 900 && lights.StateForSegment(west) != SignalState.Rot; i++) Game.Run("frames 1");
+
+            // Sent from the west end just as its light turns red, the car stands at the line and drives on at green.
+            bool arrived = false;
+            Assert.True(Game.Find<TrafficSystem>().SpawnCar(Graph.FindNode(new Vector3(-60f, 0f, -150f), 1f),
+                Graph.FindNode(new Vector3(60f, 0f, -150f), 1f), () => arrived = true));
+            Game.Run("seconds 11");
+            Assert.Equal(SignalState.Rot, lights.StateForSegment(west));
+            var cars = new System.Collections.Generic.List<TrafficSystem.VehicleSound>();
+            Game.Find<TrafficSystem>().CollectSounds(new Vector3(0f, 0f, -150f), 70f, cars);
+            Transform first = cars.Select(c => c.Transform).Where(t => t.position.z < -150f && t.position.x < 0f).OrderBy(t => -t.position.x).First();
+            Assert.InRange(first.position.x, -20f, -3f);
+            Assert.Equal(0f, cars.Find(c => c.Transform == first).Speed, 1);
+            Game.Run("seconds 15");
+            Assert.True(arrived);
+        }
+
+        [Fact]
         public void CrosswalkRoundaboutAndInterchangeRebuildTheJunctions()
         {
             NewCity();

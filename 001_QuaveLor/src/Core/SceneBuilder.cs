@@ -58,7 +58,13 @@ namespace QuaveLor.Core
             land.GetComponent<TerrainCollider>().terrainData = data;
             land.transform.position = new Vector3(-World.MapGenerator.WorldSize / 2f, -24f, -World.MapGenerator.WorldSize / 2f);
             GameObject core = Make("Stadtkern");
-            new GameObject("Baeume").transform.SetParent(core.transform, false);
+            var trees = new GameObject("Baeume").transform;
+            trees.SetParent(core.transform, false);
+            // The scene's wood as a placeholder: one tree whose bark and leaves the map generator plants its forests with.
+            GameObject tree = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
+            UnityEngine.Object.DestroyImmediate(tree.GetComponent<Collider>());
+            tree.transform.SetParent(trees, false);
+            tree.GetComponent<Renderer>().sharedMaterials = new[] { Paint("Rinde", new Color(0.4f, 0.3f, 0.2f)), Paint("Laub", Color.green) };
             GameObject buildings = Make("Gebaeude");
             GameObject sun = Make("Sonne", typeof(Light));
             sun.GetComponent<Light>().type = LightType.Directional;
@@ -107,6 +113,9 @@ namespace QuaveLor.Core
                 ["ambulanceModel"] = Vehicle("Rettungswagen", 2.1f, 2.6f, 6.5f),
                 ["fireModel"] = Vehicle("Loeschfahrzeug", 2.4f, 3f, 8.5f),
                 ["towModel"] = Vehicle("Abschleppwagen", 2.2f, 2.4f, 7f),
+                ["sweeperModel"] = Vehicle("Kehrmaschine", 2f, 2.6f, 5.5f),
+                ["repairModel"] = Vehicle("Baustellenwagen", 2.2f, 2.8f, 6.5f),
+                ["trafficLights"] = Lights(),
             };
             Finish(objects, named);
             Set(objects.Find(o => o.name == "Systeme").GetComponent<Traffic.TransitSystem>(), "busModels",
@@ -114,9 +123,15 @@ namespace QuaveLor.Core
             // The citizens' own trips (TrafficSystem.SpawnTrip) need car models.
             Set(objects.Find(o => o.name == "Systeme").GetComponent<Traffic.TrafficSystem>(), "carModels",
                 new[] { Vehicle("Pkw", 1.8f, 1.5f, 4.5f) });
+            GameObject goat = Vehicle("Ziege", 0.5f, 0.8f, 1.1f), sheep = Vehicle("Schaf", 0.6f, 0.9f, 1.3f);
             var wildlife = objects.Find(o => o.name == "Systeme").GetComponent<World.WildlifeSystem>();
-            Set(wildlife, "goatPrefabs", new[] { Vehicle("Ziege", 0.5f, 0.8f, 1.1f) });
-            Set(wildlife, "sheepPrefabs", new[] { Vehicle("Schaf", 0.6f, 0.9f, 1.3f) });
+            Set(wildlife, "goatPrefabs", new[] { goat });
+            Set(wildlife, "sheepPrefabs", new[] { sheep });
+            // What the farm kinds' definitions hold in the inspector: the FarmStyle asset, plain materials, and the animals.
+            var farm = ScriptableObject.CreateInstance<FarmStyle>();
+            foreach (FieldInfo f in typeof(FarmStyle).GetFields()) f.SetValue(farm, Paint(f.Name, Color.white));
+            foreach (BuildingDefinition d in Resources.LoadAll<BuildingDefinition>("Gebaeude"))
+                if (d.kind >= BuildingKind.Farm) { d.farmStyle = farm; d.animalPrefabs = new[] { goat, sheep }; }   // Farm, Pasture, Field, Zoo
             // The herds stand in the landscape, which exists only once the map is generated.
             wildlife.enabled = false;
             Action wake = null;
@@ -190,6 +205,22 @@ namespace QuaveLor.Core
             body.transform.localScale = new Vector3(width, height, length);
             return body;
         }
+
+        /// <summary>The traffic light asset: its default phases, a plain colour for the pole and each lamp.</summary>
+        private static TrafficLightStyle Lights()
+        {
+            var style = ScriptableObject.CreateInstance<TrafficLightStyle>();
+            style.pole = Paint("Mast", Color.gray);
+            style.lampOff = Paint("Aus", Color.black);
+            style.red = Paint("Rot", Color.red);
+            style.yellow = Paint("Gelb", Color.yellow);
+            style.green = Paint("Gruen", Color.green);
+            return style;
+        }
+
+        /// <summary>A plain material of one colour, in the place of the scene's art.</summary>
+        private static Material Paint(string name, Color color) =>
+            new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = name, color = color };
 
         /// <summary>A sound the scene would hold, as a placeholder: one second of silence.</summary>
         private static AudioClip Silence(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
