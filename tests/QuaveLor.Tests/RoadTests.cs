@@ -121,16 +121,18 @@ namespace QuaveLor.Tests
             for (int i = 0; i < 900 && lights.StateForSegment(west) != SignalState.Rot; i++) Game.Run("frames 1");
 
             // Sent from the west end just as its light turns red, the car stands at the line and drives on at green.
+            var traffic = Game.Find<TrafficSystem>();
             bool arrived = false;
-            Assert.True(Game.Find<TrafficSystem>().SpawnCar(Graph.FindNode(new Vector3(-60f, 0f, -150f), 1f),
+            Assert.True(traffic.SpawnCar(Graph.FindNode(new Vector3(-60f, 0f, -150f), 1f),
                 Graph.FindNode(new Vector3(60f, 0f, -150f), 1f), () => arrived = true));
             Game.Run("seconds 11");
             Assert.Equal(SignalState.Rot, lights.StateForSegment(west));
             var cars = new System.Collections.Generic.List<TrafficSystem.VehicleSound>();
-            Game.Find<TrafficSystem>().CollectSounds(new Vector3(0f, 0f, -150f), 70f, cars);
-            Transform first = cars.Select(c => c.Transform).Where(t => t.position.z < -150f && t.position.x < 0f).OrderBy(t => -t.position.x).First();
-            Assert.InRange(first.position.x, -20f, -3f);
-            Assert.Equal(0f, cars.Find(c => c.Transform == first).Speed, 1);
+            traffic.CollectSounds(new Vector3(0f, 0f, -150f), 70f, cars);
+            // The first car of the eastbound lane west of the crossing.
+            var first = cars.Where(c => c.Transform.position.z < -150f && c.Transform.position.x < 0f).OrderBy(c => -c.Transform.position.x).First();
+            Assert.InRange(first.Transform.position.x, -20f, -3f);
+            Assert.Equal(0f, first.Speed, 1);
             Game.Run("seconds 15");
             Assert.True(arrived);
         }
