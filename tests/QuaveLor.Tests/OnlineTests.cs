@@ -124,8 +124,15 @@ namespace QuaveLor.Tests
         static void OpenNewCity(string user, string city)
         {
             Login(user);
-            Game.Run("click Freies Land", "click Name der Stadt", "type " + city, "click Hier gründen", "seconds 2",
-                "click Meine Stadt öffnen", "seconds 5");
+            Found(city);
+            Game.Run("click Meine Stadt öffnen", "seconds 5");
+        }
+
+        /// <summary>Founds a city on the first free field and waits, up to 10 s, until the region shows it as the player's own.</summary>
+        static void Found(string city)
+        {
+            Game.Run("click Freies Land", "click Name der Stadt", "type " + city, "click Hier gründen");
+            for (int i = 0; i < 300 && !Game.Ui.Contains("Meine Stadt öffnen"); i++) Game.Run("frames 1");
         }
 
         static void LeaveCity() => Game.Run("key escape", "click Hauptmenü", "click Ohne Speichern zum Hauptmenü", "seconds 2");
@@ -211,7 +218,7 @@ namespace QuaveLor.Tests
             Login(user);
             Assert.Contains("Region Lorbachtal", Game.Ui);
             Assert.Contains("Angemeldet als " + user, Game.Ui);
-            Game.Run("click Freies Land", "click Name der Stadt", "type Onlinehausen", "click Hier gründen", "seconds 2");
+            Found("Onlinehausen");
             Assert.Contains("Stadt gegründet", Game.Ui);
             Game.Run("click Meine Stadt öffnen", "seconds 5");
             Assert.Equal("Stadt", Scene);
@@ -246,7 +253,7 @@ namespace QuaveLor.Tests
         public void TradeWithANeighbourBuysOffersAndCancels()
         {
             Login(Name("j31"));
-            Game.Run("click Freies Land", "click Name der Stadt", "type Handelsdorf", "click Hier gründen", "seconds 2");
+            Found("Handelsdorf");
             string other = Neighbour("Handelsdorf", 100000);
             Call(other, "offer", new { ware = (int)Ware.Holz, amount = 40, price = 5 });
             Game.Run("click Meine Stadt öffnen", "seconds 5", "click Handel", "seconds 1");
