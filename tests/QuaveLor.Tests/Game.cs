@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using QuaveLor.Player.Host;
 using UnityEngine;
@@ -26,6 +27,8 @@ namespace QuaveLor.Tests
         public static void Start()
         {
             EngineHost.Reset();
+            // A new program run: the land the city scene kept from an earlier test goes with it.
+            typeof(Core.SceneBuilder).GetField("lastTerrain", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             UnityEngine.Random.InitState(20261213); // the same weather and chances in every run
             EngineHost.Boot("Hauptmenue", typeof(Core.SceneBuilder).Assembly);
             Program.Frames(1);

@@ -121,6 +121,7 @@ namespace QuaveLor.Tests
             Game.Run("click Speichern", "type Wegwerf", "click Speichern");
             Game.Run("type Testburg", "click Speichern");
             string date = GameClock.Instance.DateText;
+            float height = Terrain.activeTerrain.SampleHeight(new Vector3(400f, 0f, 400f));
             Game.Run("key escape", "click Hauptmenü", "click Ohne Speichern zum Hauptmenü", "click Laden");
             Assert.Equal("Hauptmenue", SceneManager.GetActiveScene().name);
             Assert.Contains("Testburg", Game.Ui);
@@ -135,6 +136,7 @@ namespace QuaveLor.Tests
             Assert.Equal(segments, Game.Find<RoadGraph>().Segments.Count);
             Assert.Equal(money, Game.Find<CityEconomy>().Money);
             Assert.Equal(date, GameClock.Instance.DateText);
+            Assert.Equal(height, Terrain.activeTerrain.SampleHeight(new Vector3(400f, 0f, 400f)));
             Assert.Contains(GameSettings.Money(money), Game.Ui);
         }
 

@@ -29,6 +29,8 @@ namespace QuaveLor.Core
             else if (scene.name == "Stadt") BuildCity();
         }
 
+        private static Terrain lastTerrain;
+
         private static void BuildMainMenu()
         {
             var objects = new List<GameObject>();
@@ -51,9 +53,15 @@ namespace QuaveLor.Core
             cam.transform.position = new Vector3(0f, 120f, -160f);
             cam.transform.rotation = Quaternion.Euler(45f, 0f, 0f);
             GameObject land = Make("Gelaende", typeof(Terrain), typeof(TerrainCollider));
-            var data = new TerrainData { heightmapResolution = 513, alphamapResolution = 256 };
-            data.size = new Vector3(World.MapGenerator.WorldSize, 220f, World.MapGenerator.WorldSize);
-            data.terrainLayers = new[] { new TerrainLayer(), new TerrainLayer(), new TerrainLayer(), new TerrainLayer() };
+            // The scene keeps its one terrain data across loads, as the scene file keeps its asset, with the land generated on it.
+            TerrainData data = lastTerrain is null ? null : lastTerrain.terrainData;
+            if (data == null)
+            {
+                data = new TerrainData { heightmapResolution = 513, alphamapResolution = 256 };
+                data.size = new Vector3(World.MapGenerator.WorldSize, 220f, World.MapGenerator.WorldSize);
+                data.terrainLayers = new[] { new TerrainLayer(), new TerrainLayer(), new TerrainLayer(), new TerrainLayer() };
+            }
+            lastTerrain = land.GetComponent<Terrain>();
             land.GetComponent<Terrain>().terrainData = data;
             land.GetComponent<TerrainCollider>().terrainData = data;
             land.transform.position = new Vector3(-World.MapGenerator.WorldSize / 2f, -24f, -World.MapGenerator.WorldSize / 2f);

@@ -286,6 +286,8 @@ namespace QuaveLor.World
                     }
                     if (trunk != null && leaves != null) break;
                 }
+                // Destroy takes effect at the end of the frame; deactivated first, the old wood is not found in the meantime.
+                oldGroup.gameObject.SetActive(false);
                 Object.Destroy(oldGroup.gameObject);
             }
             var group = new GameObject("Baeume").transform; group.SetParent(core.transform, false);

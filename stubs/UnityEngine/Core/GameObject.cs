@@ -209,8 +209,22 @@ namespace UnityEngine
             {
                 if (go.name != first) continue;
                 if (rootOnly && !(go.m_Transform.m_Parent is null)) continue;
-                Transform t = rest == null ? go.m_Transform : go.m_Transform.Find(rest);
+                Transform t = rest == null ? go.m_Transform : ActiveChild(go.m_Transform, rest.Split('/'), 0);
                 if (!(t is null) && t.gameObject.activeInHierarchy) return t.gameObject;
+            }
+            return null;
+        }
+
+        /// <summary>The path's active object below t: an inactive child does not hide an active one of the same name.</summary>
+        private static Transform ActiveChild(Transform t, string[] parts, int i)
+        {
+            if (i == parts.Length) return t;
+            if (parts[i].Length == 0) return ActiveChild(t, parts, i + 1);
+            foreach (Transform c in t.m_Children)
+            {
+                if (c.m_GameObject.name != parts[i] || !c.m_GameObject.activeSelf) continue;
+                Transform found = ActiveChild(c, parts, i + 1);
+                if (!(found is null)) return found;
             }
             return null;
         }
