@@ -62,7 +62,7 @@ namespace QuaveLor.Core
                 data.terrainLayers = new[] { new TerrainLayer(), new TerrainLayer(), new TerrainLayer(), new TerrainLayer() };
             }
             lastTerrain = land.GetComponent<Terrain>();
-            land.GetComponent<Terrain>().terrainData = data;
+            lastTerrain.terrainData = data;
             land.GetComponent<TerrainCollider>().terrainData = data;
             land.transform.position = new Vector3(-World.MapGenerator.WorldSize / 2f, -24f, -World.MapGenerator.WorldSize / 2f);
             GameObject core = Make("Stadtkern");
