@@ -21,6 +21,9 @@ namespace QuaveLor.Tests
         {
             if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
             Environment.SetEnvironmentVariable("QUAVELOR_DATA", DataFolder);
+            // Each city scene composes its music on the thread pool; the tests open many in a row, and without spare
+            // threads the online server's and the requests' work waits seconds behind those compositions.
+            System.Threading.ThreadPool.SetMinThreads(64, 64);
         }
 
         /// <summary>A fresh engine with the main menu loaded and one frame run.</summary>
