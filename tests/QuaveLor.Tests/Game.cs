@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
 using QuaveLor.Player.Host;
 using UnityEngine;
 using UnityEngine.UIElements;
@@ -21,9 +22,6 @@ namespace QuaveLor.Tests
         {
             if (Directory.Exists(DataFolder)) Directory.Delete(DataFolder, true);
             Environment.SetEnvironmentVariable("QUAVELOR_DATA", DataFolder);
-            // Each city scene composes its music on the thread pool; the tests open many in a row, and without spare
-            // threads the online server's and the requests' work waits seconds behind those compositions.
-            System.Threading.ThreadPool.SetMinThreads(64, 64);
         }
 
         /// <summary>A fresh engine with the main menu loaded and one frame run.</summary>
@@ -34,6 +32,7 @@ namespace QuaveLor.Tests
             typeof(Core.SceneBuilder).GetField("lastTerrain", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             UnityEngine.Random.InitState(20261213); // the same weather and chances in every run
             EngineHost.Boot("Hauptmenue", typeof(Core.SceneBuilder).Assembly);
+            UnityEngine.Object.DontDestroyOnLoad(new GameObject("Musik abwarten", typeof(MusicComposed)));
             Program.Frames(1);
         }
 
@@ -45,5 +44,18 @@ namespace QuaveLor.Tests
         public static string Ui => UIHost.Print();
 
         public static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
+
+        /// <summary>Waits at the end of each frame for the pieces a city scene's music queued, so their clips are
+        /// built, and the music's random draws made, on the same frame in every run.</summary>
+        private sealed class MusicComposed : MonoBehaviour
+        {
+            private static readonly FieldInfo Tasks = typeof(Audio.MusicSystem).GetField("tasks", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            private void LateUpdate()
+            {
+                var music = FindAnyObjectByType<Audio.MusicSystem>();
+                if (music != null) foreach (Task task in (Task[])Tasks.GetValue(music)) task?.Wait();
+            }
+        }
     }
 }
