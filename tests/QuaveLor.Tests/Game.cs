@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
@@ -7,8 +9,10 @@ using QuaveLor.Player.Host;
 using UnityEngine;
 using UnityEngine.UIElements;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("QuaveLor.Tests.ByName", "QuaveLor.Tests")]
 
 namespace QuaveLor.Tests
 {
@@ -57,5 +61,13 @@ namespace QuaveLor.Tests
                 if (music != null) foreach (Task task in (Task[])Tasks.GetValue(music)) task?.Wait();
             }
         }
+    }
+
+    /// <summary>Runs the test classes in one order. xunit's default shuffles them in every run, and each class finds the
+    /// data folder and the game's statics as the classes before it left them, so only one order makes one seed one run.</summary>
+    public sealed class ByName : ITestCollectionOrderer
+    {
+        public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections) =>
+            testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
     }
 }
