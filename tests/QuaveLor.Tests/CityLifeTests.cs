@@ -140,8 +140,9 @@ namespace QuaveLor.Tests
                 Game.Run("frames 2");
             }
             Assert.True(mayor.Downed, "hit");
-            // An ambulance whose way passes the wreck waits until the tow truck has cleared it.
-            for (int i = 0; i < 40 && mayor.Downed; i++) Game.Run("seconds 5");
+            // An emergency vehicle waits behind any wreck on its way until that wreck's job is closed, which the
+            // game does within 600 s: so the wait goes up to that bound and the drive.
+            for (int i = 0; i < 130 && mayor.Downed; i++) Game.Run("seconds 5");
             Assert.True(emergency.AverageResponse > 0f, "response");
             Assert.Equal("Aus dem Krankenhaus entlassen", MayorLife.Instance.Activity);
 
