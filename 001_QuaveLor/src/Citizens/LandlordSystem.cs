@@ -364,7 +364,7 @@ namespace QuaveLor.Citizens
             if (list == null) return;
             foreach (var s in list)
                 foreach (var b in CityStats.Buildings)
-                    if (b != null && Vector3.Distance(b.transform.position, s.position) < 4f)
+                    if (b != null && Vector3.Distance(b.transform.position, s.position) < 4f && OwnerOf(b) != null)
                     {
                         TransferToMayor(b);
                         owners[b].UseBroker = s.broker;
