@@ -108,8 +108,8 @@ namespace QuaveLor.Core
         static List<Scenario> BuildCatalog()
         {
             // Shared by the smog scenario's FirstDay and its population goal through the closure.
-            // It is not saved, so after a restore past day one it stays 0 and the goal reports 100
-            // %.
+            // It is not saved, so after a restore past day one it is retaken from the population
+            // at restore time.
             int startPop = 0;
             return new List<Scenario>
             {
@@ -474,6 +474,7 @@ namespace QuaveLor.Core
             // An empty result field stands for a scenario still running.
             result = p.Length > 3 && p[3] != "" ? p[3] : null;
             if (p.Length > 4) float.TryParse(p[4], NumberStyles.Float, CultureInfo.InvariantCulture, out congestion);
+            if (Today - startDay >= 1) Active.FirstDay?.Invoke();
             // Restore rebuilds only the panel; neither Setup nor the intro dialog runs again.
             BuildPanel();
         }
