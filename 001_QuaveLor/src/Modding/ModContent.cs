@@ -60,6 +60,11 @@ namespace QuaveLor.Modding
         /// </summary>
         private static readonly List<ScriptableObject> created = new List<ScriptableObject>();
         /// <summary>
+        /// Textures loaded from image files for JSON fields; they are destroyed and reloaded on
+        /// every ApplyToCity.
+        /// </summary>
+        private static readonly List<Texture2D> loadedTextures = new List<Texture2D>();
+        /// <summary>
         /// Keyed by the original object, value is its JsonUtility state before the first tweak in
         /// this round.
         /// </summary>
@@ -163,7 +168,9 @@ namespace QuaveLor.Modding
             // Old clones are destroyed so repeated rounds do not pile up copies; the null check
             // skips objects Unity has already destroyed.
             foreach (ScriptableObject so in created) if (so != null) UnityEngine.Object.Destroy(so);
+            foreach (Texture2D tex in loadedTextures) if (tex != null) UnityEngine.Object.Destroy(tex);
             created.Clear();
+            loadedTextures.Clear();
             buildingByName.Clear();
             roadByName.Clear();
 
@@ -360,6 +367,7 @@ namespace QuaveLor.Modding
                         obj = ft == typeof(Texture2D) ? (UnityEngine.Object)LoadTexture(mod, asset)
                                                       : LoadAsset(mod, asset, ft);
                         if (obj == null) throw new Exception("„" + prop.Name + "“: „" + asset + "“ nicht gefunden");
+                        if (ft == typeof(Texture2D)) loadedTextures.Add((Texture2D)obj);
                     }
                     field.SetValue(target, obj);
                     continue;
