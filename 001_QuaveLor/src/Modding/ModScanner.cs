@@ -76,8 +76,18 @@ namespace QuaveLor.Modding
                     foreach (var handle in md.MemberReferences)
                     {
                         var member = md.GetMemberReference(handle);
-                        if (member.Parent.Kind != HandleKind.TypeReference) continue;
-                        (string ns, string type) = FullName(md, (TypeReferenceHandle)member.Parent);
+                        EntityHandle parent = member.Parent;
+                        if (parent.Kind == HandleKind.TypeSpecification)
+                        {
+                            var blob = md.GetBlobReader(md.GetTypeSpecification((TypeSpecificationHandle)parent).Signature);
+                            if (blob.ReadSignatureTypeCode() == SignatureTypeCode.GenericTypeInstance)
+                            {
+                                blob.ReadSignatureTypeCode();
+                                parent = blob.ReadTypeHandle();
+                            }
+                        }
+                        if (parent.Kind != HandleKind.TypeReference) continue;
+                        (string ns, string type) = FullName(md, (TypeReferenceHandle)parent);
                         string name = md.GetString(member.Name);
                         foreach (var rule in Rules.rules)
                             if ((rule.members != null || rule.allow != null) && Matches(rule, ns, type)
@@ -101,7 +111,7 @@ namespace QuaveLor.Modding
             var r = md.GetTypeReference(h);
             string name = md.GetString(r.Name);
             return r.ResolutionScope.Kind == HandleKind.TypeReference
-                ? (FullName(md, (TypeReferenceHandle)r.ResolutionScope).name, name)
+                ? (FullName(md, (TypeReferenceHandle)r.ResolutionScope).ns, name)
                 : (md.GetString(r.Namespace), name);
         }
     }
