@@ -24,6 +24,7 @@ namespace QuaveLor.Online
         const float CityOffset = 600f;
 
         readonly List<GameObject> built = new List<GameObject>();
+        readonly List<Mesh> meshes = new List<Mesh>();
         readonly List<(Transform t, float scale)> labels = new List<(Transform, float)>();
         string signature;
         Material ground, asphalt, rail;
@@ -90,6 +91,8 @@ namespace QuaveLor.Online
             signature = sb.ToString();
 
             foreach (var go in built) if (go != null) Destroy(go);
+            foreach (var old in meshes) if (old != null) Destroy(old);
+            meshes.Clear();
             built.Clear(); labels.Clear();
             // Materials are created once and reused on every rebuild; only the built objects are
             // destroyed.
@@ -225,6 +228,7 @@ namespace QuaveLor.Online
                 // UInt32 indices keep large skylines whole; 320 blocks already take 6400 vertices,
                 // and the 16-bit format stops at 65535.
                 var mesh = new Mesh { name = "Silhouette", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
+                meshes.Add(mesh);
                 mesh.SetVertices(verts[m]);
                 mesh.SetTriangles(tris[m], 0);
                 mesh.RecalculateNormals();
