@@ -211,9 +211,9 @@ namespace QuaveLor.Politics
             PlayerParty = Find(s.party) != null ? s.party : OwnList;
             FoundedOwn = s.founded;
             MonthsMember = s.months;
-            // Own-party details are only restored when one was founded; otherwise the catalog's
+            // Own-party details are restored whenever the save carries them; otherwise the catalog's
             // defaults remain.
-            if (s.founded)
+            if (s.founded || s.ownName != null)
             {
                 var own = Find(OwnList);
                 own.Name = s.ownName; own.Short = s.ownShort; own.Color = s.ownColor;
