@@ -322,8 +322,8 @@ namespace QuaveLor.Roads
             foreach (var segment in graph.Segments)
                 if (!before.Contains(segment.id)) { created.Add(segment); ids.Add(segment.id); }
 
-            // Money is spent after the roads exist, and the undo step refunds the full cost.
-            economy?.TrySpend(cost);
+            // Money is spent after the roads exist, and the undo step refunds what was spent.
+            bool paid = economy != null && economy.TrySpend(cost);
             foreach (var go in clear) if (go != null) Destroy(go);
             foreach (var segment in created)
             {
@@ -338,7 +338,7 @@ namespace QuaveLor.Roads
                 // Undo only removes segments that still exist; the refund happens only if at least
                 // one was removed.
                 foreach (int id in ids) if (graph.Segment(id) != null) { graph.RemoveSegment(id); removed = true; }
-                if (removed) economy?.Add(cost);
+                if (removed && paid) economy?.Add(cost);
                 return removed;
             });
             Message?.Invoke("Anschlussstelle gebaut – an die Zubringer links und rechts lässt sich die Stadt anschließen.");
