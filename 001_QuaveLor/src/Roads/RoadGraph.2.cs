@@ -183,9 +183,14 @@ namespace QuaveLor.Roads
             int startNode = Resolve(start, touched);
             int endNode = Resolve(end, touched);
             // Both anchors resolving to the same node would give a loop of zero length, so nothing
-            // is built.
+            // is built. Roads already split while resolving still get their views rebuilt.
             if (startNode == endNode)
             {
+                if (touched.Count > 0)
+                {
+                    RebuildAround(touched);
+                    Changed?.Invoke();
+                }
                 return created;
             }
 
