@@ -282,6 +282,7 @@ namespace QuaveLor.Roads
             Transform old = parent.Find("Ausstattung");
             // This runs synchronously, so the new child created under the same name can't be mixed
             // up with the old one by the Find call on the next rebuild.
+            if (old != null) DestroyOwnMeshes(old);
             if (old != null) Object.DestroyImmediate(old.gameObject);
             var frame = new GameObject("Ausstattung").transform;
             frame.SetParent(parent, false);
@@ -366,6 +367,22 @@ namespace QuaveLor.Roads
 
             BuildCrosswalks(graph, s, frame, curve, width);
             BuildTurnArrows(graph, s, frame, curve);
+        }
+
+        // Names of the meshes this builder creates itself; primitives and tree meshes may be shared.
+        private static readonly string[] OwnMeshNames =
+            { "Bankett", "Leitplanke", "Gleise", "Oberleitung", "Richtungspfeile", "Gullys",
+              "Zebrastreifen", "Schienen", "Gehwegecke" };
+
+        private static void DestroyOwnMeshes(Transform root)
+        {
+            foreach (MeshFilter f in root.GetComponentsInChildren<MeshFilter>(true))
+            {
+                Mesh m = f.sharedMesh;
+                if (m == null || System.Array.IndexOf(OwnMeshNames, m.name) < 0) continue;
+                if (Application.isPlaying) Object.Destroy(m);
+                else Object.DestroyImmediate(m);
+            }
         }
 
         // Ein Bankett entlang einer Kante: vom Rand der Fahrbahn schräg hinab ins Gelände.
@@ -811,6 +828,7 @@ namespace QuaveLor.Roads
                 // Renaming first keeps Find from returning the old object while a deferred Destroy
                 // is still pending in play mode.
                 old.name = "Gleise (alt)";
+                DestroyOwnMeshes(old);
                 if (Application.isPlaying) Object.Destroy(old.gameObject);
                 else Object.DestroyImmediate(old.gameObject);
             }
@@ -1060,6 +1078,7 @@ namespace QuaveLor.Roads
             if (old != null)
             {
                 old.name = "Gehwegecken (alt)";
+                DestroyOwnMeshes(old);
                 if (Application.isPlaying) Object.Destroy(old.gameObject);
                 else Object.DestroyImmediate(old.gameObject);
             }
