@@ -98,7 +98,7 @@ namespace QuaveLor.Roads
                 }
                 // Destroy is deferred until the end of the frame, so the old and new lamp objects
                 // coexist for that frame.
-                if (b != null && b.Root != null) Destroy(b.Root);
+                if (b != null && b.Root != null) DestroyRoot(b.Root);
                 var go = BuildSegment(s, out int count);
                 built[s.id] = new Built { Signature = sig, Root = go, Count = count };
                 total += count;
@@ -111,7 +111,7 @@ namespace QuaveLor.Roads
                 if (!alive.Contains(kv.Key)) remove.Add(kv.Key);
             foreach (int id in remove)
             {
-                if (built[id].Root != null) Destroy(built[id].Root);
+                if (built[id].Root != null) DestroyRoot(built[id].Root);
                 built.Remove(id);
             }
             LampCount = total;
@@ -419,6 +419,14 @@ namespace QuaveLor.Roads
                 m.UV.Add(new Vector2(0f, 1f));
                 m.T.AddRange(new[] { b, b + 1, b + 2, b, b + 2, b + 3 });
             }
+        }
+
+        /// <summary>Entfernt eine Strasse samt ihrer prozedural erzeugten Meshes.</summary>
+        static void DestroyRoot(GameObject go)
+        {
+            foreach (var f in go.GetComponentsInChildren<MeshFilter>(true))
+                if (f.sharedMesh != null) Destroy(f.sharedMesh);
+            Destroy(go);
         }
 
         static void Part(GameObject parent, string name, MeshData data, Material mat, bool shadows)
