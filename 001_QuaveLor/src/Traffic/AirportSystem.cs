@@ -51,6 +51,7 @@ namespace QuaveLor.Traffic
                 if (airports[i].Building == null)
                 {
                     if (airports[i].Runner != null) StopCoroutine(airports[i].Runner);
+                    if (airports[i].Aircraft != null) Destroy(airports[i].Aircraft);
                     airports.RemoveAt(i);
                 }
         }
@@ -128,6 +129,7 @@ namespace QuaveLor.Traffic
             Vector3 stand = tr.position - tr.forward * (fp.y * 0.12f) + axis * (fp.x * 0.1f);
             stand.y = level;
             var plane = Plane(Liveries[rng.Next(Liveries.Length)], rng);
+            airport.Aircraft = plane;
             // Landeanflug: hoch und lange hinten, dann flach auf die Piste
             Vector3 approach = thresholdA - axis * 2200f + Vector3.up * 120f;
             Vector3 touchdown = thresholdA + axis * 40f;
@@ -161,8 +163,8 @@ namespace QuaveLor.Traffic
             yield return Taxi(plane, lineup, liftoff, 4f, 75f);
             Vector3 departure = thresholdB + axis * 2500f + Vector3.up * 400f;
             yield return Fly(plane, liftoff, departure, 75f, 110f, true);
-            // If the building disappears mid-flight, Run's coroutine is stopped and this plane is
-            // never destroyed.
+            // If the building disappears mid-flight, Run's coroutine is stopped and Sync destroys
+            // this plane instead.
             Destroy(plane);
         }
 
@@ -236,6 +238,7 @@ namespace QuaveLor.Traffic
         {
             public PlacedBuilding Building;
             public Coroutine Runner;
+            public GameObject Aircraft;
         }
     }
 }
