@@ -52,6 +52,7 @@ namespace QuaveLor.Traffic
             public GameObject Track;
             public readonly List<Vector3> Path = new List<Vector3>();
             public Coroutine Runner;
+            public GameObject Train;
         }
 
         private readonly List<Route> routes = new List<Route>();
@@ -109,6 +110,7 @@ namespace QuaveLor.Traffic
             {
                 if (routes[i].Station != null) continue;
                 if (routes[i].Runner != null) StopCoroutine(routes[i].Runner);
+                if (routes[i].Train != null) Destroy(routes[i].Train);
                 if (routes[i].Track != null) Destroy(routes[i].Track);
                 routes.RemoveAt(i);
             }
@@ -184,6 +186,7 @@ namespace QuaveLor.Traffic
             while (route.Station != null && transit != null && total > 10f)
             {
                 var train = new GameObject("Gueterzug");
+                route.Train = train;
                 var cars = new List<Transform>();
                 // Lok: dunkelrot
                 var loco = transit.TrainCar(new Color(0.6f, 0.1f, 0.1f), 18f,
