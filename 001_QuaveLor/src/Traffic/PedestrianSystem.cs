@@ -132,7 +132,7 @@ namespace QuaveLor.Traffic
             w.Transform.SetPositionAndRotation(p, Quaternion.LookRotation(dir));
             w.Phase += dt * w.Speed * 4.2f;
             // Animated models have no limb transforms set, so LegL and the others are null here.
-            if (w.Animator != null) return;   // die Charakter-Animation übernimmt die Beine
+            if (w.Animator != null || w.LegL == null) return;   // die Charakter-Animation übernimmt die Beine
             float swing = Mathf.Sin(w.Phase) * 28f;
             w.LegL.localRotation = Quaternion.Euler(swing, 0f, 0f);
             w.LegR.localRotation = Quaternion.Euler(-swing, 0f, 0f);
