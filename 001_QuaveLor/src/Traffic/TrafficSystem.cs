@@ -234,11 +234,11 @@ namespace QuaveLor.Traffic
                 else if (CarCount > target + 10)
                 {
                     Car extra = null;
-                    // Removes the first non-truck car it finds. Trucks are only created by
-                    // explicit requests or through traffic, so they are never trimmed here.
+                    // Removes the first pooled, driving non-truck car it finds. Trucks are only
+                    // created by explicit requests or through traffic, so they are never trimmed here.
                     foreach (Car c in cars)
                     {
-                        if (c.Truck) continue;
+                        if (c.Truck || c.Special || c.State != CarState.Fahrt) continue;
                         extra = c; break;
                     }
                     if (extra != null) Despawn(extra);
@@ -470,6 +470,11 @@ namespace QuaveLor.Traffic
             // car comes back without them.
             foreach (Renderer r in car.Blinkers) if (r != null) Destroy(r.gameObject);
             car.Blinkers.Clear();
+            for (int i = car.Transform.childCount - 1; i >= 0; i--)
+            {
+                Transform ch = car.Transform.GetChild(i);
+                if (ch.name == "Rauch" || ch.name == "Brand" || ch.name == "Flammen") Destroy(ch.gameObject);
+            }
             car.State = CarState.Fahrt;
             car.Incident = null;
             // Through is cleared here so throughCount is lowered exactly once per through car.
@@ -1211,6 +1216,14 @@ namespace QuaveLor.Traffic
             Despawn(towCar);
             // The wreck leaves cars and the incident, so neither Step nor ClearIncident touches it
             // while it is carried.
+            if (wreck.Through) { wreck.Through = false; throughCount--; }
+            if (wreck.Truck && !wreck.Special) truckCount--;
+            if (wreck.Spot != null)
+            {
+                if (wreck.State == CarState.Parkt) parkedAtSpot--;
+                ParkingSystem.Instance?.Release(wreck.Spot);
+                wreck.Spot = null;
+            }
             cars.Remove(wreck);
             inc.Vehicles.Remove(wreck);
             wreck.Transform.SetParent(t.Transform, false);
