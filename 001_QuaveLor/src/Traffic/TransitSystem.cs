@@ -53,6 +53,7 @@ namespace QuaveLor.Traffic
         Material bodyMaterial;
         RailNetwork rail;
         UtilityNetwork utilities;
+        TransitLine transferSecond;
 
         public static TransitSystem Instance { get; private set; }
         RailNetwork Rail => rail ??= new RailNetwork(this, concrete, metal);
@@ -683,6 +684,7 @@ namespace QuaveLor.Traffic
             if (lines.Count == 0 || Vector3.Distance(from, to) < 300f) return false;
             TransitLine best = null;
             TransitStop board = null;
+            transferSecond = null;
             float bestWalk = float.MaxValue;
             foreach (var line in lines)
             {
@@ -698,7 +700,16 @@ namespace QuaveLor.Traffic
                     board = start;
                 }
             }
-            if (best == null) best = TransferRoute(from, to, out board);
+            if (best == null)
+            {
+                best = TransferRoute(from, to, out board);
+                if (best != null)
+                {
+                    NearestOnLine(best, from, out float walkFrom);
+                    NearestOnLine(transferSecond, to, out float walkTo);
+                    bestWalk = walkFrom + walkTo;
+                }
+            }
             if (best == null) return false;
             if (hasCar)
             {
@@ -708,6 +719,7 @@ namespace QuaveLor.Traffic
                 if (UnityEngine.Random.value > chance) return false;
             }
             board.Waiting++;
+            if (transferSecond != null) { transferSecond.RidersMonth++; transferSecond.RidersToday++; }
             best.RidersToday++;
             best.RidersMonth++;
             // 60% pay the full fare, the rest half. Example: a bus fare of 1.8 rounds to 2, and
@@ -750,11 +762,10 @@ namespace QuaveLor.Traffic
                             if ((a.Position - b.Position).sqrMagnitude < 22500f)
                             {
                                 board = start;
-                                // The transfer rider is counted on the second line here. The
-                                // caller then counts the same rider again on the first line it
-                                // returns.
-                                second.RidersMonth++;
-                                second.RidersToday++;
+                                // The second line is kept for the caller, which counts the
+                                // rider on it and again on the first line it returns once the
+                                // trip is made.
+                                transferSecond = second;
                                 return first;
                             }
                 }
