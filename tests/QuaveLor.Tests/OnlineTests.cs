@@ -232,7 +232,22 @@ namespace QuaveLor.Tests
             LeaveCity();
             Assert.Equal("Hauptmenue", Scene);
             Assert.False(OnlineSession.Active);
-            Game.Run("click Online", "seconds 2", "click Meine Stadt öffnen", "seconds 5");
+            // A region request that fails is shown and not sent again until Online is clicked anew.
+            var refusing = new TcpListener(IPAddress.Loopback, 0);
+            refusing.Start();
+            int tries = 0;
+            new Thread(() =>
+            {
+                try { while (true) { refusing.AcceptTcpClient().Close(); Interlocked.Increment(ref tries); } }
+                catch (SocketException) { }
+            }) { IsBackground = true }.Start();
+            Environment.SetEnvironmentVariable("DREAMCITY_ONLINE", $"http://127.0.0.1:{((IPEndPoint)refusing.LocalEndpoint).Port}/online/api.php");
+            Game.Run("click Online", "seconds 2");
+            Environment.SetEnvironmentVariable("DREAMCITY_ONLINE", Server + "online/api.php");
+            refusing.Stop();
+            Assert.Equal(1, tries);
+            Assert.Contains("Keine Verbindung zum Server", Game.Ui);
+            Game.Run("click Zurück", "click Online", "seconds 2", "click Meine Stadt öffnen", "seconds 5");
             Assert.Equal("Stadt", Scene);
             Assert.True(GameClock.Instance.ElapsedDays > 2.5);
 

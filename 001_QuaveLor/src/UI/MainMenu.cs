@@ -69,6 +69,7 @@ namespace QuaveLor.UI
         JObject region;
         string onlineMessage;
         bool onlineBusy;
+        bool regionFailed;
         int pickX = -1;
         int pickY = -1;
 
@@ -431,12 +432,13 @@ namespace QuaveLor.UI
 
             if (!OnlineSession.LoggedIn)
             {
+                regionFailed = false;
                 OnlineLogin(panel);
                 return;
             }
             // The region is loaded once after login. onlineBusy stops repeated redraws from
             // starting a second request while the first one is running.
-            if (region == null && !onlineBusy) LoadRegion();
+            if (region == null && !onlineBusy && !regionFailed) LoadRegion();
             var head = Row();
             head.style.justifyContent = Justify.SpaceBetween;
             head.Add(L(region != null ? T("Region") + " " + (string)region["region"] : T("Region wird geladen …"), 22, Text, true));
@@ -659,6 +661,7 @@ namespace QuaveLor.UI
             }, e =>
             {
                 onlineBusy = false;
+                regionFailed = true;
                 onlineMessage = e;
                 ShowOnline();
             }));
@@ -971,7 +974,7 @@ namespace QuaveLor.UI
             foreach (var (label, act, main) in new[]
             {
                 ("Spielen", (Action)ShowNewGame, true),
-                ("Online", (Action)(() => { onlineMessage = null; ShowOnline(); }), false),
+                ("Online", (Action)(() => { onlineMessage = null; regionFailed = false; ShowOnline(); }), false),
                 ("Laden", (Action)ShowLoad, false),
                 ("Mods", (Action)ShowMods, false),
                 ("Einstellungen", (Action)ShowOptions, false),
