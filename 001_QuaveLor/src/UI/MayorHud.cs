@@ -159,6 +159,8 @@ namespace QuaveLor.UI
             toast.style.display = Time.unscaledTime < toastUntil ? DisplayStyle.Flex : DisplayStyle.None;
             if (!show)
             {
+                // Leaving walk mode frees the camera input; the cursor stays free for build mode.
+                if (phone.style.display != DisplayStyle.None) ThirdPersonCamera.InputBlocked = false;
                 phone.style.display = DisplayStyle.None;
                 return;
             }
