@@ -255,7 +255,11 @@ namespace QuaveLor.UI
 
             mapClip.RegisterCallback<PointerDownEvent>(OnMapDown);
             mapClip.RegisterCallback<PointerMoveEvent>(OnMapMove);
-            mapClip.RegisterCallback<PointerUpEvent>(e => dragging = false);
+            mapClip.RegisterCallback<PointerUpEvent>(e =>
+            {
+                dragging = false;
+                if (mapClip.HasPointerCapture(e.pointerId)) mapClip.ReleasePointer(e.pointerId);
+            });
             mapClip.RegisterCallback<WheelEvent>(OnMapWheel);
             // Fit the whole city once the canvas has a size; geometry isn't known at build time.
             mapClip.RegisterCallback<GeometryChangedEvent>(_ => { if (zoom <= 1f) FitMap(); });
