@@ -109,6 +109,8 @@ namespace QuaveLor.Utilities
         readonly Dictionary<int, Grid> grids = new Dictionary<int, Grid>();
         readonly List<float> arcTable = new List<float>();
         bool dirty = true;
+        // Set when CanSupply recalculated early; LateUpdate still owes plumes, overlay and Changed.
+        bool recalculated;
 
         public class Grid
         {
@@ -181,9 +183,9 @@ namespace QuaveLor.Utilities
             // Storage is integrated every frame, before the dirty check, so charge keeps moving
             // between recalculations.
             IntegrateStorage();
-            if (!dirty) return;
-            dirty = false;
-            Recalculate();
+            if (!dirty && !recalculated) return;
+            if (dirty) { dirty = false; Recalculate(); }
+            recalculated = false;
             UpdatePlumes();
             if (showLines) BuildOverlay();
             Changed?.Invoke();
@@ -203,7 +205,7 @@ namespace QuaveLor.Utilities
         public bool CanSupply(int segmentId, float extraDemand)
         {
             // Recalculates on demand so a placement check never reads a stale network.
-            if (dirty) { dirty = false; Recalculate(); }
+            if (dirty) { dirty = false; recalculated = true; Recalculate(); }
             var g = GridOfSegment(segmentId);
             if (g == null) return false;
             return g.WaterProduction - g.WaterDemand >= extraDemand
