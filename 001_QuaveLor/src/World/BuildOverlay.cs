@@ -128,12 +128,13 @@ namespace QuaveLor.World
 			{
 				staticLayer.SetActive(false);
 				cursorLayer.SetActive(false);
+				dirty = true;
 				return;
 			}
 
-			// The static mesh is rebuilt only when city stats change, O is pressed or the
-			// selection changes; the cursor disc is rebuilt every frame since the preview center
-			// moves.
+			// The static mesh is rebuilt only when city stats change, O is pressed, the
+			// selection changes or build mode is entered; the cursor disc is rebuilt every frame
+			// since the preview center moves.
 			if (dirty) { dirty = false; RebuildStatic(selected); }
 
 			// Radius des gewaehlten Gebaeudes am Cursor als Vorschau
