@@ -37,6 +37,7 @@ namespace QuaveLor.World
         public static float PoliceRadius { get; private set; } = 160f;
 
         readonly List<Incident> recent = new List<Incident>();
+        readonly List<double> incidentDays = new List<double>(); // Tage aller Vorfälle für den Index
         /// <summary>
         /// Each marker is stored with its expiry time in elapsed days, the moment it is created
         /// plus markerHours / 24; for example, 8 hours adds about 0.333 days.
@@ -144,7 +145,8 @@ namespace QuaveLor.World
             int count = 0;
             // Only incidents inside the window are counted, because older ones can stay in the
             // list.
-            foreach (Incident i in recent) if (i.Day >= cutoff) count++;
+            foreach (double t in incidentDays) if (t >= cutoff) count++;
+            incidentDays.RemoveAll(t => t < cutoff);
             CrimeIndex = CityStats.Population > 0 ? count * 1000f / CityStats.Population : 0f;
         }
 
@@ -167,6 +169,7 @@ namespace QuaveLor.World
             };
             // Newest incidents go first; the list is capped at 60 by removing the oldest one.
             recent.Insert(0, inc);
+            incidentDays.Add(inc.Day);
             if (recent.Count > 60) recent.RemoveAt(recent.Count - 1);
 
             // sichtbare Markierung am Tatort
