@@ -73,7 +73,8 @@ namespace QuaveLor.World
             Texture t = m.HasProperty("_BaseMap") ? m.GetTexture("_BaseMap") : null;
             // The average combines texture and tint so the snow tint can be set relative to what
             // the player actually sees.
-            average[m] = AverageOf(t) * original[m];
+            Color a = AverageOf(t) * original[m];
+            average[m] = new Color(Mathf.Max(0.05f, a.r), Mathf.Max(0.05f, a.g), Mathf.Max(0.05f, a.b), a.a);
         }
 
         // Durchschnitt des Materials, ermittelt auf der GPU: ein winziges Abbild
