@@ -145,7 +145,11 @@ namespace QuaveLor.World
 
         void Start()
         {
-            if (clock == null) clock = GameClock.Instance;
+            if (clock == null)
+            {
+                clock = GameClock.Instance;
+                if (clock != null) { clock.HourPassed += OnHour; clock.DayPassed += OnDay; }
+            }
             if (sun == null) sun = RenderSettings.sun;
 
             // A scene without fog density falls back to 0.0018 so the weather's added density has
