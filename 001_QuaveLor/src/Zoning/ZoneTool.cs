@@ -186,6 +186,12 @@ namespace QuaveLor.Zoning
             if ((overUI && !dragging) || !BuildGrid.RaycastGround(ray, out var point))
             {
                 previewObject.SetActive(false);
+                if (dragging && mouse.leftButton.wasReleasedThisFrame)
+                {
+                    dragging = false;
+                    RememberStroke();
+                    ForgetVerdicts();
+                }
                 return;
             }
 
