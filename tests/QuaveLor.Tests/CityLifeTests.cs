@@ -11,7 +11,7 @@ using Xunit;
 
 namespace QuaveLor.Tests
 {
-    /// <summary>Jobs that need no town: budget (J18) and heatmaps (J20) in a freshly founded city.</summary>
+    /// <summary>Jobs that need no town: budget and heatmaps in a freshly founded city.</summary>
     public class CityLifeTests
     {
         private static void NewCity()
@@ -82,7 +82,7 @@ namespace QuaveLor.Tests
         }
     }
 
-    /// <summary>Transit (J16), traffic and people (J17) and progress (J19) in the scenario town.</summary>
+    /// <summary>Transit, traffic and people, and progress in the scenario town.</summary>
     public class ScenarioCityLifeTests : IClassFixture<ScenarioTown>
     {
         [Fact]

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace QuaveLor.Tests
 {
-    /// <summary>J27 mods page, J28 Stadtfest; each test gets its own documents folder and so its own mods folder.</summary>
+    /// <summary>Mods page and Stadtfest; each test gets its own documents folder and so its own mods folder.</summary>
     public class ModTests : IDisposable
     {
         readonly string documents = Path.Combine(Path.GetTempPath(), "quavelor-docs-" + Guid.NewGuid().ToString("N"));

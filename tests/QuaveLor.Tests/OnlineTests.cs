@@ -21,7 +21,7 @@ using Xunit;
 namespace QuaveLor.Tests
 {
     /// <summary>
-    /// Mod portal, online city and online trade (jobs J29, J30, J31) against stubs/OnlineServer, started once in
+    /// Mod portal, online city and online trade against stubs/OnlineServer, started once in
     /// this process on a free loopback port. Each test plays in a data folder of its own (no mods, no login left
     /// over) and gives the shared one back at its end as a restarted game would find it.
     /// </summary>
@@ -85,7 +85,7 @@ namespace QuaveLor.Tests
 
         static string Scene => SceneManager.GetActiveScene().name;
 
-        static string Name(string job) => job + "-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+        static string Name(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 6);
 
         /// <summary>The mod's zip as 002_Stadtfest builds it (mod.json + Stadtfest.dll), put on the portal with this version.</summary>
         static void Publish(string version, string file)
@@ -168,7 +168,7 @@ namespace QuaveLor.Tests
 
         static void SaveNow() => Game.Run("key escape", "click Speichern", "click Jetzt speichern", "seconds 2", "key escape", "key escape");
 
-        // ---------------------------------------------------------------- J29 mod portal
+        // ---------------------------------------------------------------- mod portal
 
         [Fact]
         public void PortalListsSearchesInstallsAndUpdatesTheMod()
@@ -209,12 +209,12 @@ namespace QuaveLor.Tests
             Assert.Null(ModManager.Find("stadtfest"));
         }
 
-        // ---------------------------------------------------------------- J30 online city
+        // ---------------------------------------------------------------- online city
 
         [Fact]
         public void OnlineCityIsFoundedOpenedSyncedAndEndsWhenTheLoginLapses()
         {
-            string user = Name("j30");
+            string user = Name("stadt");
             Login(user);
             Assert.Contains("Region Lorbachtal", Game.Ui);
             Assert.Contains("Angemeldet als " + user, Game.Ui);
@@ -262,12 +262,12 @@ namespace QuaveLor.Tests
             Assert.Equal(1f, Time.timeScale);
         }
 
-        // ---------------------------------------------------------------- J31 online trade
+        // ---------------------------------------------------------------- online trade
 
         [Fact]
         public void TradeWithANeighbourBuysOffersAndCancels()
         {
-            Login(Name("j31"));
+            Login(Name("handel"));
             Found("Handelsdorf");
             string other = Neighbour("Handelsdorf", 100000);
             Call(other, "offer", new { ware = (int)Ware.Holz, amount = 40, price = 5 });

@@ -70,7 +70,7 @@ namespace QuaveLor.Tests
         private static void Click(Vector3 p) => Game.Run($"point {F(p.x)} {F(p.z)}", "lmb", "frames 2");
 
         [Fact]
-        public void J21_CitizensMoveInWorkLearnAgeAndComeBackFromASave()
+        public void CitizensMoveInWorkLearnAgeAndComeBackFromASave()
         {
             var cs = Game.Find<CitizenSystem>();
             // The finished homes filled up, and the adults found work as they moved in (day 0).
@@ -117,7 +117,7 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
-        public void J22_LawsPassTheCouncilAndTheYearlyElectionShowsItsResult()
+        public void LawsPassTheCouncilAndTheYearlyElectionShowsItsResult()
         {
             var politics = PoliticsSystem.Instance;
             Calm();
@@ -153,7 +153,7 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
-        public void J22_ALawsModifierReachesItsSystem()
+        public void ALawsModifierReachesItsSystem()
         {
             var home = Game.Find<CitizenSystem>().Homes.First();
             Calm();
@@ -167,7 +167,7 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
-        public void J23_ClickingAHomeOpensTheInspectorWithItsTabsPeopleAndActions()
+        public void ClickingAHomeOpensTheInspectorWithItsTabsPeopleAndActions()
         {
             var cs = Game.Find<CitizenSystem>();
             var inspector = Game.Find<InfoInspector>();
@@ -221,7 +221,7 @@ namespace QuaveLor.Tests
         }
 
         [Fact]
-        public void J24_WeatherSnowNightCrimeNeighbourhoodsRepairAndAnimals()
+        public void WeatherSnowNightCrimeNeighbourhoodsRepairAndAnimals()
         {
             var weather = WeatherSystem.Instance;
             var seasons = SeasonSystem.Instance;

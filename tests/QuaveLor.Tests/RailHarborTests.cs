@@ -8,7 +8,7 @@ using Xunit;
 
 namespace QuaveLor.Tests
 {
-    /// <summary>Issue 7: the block signal of a rail line and the harbours in the Linien panel.</summary>
+    /// <summary>The block signal of a rail line and the harbours in the Linien panel.</summary>
     public class RailHarborTests
     {
         private static BuildingDefinition Def(string name) => Game.Find<SaveSystem>().Definitions.First(d => d.name == name);

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace QuaveLor.Tests
 {
-    /// <summary>Character, settings, saves, pause menu, top bar and clock (jobs J5, J6, J7, J9, J10).</summary>
+    /// <summary>Character, settings, saves, pause menu, top bar and clock.</summary>
     public class SessionTests
     {
         static readonly string[] NewCity = { "click Spielen", "click Weiter: Charakter erstellen", "click Stadt gründen", "seconds 3" };

@@ -14,7 +14,7 @@ using Xunit;
 
 namespace QuaveLor.Tests
 {
-    /// <summary>J3 custom map, J4 scenarios, J25 walk mode, J26 sound and music.</summary>
+    /// <summary>Custom map, scenarios, walk mode, sound and music.</summary>
     public class WorldStartTests
     {
         static Texture2D MapPreview() =>
