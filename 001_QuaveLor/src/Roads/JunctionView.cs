@@ -14,19 +14,19 @@ namespace QuaveLor.Roads
             var node = graph.Node(NodeId);
             // No tint change without a node, segments or a mesh renderer.
             if (node == null || node.segments.Count == 0 || !TryGetComponent(out MeshRenderer r)) return;
-            float best = 0;
+            float conditionSum = 0;
             int count = 0;
             foreach (int s in node.segments)
             {
                 var segment = graph.Segment(s);
                 if (segment == null) continue;
-                // Despite its name, best is a sum; division by count gives the mean condition.
-                best += segment.condition;
+                // Division by count gives the mean condition.
+                conditionSum += segment.condition;
                 count++;
             }
             // Missing segments are left out of the average; with none found the tint stays as it
             // was.
-            if (count > 0) RoadSegmentView.ApplyWear(r, best / count);
+            if (count > 0) RoadSegmentView.ApplyWear(r, conditionSum / count);
         }
     }
 }

@@ -318,7 +318,7 @@ namespace QuaveLor.Roads
                 dustMaterial.mainTexture = texture;
             }
 
-            var renderer = (ParticleSystemRenderer)ps.GetComponent<ParticleSystemRenderer>();
+            var renderer = ps.GetComponent<ParticleSystemRenderer>();
             renderer.sharedMaterial = dustMaterial;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             return ps;

@@ -60,7 +60,7 @@ namespace QuaveLor.Roads
             var centers = new Vector3[steps];
             var rights = new Vector3[steps];
             var dists = new float[steps];
-            var halfWidths = new float[steps];
+            var widths = new float[steps];
             bool merging = false;
             for (int i = 0; i < steps; i++)
             {
@@ -71,9 +71,8 @@ namespace QuaveLor.Roads
                 centers[i] = curve.Point(t) + Vector3.up * (SurfaceLift + (footpath ? CurbHeight : 0f));
                 rights[i] = Vector3.Cross(Vector3.up, curve.TangentFlat(t)).normalized;
                 dists[i] = d;
-                // halfWidths holds the full width despite its name; the edges below take half of
-                // it.
-                halfWidths[i] = width;
+                // widths holds the full width; the edges below take half of it.
+                widths[i] = width;
 
                 // Beim Zusammenführen zweier Strecken gibt der Graph Mittelpunkt und Breite vor.
                 if (!preview && graph.MergeShape(s, d, centers[i], out Vector3 newCenter,
@@ -82,7 +81,7 @@ namespace QuaveLor.Roads
                     centers[i] = newCenter;
                     // The floor of 5 cm keeps a fully merged end from collapsing to zero width and
                     // giving degenerate triangles.
-                    halfWidths[i] = Mathf.Max(0.05f, width * scale);
+                    widths[i] = Mathf.Max(0.05f, width * scale);
                     merging = true;
                 }
             }
@@ -106,8 +105,8 @@ namespace QuaveLor.Roads
             var edges2 = new Vector3[steps];
             for (int i = 0; i < steps; i++)
             {
-                edges[i] = centers[i] - rights[i] * halfWidths[i] * 0.5f;
-                edges2[i] = centers[i] + rights[i] * halfWidths[i] * 0.5f;
+                edges[i] = centers[i] - rights[i] * widths[i] * 0.5f;
+                edges2[i] = centers[i] + rights[i] * widths[i] * 0.5f;
 
                 // Eine Kante, die in engen Kurven nicht mehr vorwärts läuft, bleibt am vorigen
                 // Punkt stehen.
@@ -143,7 +142,7 @@ namespace QuaveLor.Roads
                     Vector3 dir = local > 0.0001f ? face / local : rights[i];
                     // The sidewalk width is scaled with the local width and capped at 45% of the
                     // local cross-section, so the two sidewalks can never meet or overlap.
-                    float kerb = Mathf.Min(sidewalk * halfWidths[i] / width, local * 0.45f);
+                    float kerb = Mathf.Min(sidewalk * widths[i] / width, local * 0.45f);
 
                     Vector3 up = Vector3.up * lift;
                     Vector3 kerbA = edges[i];
@@ -971,7 +970,7 @@ namespace QuaveLor.Roads
             Vector3 center = n.position;
             // Ein Gehwegknoten liegt auf Bordsteinhöhe.
             float curb = graph.IsPathNode(n) ? CurbHeight : 0f;
-            center.y = graph.NodeHeight(n) + 0.3f + curb;
+            center.y = graph.NodeHeight(n) + SurfaceLift + curb;
             // Signals are used only at non-roundabout nodes with at least three car segments. Any
             // highway or untyped arm below turns them off.
             bool signalise = graph.CarSegments(n) >= 3 && !graph.IsRoundaboutNode(n);
@@ -985,7 +984,7 @@ namespace QuaveLor.Roads
                 bool startEnd = s.a == n.id;
                 float trim = startEnd ? s.trimA : s.trimB;
                 float t = RoadCurve.TAtDistance(arcTable, startEnd ? trim : arcTable[^1] - trim);
-                Vector3 c = curve.Point(t) + Vector3.up * (0.3f + curb);
+                Vector3 c = curve.Point(t) + Vector3.up * (SurfaceLift + curb);
 
                 Vector3 fwd = startEnd ? curve.TangentFlat(t) : -curve.TangentFlat(t);
                 Vector3 right = Vector3.Cross(Vector3.up, fwd).normalized;
@@ -1099,7 +1098,7 @@ namespace QuaveLor.Roads
                 bool a = s.a == n.id;
                 float trim = a ? s.trimA : s.trimB;
                 float t = RoadCurve.TAtDistance(arcTable, a ? trim : arcTable[^1] - trim);
-                Vector3 p = curve.Point(t) + Vector3.up * 0.3f;
+                Vector3 p = curve.Point(t) + Vector3.up * SurfaceLift;
                 Vector3 fwd = (a ? curve.TangentFlat(t) : -curve.TangentFlat(t)).normalized;
                 Vector3 right = Vector3.Cross(Vector3.up, fwd).normalized;
                 bool walks = !s.type.isHighway && s.type.sidewalkWidth >= 0.5f;
@@ -1205,7 +1204,7 @@ namespace QuaveLor.Roads
             const int seg = 10;
             Vector3 rise = Vector3.up * curb;
             float distanceV = 0f;
-            Vector3 prevOuter = q0;
+            Vector3 prevInner = q0;
             for (int s = 0; s <= seg; s++)
             {
                 float t = s / (float)seg;
@@ -1213,8 +1212,8 @@ namespace QuaveLor.Roads
                 Vector3 q = Bezier(q0, q1, q2, t);
                 // V runs along the inner curb edge, so the curb texture doesn't stretch on tight
                 // corners.
-                distanceV += Vector3.Distance(prevOuter, q);
-                prevOuter = q;
+                distanceV += Vector3.Distance(prevInner, q);
+                prevInner = q;
                 float v = distanceV / Mathf.Max(1f, type.textureLength);
 
                 verts.Add(p + rise);

@@ -270,8 +270,8 @@ namespace QuaveLor.Roads
             {
                 // While the control point is being placed, the preview is a straight piece with
                 // its handle at the midpoint.
-                RoadCurve bending = new RoadCurve(start.Position, (start.Position + snapped.Position) * 0.5f, snapped.Position, start.Elevation, snapped.Elevation);
-                ShowGhost(bending, true);
+                RoadCurve straightPreview = new RoadCurve(start.Position, (start.Position + snapped.Position) * 0.5f, snapped.Position, start.Elevation, snapped.Elevation);
+                ShowGhost(straightPreview, true);
                 if (mouse.leftButton.wasPressedThisFrame)
                 {
                     control = snapped.Position;
@@ -357,12 +357,11 @@ namespace QuaveLor.Roads
                     // The next piece continues from where this one ended: from the graph node
                     // there if one lies within 0.8 m, otherwise from a free point.
                     int onto = graph.FindNode(snapped.Position, 0.8f);
-                    int arriving = onto;
-                    start = ((arriving >= 0) ? new RoadAnchor
+                    start = ((onto >= 0) ? new RoadAnchor
                     {
-                        Position = graph.Node(arriving).position,
-                        Elevation = graph.Node(arriving).elevation,
-                        Node = arriving,
+                        Position = graph.Node(onto).position,
+                        Elevation = graph.Node(onto).elevation,
+                        Node = onto,
                         Segment = -1
                     } : RoadAnchor.Free(snapped.Position, snapped.Elevation));
                     // Drawing carries on after every build, in straight and fluid mode alike; the
@@ -615,17 +614,15 @@ namespace QuaveLor.Roads
                     continue;
                 }
                 float length2;
-                (Vector3 a, Vector3 b) tuple = lines[i];
-                Vector3 item = tuple.a;
-                Vector3 item2 = tuple.b;
-                RoadCurve rect = new RoadCurve(item, (item + item2) * 0.5f, item2, 0f, 0f);
-                length2 = rect.ApproxLength();
+                (Vector3 from, Vector3 to) = lines[i];
+                RoadCurve line = new RoadCurve(from, (from + to) * 0.5f, to, 0f, 0f);
+                length2 = line.ApproxLength();
                 total += length2;
                 // Grid lines are checked at cost 0 and the total cost is checked once afterwards;
                 // the grid keeps the BlockReason of the last line that failed.
-                bool valid = Validate(rect, length2, 0);
-                RoadAnchor a = AnchorAt(item);
-                RoadAnchor b = AnchorAt(item2);
+                bool valid = Validate(line, length2, 0);
+                RoadAnchor a = AnchorAt(from);
+                RoadAnchor b = AnchorAt(to);
                 if (valid && (!HighwayEndAllowed(a.Node, a.Segment) || !HighwayEndAllowed(b.Node, b.Segment)))
                 {
                     valid = false;
@@ -639,7 +636,7 @@ namespace QuaveLor.Roads
                 }
                 allValid &= valid;
                 gridGhosts[i].SetActive(true);
-                RoadMeshBuilder.BuildPreview(rect, Current, gridGhosts[i], valid ? this.ghostValid : this.ghostInvalid);
+                RoadMeshBuilder.BuildPreview(line, Current, gridGhosts[i], valid ? this.ghostValid : this.ghostInvalid);
             }
             ghost.SetActive(false);
             int cost = Mathf.RoundToInt(total * Current.costPerMeter);
@@ -897,20 +894,19 @@ namespace QuaveLor.Roads
                 if (Mathf.Abs(curve.Elevation(foundT) - Elevation) < 1.5f)
                 {
                     Vector3 near = curve.PointFlat(foundT);
-                    int[] array = new int[2] { s.a, s.b };
-                    foreach (int end2 in array)
+                    foreach (int end in new[] { s.a, s.b })
                     {
-                        RoadNode node2 = graph.Node(end2);
+                        RoadNode endNode = graph.Node(end);
                         // A hit close to a segment end becomes that end node, 12 m or 1.2 road
                         // widths, whichever is larger, so no tiny leftover pieces are made.
-                        if (Vector3.Distance(node2.position, near) < Mathf.Max(12f, Current.width * 1.2f))
+                        if (Vector3.Distance(endNode.position, near) < Mathf.Max(12f, Current.width * 1.2f))
                         {
                             SnapHint = "an Kreuzung angeschlossen";
                             return new RoadAnchor
                             {
-                                Position = node2.position,
-                                Elevation = node2.elevation,
-                                Node = end2,
+                                Position = endNode.position,
+                                Elevation = endNode.elevation,
+                                Node = end,
                                 Segment = -1
                             };
                         }
@@ -1285,8 +1281,8 @@ namespace QuaveLor.Roads
                 float angle = Vector3.Angle(curve.TangentFlat(t), graph.CurveOf(other).TangentFlat(foundT));
                 // A crossing between 25° and 155° resets the run, because that is a real junction;
                 // near-parallel contact is what counts toward the overlap.
-                bool legacyCross = angle > MinJunctionAngle && angle < 155f;
-                touching = (legacyCross ? 0 : (touching + 1));
+                bool isJunctionCrossing = angle > MinJunctionAngle && angle < 155f;
+                touching = (isJunctionCrossing ? 0 : (touching + 1));
                 // Samples are 3 m apart, so three touching samples in a row mean roughly 9 m of
                 // side-by-side overlap before the piece is refused.
                 if (touching >= 3)
@@ -1354,8 +1350,8 @@ namespace QuaveLor.Roads
                 int count = Physics.OverlapBoxNonAlloc(p + Vector3.up * 2f, new Vector3(box, 1.8f, 1.6f), this.overlapBuffer, orientation, -1, QueryTriggerInteraction.Ignore);
                 for (int j = 0; j < count; j++)
                 {
-                    Collider hit2 = this.overlapBuffer[j];
-                    PlacedBuilding building = hit2.GetComponentInParent<PlacedBuilding>();
+                    Collider overlap = this.overlapBuffer[j];
+                    PlacedBuilding building = overlap.GetComponentInParent<PlacedBuilding>();
                     if (building != null)
                     {
                         // Only grown buildings go onto the clear list; a building that is not
@@ -1369,7 +1365,7 @@ namespace QuaveLor.Roads
                     }
                     else
                     {
-                        Transform parent = hit2.transform.parent;
+                        Transform parent = overlap.transform.parent;
                         if (parent != null && parent.name == "Baum")
                         {
                             this.clearList.Add(parent.gameObject);
