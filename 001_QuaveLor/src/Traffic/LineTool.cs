@@ -67,7 +67,7 @@ namespace QuaveLor.Traffic
         {var line=transit.CreateLine(Mode.Value,new List<TransitStop>(route));route.Clear();preview.enabled=false;
             // The undo entry fails when the line no longer exists, e.g. after it was removed by
             // other means.
-            if(line!=null){var removed=line;BuildHistory.Push("Linie "+line.Name,()=>{if(!transit.HasLine(removed))return false;transit.RemoveLine(removed);return true;});}
+            if(line!=null){BuildHistory.Push("Linie "+line.Name,()=>{if(!transit.HasLine(line))return false;transit.RemoveLine(line);return true;});}
             Changed?.Invoke();}
         private void DrawPreview(Vector3? cursor)
         {

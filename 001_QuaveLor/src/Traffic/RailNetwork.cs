@@ -289,14 +289,14 @@ internal sealed class RailNetwork {
             }
             Vector3 fan = anchor + ch * s * 4f;
             Vector3 mouth = anchor + ch * s * 22f;
-            foreach (float rex in new[] { -0.75f, 0.75f }) Rail(sl, si, fan - side * TrackOffset + side * rex, mouth + side * TrackOffset + side * rex);
+            foreach (float railOffset in new[] { -0.75f, 0.75f }) Rail(sl, si, fan - side * TrackOffset + side * railOffset, mouth + side * TrackOffset + side * railOffset);
             if (ends.Count >= 2) {                                       // Weiche
                 SwitchCount++;
                 for (int k = 0; k < ends.Count; k++) {
                     Vector3 w = anchor + ch * s * (28f + k * 8f);
-                    foreach (float side_ in new[] { -TrackOffset, TrackOffset }) {
-                        Box(sl, si, w + side * (side_ + 1.6f) + Vector3.down * 0.3f, ch * 0.6f, side * 0.35f, 0.5f);
-                        Rail(sl, si, w + side * (side_ - 0.7f), w + side * (side_ - 0.2f) + ch * s * 9f);
+                    foreach (float trackSide in new[] { -TrackOffset, TrackOffset }) {
+                        Box(sl, si, w + side * (trackSide + 1.6f) + Vector3.down * 0.3f, ch * 0.6f, side * 0.35f, 0.5f);
+                        Rail(sl, si, w + side * (trackSide - 0.7f), w + side * (trackSide - 0.2f) + ch * s * 9f);
                     }
                 }
             }

@@ -1518,11 +1518,11 @@ namespace QuaveLor.Traffic
             car.Accel = accel;
             // The mean of two random values peaks around 0.5, so very careless and very careful
             // drivers are rare.
-            car.Caution = Mathf.Clamp01(((float)UnityEngine.Random.value + UnityEngine.Random.value) * 0.5f);
+            car.Caution = Mathf.Clamp01((UnityEngine.Random.value + UnityEngine.Random.value) * 0.5f);
             // Careless drivers drive up to 18 % over the limit, careful ones 7 % under it.
             car.Speeding = Mathf.Lerp(1.18f, 0.93f, car.Caution);
             // Reaction time in seconds, used when starting at a green light.
-            car.Reaction = Mathf.Lerp(0.4f, 1.4f, (float)UnityEngine.Random.value);
+            car.Reaction = Mathf.Lerp(0.4f, 1.4f, UnityEngine.Random.value);
             car.Distracted = 0f;
             // Resets every trip-related state, so a pooled car starts clean.
             car.State = CarState.Fahrt;
