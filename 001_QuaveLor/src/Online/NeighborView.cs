@@ -158,12 +158,12 @@ namespace QuaveLor.Online
                 if (mine.rail && FreightSystem.Instance != null)
                 {
                     // Jeder Schienenausgang, der nach draußen zur jeweiligen Seite weist.
-                    foreach (var out_ in FreightSystem.Instance.RailExits)
+                    foreach (var railExit in FreightSystem.Instance.RailExits)
                     {
                         // A dot product above 0.7 keeps rail exits pointing within about 45
                         // degrees of this neighbour's direction.
-                        if (Vector3.Dot(out_.normalized, dir) > 0.7f)
-                            Strip(root.transform, out_, dir,
+                        if (Vector3.Dot(railExit.normalized, dir) > 0.7f)
+                            Strip(root.transform, railExit, dir,
                                 n.Has(across, "rail") ? CityOffset : 270f, 6f, rail, ground + 0.3f);
                     }
                 }

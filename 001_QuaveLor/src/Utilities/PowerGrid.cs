@@ -51,11 +51,11 @@ namespace QuaveLor.Utilities
         {
             get
             {
-                float meters = 0f;
-                // Sums kilometres despite the name; the total is rounded only once, after
+                float kilometres = 0f;
+                // Sums kilometres; the total is rounded only once, after
                 // multiplying by the rate.
-                foreach (Line line in lines) meters += line.Length / 1000f;
-                return Mathf.RoundToInt(meters * UpkeepPerKm);
+                foreach (Line line in lines) kilometres += line.Length / 1000f;
+                return Mathf.RoundToInt(kilometres * UpkeepPerKm);
             }
         }
 

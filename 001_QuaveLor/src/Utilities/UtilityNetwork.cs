@@ -420,9 +420,9 @@ namespace QuaveLor.Utilities
             PoweredBuildings = done;
             PowerConsumers = wanted;
 
-            float pi = 0, pi_d = 0;
-            foreach (var g in grids.Values) { pi += g.PowerProduction; pi_d += g.PowerDemand; }
-            PowerProduction = pi; PowerDemand = pi_d; PowerCapacity = capacity;
+            float production = 0, demand = 0;
+            foreach (var g in grids.Values) { production += g.PowerProduction; demand += g.PowerDemand; }
+            PowerProduction = production; PowerDemand = demand; PowerCapacity = capacity;
 
             foreach (var g in grids.Values)
             {

@@ -162,40 +162,40 @@ namespace QuaveLor.World
         // Wetter → messbare Größen
         void OnHour()
         {
-            WeatherSystem instance = WeatherSystem.Instance;
-            if (instance == null)
+            WeatherSystem weather = WeatherSystem.Instance;
+            if (weather == null)
                 return;
-            float num = instance.Temperature;
+            float temperature = weather.Temperature;
             // Heat reaches 0 at 27°C and 1 at 37°C. Cold reaches 0 at 2°C and 1 at -12°C, so at
             // most one of the two is ever above zero.
-            Heat = Mathf.Clamp01((num - 27f) / 10f);
-            Cold = Mathf.Clamp01((2f - num) / 14f);
+            Heat = Mathf.Clamp01((temperature - 27f) / 10f);
+            Cold = Mathf.Clamp01((2f - temperature) / 14f);
             // Ice only builds at or below 1°C, and it follows the larger of wetness and snow, not
             // their sum.
-            float target = num <= 1f ? Mathf.Max(instance.Wetness, instance.Snow) : 0f;
+            float target = temperature <= 1f ? Mathf.Max(weather.Wetness, weather.Snow) : 0f;
             // Ice thaws by 0.25 per hour above 3°C, so a full sheet of 1.0 is gone after four warm
             // hours. At or below 3°C it moves 0.2 per hour toward the target. Between 1 and 3°C
             // that target is 0, so existing ice only melts slowly there.
-            Ice = ((num > 3f) ? Mathf.MoveTowards(Ice, 0f, 0.25f) : Mathf.MoveTowards(Ice, target, 0.2f));
+            Ice = ((temperature > 3f) ? Mathf.MoveTowards(Ice, 0f, 0.25f) : Mathf.MoveTowards(Ice, target, 0.2f));
             // Comfort from temperature is 1 between 15 and 25°C. It falls by 0.1 per degree below
             // that and by 0.125 per degree above, clamped to -1..1. At 5°C it is 0, and at 33°C it
             // is 0.
-            float num2 = ((num < 15f || num > 25f) ? ((num < 15f) ? Mathf.Clamp(1f - (15f - num) / 10f, -1f, 1f) : Mathf.Clamp(1f - (num - 25f) / 8f, -1f, 1f)) : 1f);
-            float num3 = 1f - instance.Cloud * 0.6f;
-            Comfort = Mathf.Clamp(num2 * 0.5f + num3 * 0.4f - instance.Rain * 0.8f - instance.Snow * 0.4f - (instance.Storm ? 0.6f : 0f) - instance.Fog * 0.2f, -1f, 1f);
-            Outdoor = Mathf.Clamp(1f - 0.5f * instance.Rain - 0.45f * instance.Snow - (instance.Storm ? 0.4f : 0f) - 0.35f * Heat - 0.3f * Cold, 0.3f, 1f);
-            customerSum += Mathf.Clamp(0.97f + Comfort * 0.08f - (instance.Storm ? 0.1f : 0f), 0.8f, 1.05f);
+            float temperatureComfort = ((temperature < 15f || temperature > 25f) ? ((temperature < 15f) ? Mathf.Clamp(1f - (15f - temperature) / 10f, -1f, 1f) : Mathf.Clamp(1f - (temperature - 25f) / 8f, -1f, 1f)) : 1f);
+            float skyComfort = 1f - weather.Cloud * 0.6f;
+            Comfort = Mathf.Clamp(temperatureComfort * 0.5f + skyComfort * 0.4f - weather.Rain * 0.8f - weather.Snow * 0.4f - (weather.Storm ? 0.6f : 0f) - weather.Fog * 0.2f, -1f, 1f);
+            Outdoor = Mathf.Clamp(1f - 0.5f * weather.Rain - 0.45f * weather.Snow - (weather.Storm ? 0.4f : 0f) - 0.35f * Heat - 0.3f * Cold, 0.3f, 1f);
+            customerSum += Mathf.Clamp(0.97f + Comfort * 0.08f - (weather.Storm ? 0.1f : 0f), 0.8f, 1.05f);
             comfortSum += Comfort;
             heatingSum += Cold;
             coolingSum += Heat;
             hoursThisMonth++;
 
-            if (instance.Storm && instance.Wind > 0.6f)
-                StormDamage(instance);
+            if (weather.Storm && weather.Wind > 0.6f)
+                StormDamage(weather);
             // The counter resets on any hour with rain at or below 0.75. The flood fires once, on
             // the eighth consecutive heavy hour, and not again until the rain breaks and builds up
             // another eight hours.
-            rainyHours = (instance.Rain > 0.75f) ? (rainyHours + 1) : 0;
+            rainyHours = (weather.Rain > 0.75f) ? (rainyHours + 1) : 0;
             if (rainyHours == 8)
                 Flood();
         }
@@ -206,13 +206,13 @@ namespace QuaveLor.World
 
             // 需要维修: Verfall + Kälte-Risse + Hitze-Verwitterung
             // erfordert Wartung: Verwitterung durch Kälte / Hitze
-            float num = 0.00018f + ((Cold > 0.1f && instance != null && instance.Wetness > 0.3f) ? 0.0003f : 0f) + Heat * 0.0002f;
+            float wearPerDay = 0.00018f + ((Cold > 0.1f && instance != null && instance.Wetness > 0.3f) ? 0.0003f : 0f) + Heat * 0.0002f;
             foreach (PlacedBuilding placedBuilding in CityStats.Complete)
             {
                 if (!(placedBuilding == null) && !(placedBuilding.Definition == null))
                 {
                     if (placedBuilding.Definition.kind != BuildingKind.Road)
-                        placedBuilding.Condition -= num * (0.8f + (float)((placedBuilding.GetHashCode() & int.MaxValue) % 8) * 0.05f);
+                        placedBuilding.Condition -= wearPerDay * (0.8f + (float)((placedBuilding.GetHashCode() & int.MaxValue) % 8) * 0.05f);
                 }
             }
         }
@@ -238,11 +238,11 @@ namespace QuaveLor.World
         // ところどころ建物が損傷を受けると、通知が来る
         void StormDamage(WeatherSystem w)
         {
-            int num = 0;
+            int damaged = 0;
             // Hail needs a temperature above 12°C and wins a one-in-four roll per storm hour. It
             // doubles the hit chance and raises the maximum damage.
-            bool flag = w.Temperature > 12f && UnityEngine.Random.value < 0.25f;
-            float num2 = 0.012f * w.Wind * (flag ? 2f : 1f);
+            bool hail = w.Temperature > 12f && UnityEngine.Random.value < 0.25f;
+            float hitChance = 0.012f * w.Wind * (hail ? 2f : 1f);
             foreach (PlacedBuilding placedBuilding in CityStats.Complete)
             {
                 if (!(placedBuilding == null) && !(placedBuilding.Definition == null))
@@ -250,21 +250,21 @@ namespace QuaveLor.World
                     // Taller buildings add up to 1 to the risk, capped at 40 height, and worn
                     // buildings add up to 1 more. The risk multiplier therefore ranges from 1 to
                     // 3.
-                    float num3 = 1f + Mathf.Clamp01(placedBuilding.Definition.height / 40f) + (1f - placedBuilding.Condition);
-                    if (!(UnityEngine.Random.value > num2 * num3))
+                    float riskFactor = 1f + Mathf.Clamp01(placedBuilding.Definition.height / 40f) + (1f - placedBuilding.Condition);
+                    if (!(UnityEngine.Random.value > hitChance * riskFactor))
                     {
-                        Damage(placedBuilding, UnityEngine.Random.Range(0.05f, flag ? 0.2f : 0.15f));
-                        num++;
+                        Damage(placedBuilding, UnityEngine.Random.Range(0.05f, hail ? 0.2f : 0.15f));
+                        damaged++;
                     }
                 }
             }
             // Fewer than three damaged buildings are still counted in DamagedThisMonth, but they
             // produce no message or report.
-            if (num < 3)
+            if (damaged < 3)
                 return;
-            string text = (flag ? "Hagel" : "Sturm");
-            Message?.Invoke(string.Format("{0} richtet Schäden an: {1} Gebäude beschädigt.", text, num));
-            MediaSystem.Instance?.Report(text + " über QuaveLor", string.Format("{0} Gebäude wurden beschädigt – Dächer, Fenster, Fassaden.", num), -0.1f);
+            string kind = (hail ? "Hagel" : "Sturm");
+            Message?.Invoke(string.Format("{0} richtet Schäden an: {1} Gebäude beschädigt.", kind, damaged));
+            MediaSystem.Instance?.Report(kind + " über QuaveLor", string.Format("{0} Gebäude wurden beschädigt – Dächer, Fenster, Fassaden.", damaged), -0.1f);
         }
 
         // 洪水 · 低地の建物が浸水する
@@ -273,21 +273,21 @@ namespace QuaveLor.World
             Terrain activeTerrain = UnityEngine.Terrain.activeTerrain;
             if (activeTerrain == null)
                 return;
-            int num = 0;
+            int flooded = 0;
             foreach (PlacedBuilding placedBuilding in CityStats.Complete)
             {
                 // Terrain height is sampled in terrain-local space, so the terrain's own y offset
                 // is added before comparing against the flood line of 2.5.
-                if (!(placedBuilding == null) && activeTerrain.SampleHeight(((UnityEngine.Component)placedBuilding).transform.position) + ((UnityEngine.Component)activeTerrain).transform.position.y <= 2.5f)
+                if (!(placedBuilding == null) && activeTerrain.SampleHeight(placedBuilding.transform.position) + activeTerrain.transform.position.y <= 2.5f)
                 {
                     Damage(placedBuilding, UnityEngine.Random.Range(0.1f, 0.25f));
-                    num++;
+                    flooded++;
                 }
             }
-            if (num == 0)
+            if (flooded == 0)
                 return;
-            Message?.Invoke(string.Format("Hochwasser! {0} tief gelegene Gebäude am Wasser stehen unter Wasser.", num));
-            MediaSystem.Instance?.Report("Hochwasser nach Dauerregen", string.Format("{0} Gebäude in Ufernähe sind vollgelaufen. Die Feuerwehr pumpt Keller aus.", num), -0.2f, toast: true);
+            Message?.Invoke(string.Format("Hochwasser! {0} tief gelegene Gebäude am Wasser stehen unter Wasser.", flooded));
+            MediaSystem.Instance?.Report("Hochwasser nach Dauerregen", string.Format("{0} Gebäude in Ufernähe sind vollgelaufen. Die Feuerwehr pumpt Keller aus.", flooded), -0.2f, toast: true);
         }
 
         // Aktuelles Wetter: Kurzhinweise
@@ -313,12 +313,11 @@ namespace QuaveLor.World
             list.Add($"Draußen unterwegs: {Outdoor * 100f:0} %");
             list.Add($"Kundschaft im Handel (Monat): {(CustomerFactor - 1f) * 100f:+0;−0} %");
             list.Add($"Heiz- und Klimakosten (Monat): +{(ClimateCostFactor - 1f) * 100f:0} %");
-            List<string> obj = list;
             if (Ice > 0.05f)
-                obj.Add($"Glatteis: {Ice * 100f:0} % – mehr Unfälle, langsamer Verkehr");
+                list.Add($"Glatteis: {Ice * 100f:0} % – mehr Unfälle, langsamer Verkehr");
             if (DamagedThisMonth > 0)
-                obj.Add(string.Format("Unwetterschäden diesen Monat: {0} Gebäude", DamagedThisMonth));
-            return string.Join("\n", obj);
+                list.Add(string.Format("Unwetterschäden diesen Monat: {0} Gebäude", DamagedThisMonth));
+            return string.Join("\n", list);
         }
         [Serializable]
         public class State
