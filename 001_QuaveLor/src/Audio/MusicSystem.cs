@@ -105,7 +105,7 @@ namespace QuaveLor.Audio
                 tasks[t] = null;
             }
 
-            float mX = GameSettings.Volume("Musik") * 0.55f;
+            float musicVolume = GameSettings.Volume("Musik") * 0.55f;
             // Only sourceA is ever started below, so sourceB stays silent and cur is in practice
             // sourceA or null.
             var cur = sourceA.isPlaying ? sourceA : (sourceB.isPlaying ? sourceB : null);
@@ -116,7 +116,7 @@ namespace QuaveLor.Audio
                 // Fades in at 0.25 per second toward the music volume and fades out once fewer
                 // than 4 seconds remain; with a target of 0.55 the fade-in takes about 2.2
                 // seconds.
-                cur.volume = Mathf.MoveTowards(cur.volume, left < 4f ? 0f : mX, Time.unscaledDeltaTime * 0.25f);
+                cur.volume = Mathf.MoveTowards(cur.volume, left < 4f ? 0f : musicVolume, Time.unscaledDeltaTime * 0.25f);
                 // No new piece starts while one is still playing, so pieces never overlap.
                 return;
             }
@@ -124,10 +124,10 @@ namespace QuaveLor.Audio
             if (Time.unscaledTime < nextStart) return;
 
             // Die Tageszeit wählt das Stück: Tag, Abend oder Nacht.
-            float n1 = DayNightCycle.Night;
+            float night = DayNightCycle.Night;
             // Night above 0.7 picks the night piece, above 0.25 the evening piece, and otherwise
             // the day piece.
-            int want = n1 > 0.7f ? 2 : n1 > 0.25f ? 1 : 0;
+            int want = night > 0.7f ? 2 : night > 0.25f ? 1 : 0;
             // Repeating the same piece gives a 40 percent chance of moving to the next piece, but
             // only if that clip is already built.
             if (want == current && clips[(want + 1) % clips.Length] != null && Random.value < 0.4f)

@@ -284,10 +284,10 @@ namespace QuaveLor.Building
                 if (!utilities.IsPowered(b)) wear += 0.0012f;
                 if (!utilities.IsServed(b)) wear += 0.0015f;
                 // Verschmutzung am Ort
-                float pose = utilities.PollutionAt(b.transform.position);
+                float pollution = utilities.PollutionAt(b.transform.position);
                 // Pollution below 0.2 causes no wear. Above it, wear grows linearly, e.g. 0.5
                 // gives 0.0005 per day.
-                if (pose > 0.2f) wear += 0.001f * pose;
+                if (pollution > 0.2f) wear += 0.001f * pollution;
             }
             // Finanznot: Stadtverwaltung spart an der Pflege öffentlicher Gebäude
             if (economy != null && economy.Money < 0 && IsPublic(b.Definition)) wear += 0.001f;
@@ -380,7 +380,7 @@ namespace QuaveLor.Building
         internal static Bounds BodyBounds(PlacedBuilding b)
         {
             var root = b.transform;
-            bool first = false;
+            bool hasBounds = false;
             Bounds bounds = new Bounds();
             foreach (var r in b.GetComponentsInChildren<Renderer>())
             {
@@ -395,14 +395,14 @@ namespace QuaveLor.Building
                     var c = new Vector3(i % 2 == 0 ? wb.min.x : wb.max.x, wb.min.y, i < 2 ? wb.min.z : wb.max.z);
                     var lc = root.InverseTransformPoint(c);
                     var top = lc; top.y = root.InverseTransformPoint(new Vector3(c.x, wb.max.y, c.z)).y;
-                    if (!first) { bounds = new Bounds(lc, Vector3.zero); first = true; }
+                    if (!hasBounds) { bounds = new Bounds(lc, Vector3.zero); hasBounds = true; }
                     bounds.Encapsulate(lc);
                     bounds.Encapsulate(top);
                 }
             }
             // Without any usable renderer, the box falls back to the footprint widened by 1.6 and
             // the defined height.
-            if (!first)
+            if (!hasBounds)
             {
                 var half = b.LocalHalfSize;
                 bounds = new Bounds(new Vector3(0, b.Definition.height * 0.5f, 0),

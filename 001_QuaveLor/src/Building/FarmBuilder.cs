@@ -163,14 +163,14 @@ namespace QuaveLor.Building
 
             // Kasse am Eingang (vorne)
             var entry = new Vector3(0, 0, -halfZ + 1.5f);
-            BuildingFactory.Box(root, "Kasse", entry + new Vector3(-4.5f, 0.08f + 1.6f, 0), new Vector3(4f, 3.2f, 2.6f), style.farmhouseWall, 12f);
-            BuildingFactory.Box(root, "Kasse", entry + new Vector3( 4.5f, 0.08f + 1.6f, 0), new Vector3(4f, 3.2f, 2.6f), style.farmhouseWall, 12f);
-            BuildingFactory.Box(root, "Torbogen", entry + new Vector3(0, 0.08f + 4.2f, 0), new Vector3(13f, 0.8f, 2.8f), style.wood, 2f);
+            BuildingFactory.Box(root, "Kasse", entry + new Vector3(-4.5f, Slab + 1.6f, 0), new Vector3(4f, 3.2f, 2.6f), style.farmhouseWall, 12f);
+            BuildingFactory.Box(root, "Kasse", entry + new Vector3( 4.5f, Slab + 1.6f, 0), new Vector3(4f, 3.2f, 2.6f), style.farmhouseWall, 12f);
+            BuildingFactory.Box(root, "Torbogen", entry + new Vector3(0, Slab + 4.2f, 0), new Vector3(13f, 0.8f, 2.8f), style.wood, 2f);
 
             // Bäume am Rand
             var rng = new System.Random(def.name.GetHashCode());
             foreach (var corner in new[] { new Vector3(-halfX + 1.5f, 0, -halfZ + 1.5f), new Vector3(halfX - 1.5f, 0, -halfZ + 1.5f), new Vector3(-halfX + 1.5f, 0, halfZ - 1.5f), new Vector3(halfX - 1.5f, 0, halfZ - 1.5f) })
-                TreeBuilder.Create(root, new Vector3(corner.x, 0.08f, corner.z), 0.7f, style.bark, style.leaves, rng);
+                TreeBuilder.Create(root, new Vector3(corner.x, Slab, corner.z), 0.7f, style.bark, style.leaves, rng);
         }
 
         static void AddPen(Transform root, Vector3 center, Vector2 size, GameObject[] prefabs, int count)

@@ -226,9 +226,9 @@ namespace QuaveLor.Citizens
         void Review(Citizen c, int today)
         {
             if (!c.WantsJob) return;
-            float needsFactor = c.Needs[3] / 100f; // Arbeitsmotivation
+            float healthFactor = c.Needs[3] / 100f; // Arbeitsmotivation
             float eval = Mathf.Clamp01(0.45f * c.Talent + 0.25f * c.Happiness / 100f
-                + 0.15f * needsFactor + 0.15f * Random.value);
+                + 0.15f * healthFactor + 0.15f * Random.value);
             // Halfway between the old and new score, so one review only moves performance halfway
             // towards the new result.
             c.Performance = Mathf.Lerp(c.Performance, eval, 0.5f);
@@ -381,9 +381,9 @@ namespace QuaveLor.Citizens
             // the education, nothing is founded.
             if (kind.shop && shop == null)
             {
-                List<int> nolaw = options.FindAll(i => !Kinds[i].shop);
-                if (nolaw.Count == 0) return;
-                kind = Kinds[nolaw[Random.Range(0, nolaw.Count)]];
+                List<int> shoplessOptions = options.FindAll(i => !Kinds[i].shop);
+                if (shoplessOptions.Count == 0) return;
+                kind = Kinds[shoplessOptions[Random.Range(0, shoplessOptions.Count)]];
             }
 
             Business b = new Business

@@ -828,7 +828,7 @@ namespace QuaveLor.Citizens
             if (c.IsAway(today)) { c.Activity = Activity.Urlaub; c.Location = null; return; }
             var h = InfoOf(c);
             // Each citizen decides once a day whether to go out, the same way all day.
-            float mood = Mathf.Repeat((c.Id * 0.6180339f) + today * 0.3819661f, 1f);
+            float outingRoll = Mathf.Repeat((c.Id * 0.6180339f) + today * 0.3819661f, 1f);
             var act = Activity.Zuhause;
             PlacedBuilding at = c.Home;
             bool asleep = c.NightShift ? hour >= 7 && hour < 15 : hour < 6 || hour >= 23;
@@ -836,12 +836,12 @@ namespace QuaveLor.Citizens
             if (c.HospitalDays > 0 && c.Hospital != null) { act = Activity.Krankenhaus; at = c.Hospital; }
             else if (working) { act = Activity.Arbeit; at = c.Work; }
             else if (c.School != null && hour >= 8 && hour < (c.Stage == LifeStage.Student ? 16 : 14)) { act = Activity.Schule; at = c.School; }
-            else if (h != null && h.Night != null && c.Age >= 18 && c.Age < 35 && weekday >= 5 && (hour >= 22 || hour < 2) && mood < 0.35f)
+            else if (h != null && h.Night != null && c.Age >= 18 && c.Age < 35 && weekday >= 5 && (hour >= 22 || hour < 2) && outingRoll < 0.35f)
             { act = Activity.Nachtleben; at = h.Night; }
             else if (asleep) act = Activity.Schlafen;
             else if (h != null && h.Church != null && c.Religious && weekday == 6 && hour >= 10 && hour < 12)
             { act = Activity.Gottesdienst; at = h.Church; }
-            else if (h != null && h.Leisure != null && c.Age >= 3 && hour >= 16 && hour < 21 && mood < 0.4f)
+            else if (h != null && h.Leisure != null && c.Age >= 3 && hour >= 16 && hour < 21 && outingRoll < 0.4f)
             { act = Activity.Freizeit; at = h.Leisure; }
             if (at != c.Location && at != null)
             {

@@ -190,16 +190,16 @@ namespace QuaveLor.Citizens
                 }
                 if (mother == null || adults < 2 || Random.value > 0.0011f) continue;
                 if (!LifeCycleSystem.CanHaveChild(mother, h)) continue;
-                var dw = h[0].Home;
+                var home = h[0].Home;
                 // A birth is skipped when the home is already at its resident limit.
-                if (citizens.Occupants(dw) >= dw.Definition.residents) continue;
+                if (citizens.Occupants(home) >= home.Definition.residents) continue;
 
                 PlacedBuilding mid = null;
                 foreach (var m in midwives)
                     if (Get(births, m) < m.Definition.capacity) { mid = m; break; }
                 if (mid != null)
                     Occupy(births, mid, 1);
-                else if (FreeBed(dw.transform.position) == null)
+                else if (FreeBed(home.transform.position) == null)
                     foreach (var m in h) m.BirthWithoutHelpUntil = day + 60;
 
                 citizens.AddBaby(mother.HouseholdId);
@@ -237,14 +237,13 @@ namespace QuaveLor.Citizens
             }
 
             // Crimes `happen`; prison decides if they stay locked.
-            int deputies = 0;
-            deputies = CityStats.WithRole(BuildingRole.Polizeiwache).Count;
+            int policeStations = CityStats.WithRole(BuildingRole.Polizeiwache).Count;
             float index = crime != null ? crime.CrimeIndex : 0f;
             // Adding Random.value before flooring turns the fractional part into a chance of one
             // extra arrest. Example: index 50 with 2 stations gives 50*0.04*2 = 4.0, so 4 arrests
             // plus one more with zero chance; index 30 with 1 station gives 1.2, so 1 arrest and a
             // 20% chance of 2.
-            int arrests = deputies == 0 ? 0 : Mathf.FloorToInt(index * 0.04f * deputies + Random.value);
+            int arrests = policeStations == 0 ? 0 : Mathf.FloorToInt(index * 0.04f * policeStations + Random.value);
             bool full = false;
             for (int i = 0; i < arrests; i++)
             {
@@ -264,7 +263,7 @@ namespace QuaveLor.Citizens
             PrisonFull = full;
             // The crime penalty applies only when police exist but cells ran out; with no station
             // there are no arrests, so full stays false and the factor stays 1.
-            if (crime != null) crime.PrisonFactor = full && deputies > 0 ? 1.25f : 1f;
+            if (crime != null) crime.PrisonFactor = full && policeStations > 0 ? 1.25f : 1f;
         }
 
         /// <summary>Called by the disaster system: needs beds; true if all fit.</summary>

@@ -251,7 +251,7 @@ namespace QuaveLor.Citizens
             float effort = 1f + Mathf.Min(Brokers, 3) * 0.5f;   // Makler vermitteln aktiv
 
             // Stay or leave: unhappiness and rent burden push households out; the dissatisfied look around.
-            var _leaving = new List<int>();
+            var leaving = new List<int>();
             var seekers = new List<List<Citizen>>();
             foreach (var hh in citizens.Households)
             {
@@ -266,7 +266,7 @@ namespace QuaveLor.Citizens
                 // today.
                 float leaveChance = (happiness < 35f ? (35f - happiness) * 0.004f : 0f)
                                     + (burden > 0.55f ? (burden - 0.55f) * 0.25f : 0f);
-                if (UnityEngine.Random.value < leaveChance) _leaving.Add(hh[0].HouseholdId);
+                if (UnityEngine.Random.value < leaveChance) leaving.Add(hh[0].HouseholdId);
                 else if (burden > 0.38f
                          || (happiness < 55f && (complaint == "laerm" || complaint == "pendeln" || complaint == "park"
                              || complaint == "miete" || complaint == "zustand" || complaint == "viertel")))
@@ -274,7 +274,7 @@ namespace QuaveLor.Citizens
             }
             // Departures are applied after the loop so the household list is not changed while it
             // is being iterated.
-            foreach (int id in _leaving) Leave(id);
+            foreach (int id in leaving) Leave(id);
 
             Seekers = seekers.Count;
             // Places are counted again after departures, because leavers freed space that seekers

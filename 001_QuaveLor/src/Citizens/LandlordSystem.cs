@@ -277,8 +277,8 @@ namespace QuaveLor.Citizens
                 // The broker refuses scores below 50, the same threshold as grade C. The
                 // commission is one month's rent, and if it cannot be paid nobody moves in.
                 if (app.Score < 50) return false;
-                var mayor0 = MayorLife.Instance;
-                if (mayor0 != null && !mayor0.Pay(rent, "die Maklerprovision")) return false;
+                var mayor = MayorLife.Instance;
+                if (mayor != null && !mayor.Pay(rent, "die Maklerprovision")) return false;
                 Message?.Invoke("Ihr Makler hat Familie " + members[0].LastName + " als Mieter für das " + b.Definition.displayName + " ausgewählt (Provision " + GameSettings.Money(rent, false) + ").");
                 return true;
             }

@@ -219,7 +219,7 @@ namespace QuaveLor.Citizens
         {
             int t = today;
             // The household is copied before the citizen is removed.
-            var home = new List<Citizen>(citizens.HouseholdOf(c));
+            var household = new List<Citizen>(citizens.HouseholdOf(c));
 
             var partner = citizens.ById(c.PartnerId);
             if (partner != null)
@@ -230,7 +230,7 @@ namespace QuaveLor.Citizens
                 partner.GriefUntil = t + 180;
                 partner.Remember(today_date, $"{c.FirstName} ist gestorben");
             }
-            foreach (var m in home)
+            foreach (var m in household)
             {
                 if (m == c || m == partner) continue;
                 // Max keeps any longer grief already running.
@@ -243,12 +243,12 @@ namespace QuaveLor.Citizens
             ThisYear.deaths++;
 
             // ohne erwachsene Bezugsperson ziehen die Kinder aus
-            home.Remove(c);
+            household.Remove(c);
             // Children left without anyone 18 or older move out without a new home.
-            if (home.Count > 0 && !home.Exists(m => m.Age >= 18))
+            if (household.Count > 0 && !household.Exists(m => m.Age >= 18))
             {
-                citizens.MoveOut(home, null);
-                ThisYear.orphans += home.Count;
+                citizens.MoveOut(household, null);
+                ThisYear.orphans += household.Count;
             }
         }
 
@@ -279,11 +279,10 @@ namespace QuaveLor.Citizens
                 // The same last name with an age gap under 3 is rejected.
                 if (o.LastName == c.LastName && Mathf.Abs(o.Age - c.Age) < 3) continue;
 
-                int t = today;
                 c.PartnerId = o.Id;
                 o.PartnerId = c.Id;
                 c.Relation = o.Relation = Relationship.Partnerschaft;
-                c.JoyUntil = o.JoyUntil = t + 60;
+                c.JoyUntil = o.JoyUntil = today + 60;
                 c.Remember(today_date, "Ist mit " + o.FullName + " zusammen");
                 o.Remember(today_date, $"Ist mit {c.FullName} zusammen");
                 ThisYear.couples++;

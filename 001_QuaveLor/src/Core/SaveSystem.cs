@@ -531,8 +531,8 @@ namespace QuaveLor.Core
             QuaveLor.Politics.ReferendumSystem.Instance?.Restore(data.referendum);
             // The utility network is looked up by search, not by a singleton, and its storage is
             // only restored if one exists in the scene.
-            var utilWL = UnityEngine.Object.FindAnyObjectByType<QuaveLor.Utilities.UtilityNetwork>();
-            if (utilWL != null) utilWL.RestoreStorage(data.storage);
+            var utilities = UnityEngine.Object.FindAnyObjectByType<QuaveLor.Utilities.UtilityNetwork>();
+            if (utilities != null) utilities.RestoreStorage(data.storage);
             // Stände ohne Meilensteine: die Meilensteine werden nachgeholt.
             if (MilestoneSystem.Instance != null)
             {
