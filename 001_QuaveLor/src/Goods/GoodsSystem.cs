@@ -183,7 +183,6 @@ namespace QuaveLor.Goods
                     {
                         // Ware wird erst verladen, kommt wirklich an
                         farm.GoodsStock -= truckLoad;
-                        PlacedBuilding f = farm;
                         if (traffic.SpawnTruck(from, to,
                             () => Deliver(shop, local: true)))
                         {
@@ -193,7 +192,7 @@ namespace QuaveLor.Goods
                         }
                         // If SpawnTruck refuses, the load goes back to the farm and the shop falls
                         // through to rail, ferry or import on this same pass.
-                        f.GoodsStock += truckLoad;    // kein Lkw frei → zurück
+                        farm.GoodsStock += truckLoad;    // kein Lkw frei → zurück
                     }
                     else if (from == to)
                     {

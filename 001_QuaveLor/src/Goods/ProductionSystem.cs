@@ -16,7 +16,7 @@ namespace QuaveLor.Goods
         /// <summary>
         /// Per-day counter reset in OnDay, plus a cap on trucks driving at the same time.
         /// </summary>
-        const int MaxTrucksPerDay = 4, MaxTrucksOnRoad = 10; // ADR-006
+        const int MaxTrucksPerDay = 4, MaxTrucksOnRoad = 10;
 
         public readonly struct Recipe
         {
@@ -73,7 +73,7 @@ namespace QuaveLor.Goods
         public int ProducedThisMonth(Ware w) => producedMonth[(int)w];
         public int FurnitureStoresSupplied { get; private set; }
 
-        /// <summary>Fertigbeton-Versorgung verbilligt Baustellen (ADR-008).</summary>
+        /// <summary>Fertigbeton-Versorgung verbilligt Baustellen.</summary>
         public static float ConstructionFactor => Instance != null && Instance.Stock(Ware.Beton) >= 20 ? 0.75f : 1f;
 
         void Awake() => Instance = this;
@@ -131,17 +131,17 @@ namespace QuaveLor.Goods
             recipe = default; input = output = 0; starved = false; return false;
         }
 
-        /// <summary>Produktions-Kette existiert ganz (DECISIONS.md §33: Kommandozentrale).</summary>
+        /// <summary>Produktions-Kette existiert ganz.</summary>
         public IEnumerable<(string name, bool ok)> Chains()
         {
             yield return ("Forstbetrieb → Sägewerk → Möbelfabrik → Möbelhaus",
-                ri(BuildingRole.Forstbetrieb) && ri(BuildingRole.Saegewerk) && ri(BuildingRole.Moebelfabrik));
-            yield return ("Steinbruch → Betonwerk → Baustellen", ri(BuildingRole.Steinbruch) && ri(BuildingRole.Betonwerk));
+                AnyWithRole(BuildingRole.Forstbetrieb) && AnyWithRole(BuildingRole.Saegewerk) && AnyWithRole(BuildingRole.Moebelfabrik));
+            yield return ("Steinbruch → Betonwerk → Baustellen", AnyWithRole(BuildingRole.Steinbruch) && AnyWithRole(BuildingRole.Betonwerk));
             // The food chain counts as present when a factory exists and the farms produce
             // something, whatever their stock.
-            yield return ("Hof → Lebensmittelfabrik → Export", ri(BuildingRole.Lebensmittelfabrik) && GoodsSystem.Instance != null && GoodsSystem.Instance.ProductionPerDay > 0);
+            yield return ("Hof → Lebensmittelfabrik → Export", AnyWithRole(BuildingRole.Lebensmittelfabrik) && GoodsSystem.Instance != null && GoodsSystem.Instance.ProductionPerDay > 0);
         }
-        internal static bool ri(BuildingRole r) => CityStats.WithRole(r).Count > 0;
+        internal static bool AnyWithRole(BuildingRole r) => CityStats.WithRole(r).Count > 0;
 
         void Sync()
         {
@@ -167,7 +167,7 @@ namespace QuaveLor.Goods
         {
             // A building without power runs at 35 %.
             float e = utilities != null && !utilities.IsPowered(p.Building) ? 0.35f : 1f; // Stromausfall
-            e *= ResearchSystem.Factor("industrie"); // DECISIONS.md §38
+            e *= ResearchSystem.Factor("industrie");
             return e;
         }
 
@@ -269,7 +269,7 @@ namespace QuaveLor.Goods
             float bestD = float.MaxValue;
             if (food)
             {
-                // Lebensmittel kommen von Hof-Gebäuden (ADR-006)
+                // Lebensmittel kommen von Hof-Gebäuden
                 foreach (var b in CityStats.Complete)
                 {
                     if (b == null || b.Definition == null || b.Definition.foodProduction <= 0 || b.GoodsStock < TruckLoad) continue;
@@ -292,11 +292,10 @@ namespace QuaveLor.Goods
                 if (from >= 0 && node >= 0 && from != node && CanSendTruck())
                 {
                     target.Waiting = true;
-                    var t2 = target;
                     trucksToday++;
                     // Stock reaches the target only when the truck arrives. If spawning fails, the
                     // truck counter is undone and the load is delivered at once instead.
-                    if (traffic.SpawnTruck(from, node, () => { t2.Input += TruckLoad; t2.Waiting = false; }))
+                    if (traffic.SpawnTruck(from, node, () => { target.Input += TruckLoad; target.Waiting = false; }))
                         return;
                     trucksToday--;
                     target.Waiting = false;
@@ -308,7 +307,7 @@ namespace QuaveLor.Goods
             }
             // Supply order is nearest producer with a full truck load, then port trade stock, then
             // a paid import.
-            if (tradeStock[(int)w] >= TruckLoad) // Hafen-Handel (DECISIONS.md §19)
+            if (tradeStock[(int)w] >= TruckLoad) // Hafen-Handel
             {
                 tradeStock[(int)w] -= TruckLoad;
                 target.Input += TruckLoad;
@@ -323,13 +322,12 @@ namespace QuaveLor.Goods
             MonthImports += price;
             if (FreightSystem.Serves(pos) || HarborSystem.Serves(pos))
             { target.Input += TruckLoad; return; }
-            int sea = goods != null ? goods.ImportNode() : -1;
-            if (sea >= 0 && node >= 0 && sea != node && CanSendTruck())
+            int importNode = goods != null ? goods.ImportNode() : -1;
+            if (importNode >= 0 && node >= 0 && importNode != node && CanSendTruck())
             {
                 target.Waiting = true;
-                var t2 = target;
                 trucksToday++;
-                if (traffic.SpawnTruck(sea, node, () => { t2.Input += TruckLoad; t2.Waiting = false; }))
+                if (traffic.SpawnTruck(importNode, node, () => { target.Input += TruckLoad; target.Waiting = false; }))
                     return;
                 trucksToday--;
                 target.Waiting = false;
@@ -349,8 +347,8 @@ namespace QuaveLor.Goods
             var pos = p.Building.transform.position;
             if (goods == null || FreightSystem.Serves(pos) || HarborSystem.Serves(pos) || !CanSendTruck()) return;
             int home = goods.NodeFor(p.Building);
-            int sea = goods.ImportNode();
-            if (home >= 0 && sea >= 0 && home != sea && traffic.SpawnTruck(home, sea, null))
+            int importNode = goods.ImportNode();
+            if (home >= 0 && importNode >= 0 && home != importNode && traffic.SpawnTruck(home, importNode, null))
                 trucksToday++;
         }
 
