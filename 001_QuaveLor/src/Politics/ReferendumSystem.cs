@@ -235,7 +235,7 @@ namespace QuaveLor.Politics
             if (i.Phase == Phase.Sammlung)
             {
                 float signed = 0;
-                int liable = 0;
+                int possibleSigners = 0;
                 foreach (var c in Citizens)
                 {
                     if (c.Age < 18) continue;
@@ -243,7 +243,7 @@ namespace QuaveLor.Politics
                     // Only citizens who gain sign, so Signatures never exceeds this daily count of
                     // beneficiaries.
                     if (gain <= 0) continue;            // unterschreibt nur, wer selbst profitiert
-                    liable++;
+                    possibleSigners++;
                     // Unzufriedene unterschreiben eher.
                     signed += Mathf.Clamp01(gain / 8f) * Mathf.Lerp(0.08f, 0.03f, c.Happiness / 100f);
                 }
@@ -251,7 +251,7 @@ namespace QuaveLor.Politics
                 if (i.Recommendation > 0) signed *= 1.3f;
                 // Capped at the number of possible signers, so with too few beneficiaries the
                 // quorum can never be reached.
-                i.Signatures = Mathf.Min(liable, i.Signatures + signed);
+                i.Signatures = Mathf.Min(possibleSigners, i.Signatures + signed);
                 // Checked before the deadline, so reaching the quorum on the last day still
                 // counts.
                 if (i.Signatures >= SignaturesNeeded)

@@ -692,14 +692,13 @@ namespace QuaveLor.UI
 
             // MARK: Geschäfte & Möbelhäuser
             {
-                var roleS = def.Role;
                 bool isShopKind = Player.ShopVisit.Enterable(b);
-                bool isFurniture = roleS == BuildingRole.Moebelhaus;
+                bool isFurniture = def.Role == BuildingRole.Moebelhaus;
                 if (isShopKind || isFurniture)
                 {
                     Section("Geschäft");
                     // Without a game clock, revenue is read for month 0.
-                    int monthS = GameClock.Instance != null ? GameClock.Instance.Month : 0;
+                    int month = GameClock.Instance != null ? GameClock.Instance.Month : 0;
                     if (!isFurniture) Row("Sortiment", Player.ShopVisit.KindName(b));
                     // Der Inhaber – macht das Geschäft wieder zu einem Teil
                     // der Stadt statt zu einer Statistikzeile.
@@ -713,7 +712,7 @@ namespace QuaveLor.UI
                         Row("Inhaber", $"{shopOwner.name} · {CareerSystem.HealthName(shopOwner.health)}",
                             shopOwner.health > 0.5f ? Good : shopOwner.health > 0.3f ? Accent : Danger);
                     if (ownerCit != null) PersonLink(ownerCit);
-                    Row("Umsatz diesen Monat", Money(b.RevenueThisMonth(monthS)));
+                    Row("Umsatz diesen Monat", Money(b.RevenueThisMonth(month)));
                     Row("Umsatz gesamt", Money(b.RevenueTotal));
                 }
             }
@@ -887,14 +886,13 @@ namespace QuaveLor.UI
             // MARK: Produktion
 
             var pr = Goods.ProductionSystem.Instance;
-            if (pr != null && pr.TryGet(b, out var rec, out int pstock, out int pcap, out bool starved))
+            if (pr != null && pr.TryGet(b, out var rec, out int inputStock, out int outputStock, out bool starved))
             {
                 Section("Produktion");
                 if (rec.Input.HasValue)
-                    Row("Braucht", $"{rec.InputPerDay} {Goods.ProductionSystem.NameOf(rec.Input.Value)}/Tag · Lager {pstock}",
+                    Row("Braucht", $"{rec.InputPerDay} {Goods.ProductionSystem.NameOf(rec.Input.Value)}/Tag · Lager {inputStock}",
                         starved ? Danger : Good);
-                // Note that pcap is shown here as the output stock.
-                Row("Stellt her", $"{rec.OutputPerDay} {Goods.ProductionSystem.NameOf(rec.Output)}/Tag · Lager {pcap}");
+                Row("Stellt her", $"{rec.OutputPerDay} {Goods.ProductionSystem.NameOf(rec.Output)}/Tag · Lager {outputStock}");
                 Row("Wert", Money(Goods.ProductionSystem.PriceOf(rec.Output)) + " je Einheit im Export");
                 if (starved) Row("Hinweis", "Es fehlt Nachschub – Lieferanten bauen oder Einkauf erlauben", Danger);
             }

@@ -935,9 +935,9 @@ namespace QuaveLor.UI
             Fill(body);
             Pad(body, 56, 36);
             var top = Row();
-            var back0 = Btn("←  " + T("Zurück"), back, false, 40);
-            back0.style.width = 140;
-            top.Add(back0);
+            var backButton = Btn("←  " + T("Zurück"), back, false, 40);
+            backButton.style.width = 140;
+            top.Add(backButton);
             var heading = L(T(title), 30, Text, true);
             heading.style.marginLeft = 22;
             top.Add(heading);

@@ -585,7 +585,7 @@ namespace QuaveLor.Zoning
                 ZoneType zone = b.ZoneCells[0].Zone;
                 if (zone == ZoneType.Keine) continue;
 
-                bool canGrow = def.level < 5 && CanReach(b, def.level + 1) && Demand(Zones.Kind(zone)) > -0.2f;
+                bool canGrow = def.level < MaxLevel && CanReach(b, def.level + 1) && Demand(Zones.Kind(zone)) > -0.2f;
                 // Each day of growth adds 1/7, so a building reaches 1.0 after seven qualifying
                 // days; it loses 0.1 a day only when even its current level's needs are unmet.
                 if (canGrow) b.Growth += 0.14285715f;        // 7 Tage Arbeit bis zur nächsten Stufe
@@ -648,7 +648,7 @@ namespace QuaveLor.Zoning
             int lot = LotFor(level);
             ZoneType zone = b.ZoneCells[0].Zone;
             // The second lookup clamps level to 5 for callers passing a level beyond the maximum.
-            BuildingDefinition next = Find(zone, lot, level) ?? Find(zone, lot, Mathf.Min(level, 5));
+            BuildingDefinition next = Find(zone, lot, level) ?? Find(zone, lot, Mathf.Min(level, MaxLevel));
             if (next == null) return false;
 
             int segment = b.ZoneCells[0].Segment, side = b.ZoneCells[0].Side;

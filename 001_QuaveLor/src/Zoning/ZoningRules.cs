@@ -131,23 +131,23 @@ namespace QuaveLor.Zoning
                 if (building == null || building.Definition == null) continue;
                 if ((building.Definition.tags & target) == 0) continue;
 
-                var half_o = building.HalfSize;
-                var o_center = building.transform.position;
+                var otherHalf = building.HalfSize;
+                var otherCenter = building.transform.position;
 
-                if (RectDistance(center, half, o_center, half_o) < radius) return true;
+                if (RectDistance(center, half, otherCenter, otherHalf) < radius) return true;
             }
 
             // Die Abstandsprüfung läuft auch für Zonen, nicht nur für Gebäude.
-            if ((target & (BuildingTag.Wohnen | BuildingTag.Gewerbe | BuildingTag.Industrie | BuildingTag.Schwerindustrie)) != 0 && zoneMap != null)
+            if ((target & ZoneTags) != 0 && zoneMap != null)
             {
-                var half_o = Vector2.one * 8f * 0.5f;
+                var otherHalf = Vector2.one * 8f * 0.5f;
                 // The search radius is enlarged by both cells' half-sizes so that no cell within
                 // reach of the rectangle distance is missed.
                 foreach (var cell in zoneMap.CellsNear(center, radius + half.magnitude + 8f))
                 {
                     if (cell.Zone == ZoneType.Keine) continue;
                     if ((Zones.Tags(cell.Zone) & target) == 0) continue;
-                    if (RectDistance(center, half, cell.Center, half_o) < radius) return true;
+                    if (RectDistance(center, half, cell.Center, otherHalf) < radius) return true;
                 }
             }
             return false;
