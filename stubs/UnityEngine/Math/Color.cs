@@ -49,18 +49,18 @@ namespace UnityEngine
 
         public static Color HSVToRGB(float H, float S, float V, bool hdr)
         {
-            Color white = Color.white;
+            Color rgb = Color.white;
             if (S == 0f)
             {
-                white.r = V;
-                white.g = V;
-                white.b = V;
+                rgb.r = V;
+                rgb.g = V;
+                rgb.b = V;
             }
             else if (V == 0f)
             {
-                white.r = 0f;
-                white.g = 0f;
-                white.b = 0f;
+                rgb.r = 0f;
+                rgb.g = 0f;
+                rgb.b = 0f;
             }
             else
             {
@@ -72,21 +72,21 @@ namespace UnityEngine
                 float t = V * (1f - S * (1f - f));
                 switch (((sector % 6) + 6) % 6)
                 {
-                    case 0: white.r = V; white.g = t; white.b = p; break;
-                    case 1: white.r = q; white.g = V; white.b = p; break;
-                    case 2: white.r = p; white.g = V; white.b = t; break;
-                    case 3: white.r = p; white.g = q; white.b = V; break;
-                    case 4: white.r = t; white.g = p; white.b = V; break;
-                    default: white.r = V; white.g = p; white.b = q; break;
+                    case 0: rgb.r = V; rgb.g = t; rgb.b = p; break;
+                    case 1: rgb.r = q; rgb.g = V; rgb.b = p; break;
+                    case 2: rgb.r = p; rgb.g = V; rgb.b = t; break;
+                    case 3: rgb.r = p; rgb.g = q; rgb.b = V; break;
+                    case 4: rgb.r = t; rgb.g = p; rgb.b = V; break;
+                    default: rgb.r = V; rgb.g = p; rgb.b = q; break;
                 }
                 if (!hdr)
                 {
-                    white.r = Mathf.Clamp01(white.r);
-                    white.g = Mathf.Clamp01(white.g);
-                    white.b = Mathf.Clamp01(white.b);
+                    rgb.r = Mathf.Clamp01(rgb.r);
+                    rgb.g = Mathf.Clamp01(rgb.g);
+                    rgb.b = Mathf.Clamp01(rgb.b);
                 }
             }
-            return white;
+            return rgb;
         }
 
         public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)

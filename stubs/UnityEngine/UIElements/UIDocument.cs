@@ -33,7 +33,7 @@ namespace UnityEngine.UIElements
 
         void OnEnable()
         {
-            var r = rootVisualElement;
+            _ = rootVisualElement;
         }
 
         void Update()

@@ -278,8 +278,8 @@ namespace UnityEngine
 
         public void RecalculateTangents()
         {
-            var tan = new Vector3[m_Vertices.Length];
-            var bit = new Vector3[m_Vertices.Length];
+            var tangentSums = new Vector3[m_Vertices.Length];
+            var bitangentSums = new Vector3[m_Vertices.Length];
             Vector2[] uv0 = m_UVs[0];
             bool hasUv = uv0.Length == m_Vertices.Length;
             if (hasUv)
@@ -296,8 +296,8 @@ namespace UnityEngine
                         float r = 1f / det;
                         Vector3 sdir = (e1 * d2.y - e2 * d1.y) * r;
                         Vector3 tdir = (e2 * d1.x - e1 * d2.x) * r;
-                        tan[i0] += sdir; tan[i1] += sdir; tan[i2] += sdir;
-                        bit[i0] += tdir; bit[i1] += tdir; bit[i2] += tdir;
+                        tangentSums[i0] += sdir; tangentSums[i1] += sdir; tangentSums[i2] += sdir;
+                        bitangentSums[i0] += tdir; bitangentSums[i1] += tdir; bitangentSums[i2] += tdir;
                     }
                 }
             }
@@ -305,10 +305,10 @@ namespace UnityEngine
             for (int i = 0; i < result.Length; i++)
             {
                 Vector3 normal = i < m_Normals.Length ? m_Normals[i] : Vector3.up;
-                Vector3 t = Vector3.ProjectOnPlane(tan[i], normal).normalized;
+                Vector3 t = Vector3.ProjectOnPlane(tangentSums[i], normal).normalized;
                 if (t.sqrMagnitude < 0.5f) t = Vector3.ProjectOnPlane(Vector3.right, normal).normalized;
                 if (t.sqrMagnitude < 0.5f) t = Vector3.forward;
-                float w = Vector3.Dot(Vector3.Cross(normal, t), bit[i]) < 0f ? -1f : 1f;
+                float w = Vector3.Dot(Vector3.Cross(normal, t), bitangentSums[i]) < 0f ? -1f : 1f;
                 result[i] = new Vector4(t.x, t.y, t.z, w);
             }
             m_Tangents = result;

@@ -91,12 +91,12 @@ namespace AdvancedPeopleSystem
         private Color[] bodyColors = { Color.white, Color.white, Color.white, Color.white };
         private int current;
 
-        /// <summary>The active body type's settings.</summary>
         private static int[] NoElements()
         {
             return new[] { -1, -1, -1, -1, -1, -1, -1, -1 };
         }
 
+        /// <summary>The active body type's settings.</summary>
         public CharacterSettings Settings
         {
             get { return selectors[current].settings; }

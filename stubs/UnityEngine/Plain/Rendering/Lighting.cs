@@ -28,7 +28,7 @@ namespace UnityEngine
 
     public static class RenderSettings
     {
-        private static Material defaultSkybox;
+        private static Material s_Skybox;
 
         public static Rendering.AmbientMode ambientMode { get; set; } = Rendering.AmbientMode.Skybox;
         public static Color ambientSkyColor { get; set; } = new Color(0.212f, 0.227f, 0.259f, 1f);
@@ -43,11 +43,11 @@ namespace UnityEngine
         {
             get
             {
-                if (defaultSkybox == null)
-                    defaultSkybox = new Material(Shader.Find("Skybox/Procedural")) { name = "Default-Skybox" };
-                return defaultSkybox;
+                if (s_Skybox == null)
+                    s_Skybox = new Material(Shader.Find("Skybox/Procedural")) { name = "Default-Skybox" };
+                return s_Skybox;
             }
-            set { defaultSkybox = value; }
+            set { s_Skybox = value; }
         }
     }
 }
