@@ -304,9 +304,9 @@ namespace QuaveLor.Building
                 float along = Vector3.Dot(between, tangent);
                 // Chooses which half-size of the neighbour lies along this road, depending on
                 // whether that building is turned 90° relative to the tangent.
-                float otherDepth = Mathf.Abs(Vector3.Dot(other.transform.right, tangent)) > 0.5f
+                float otherHalfAlong = Mathf.Abs(Vector3.Dot(other.transform.right, tangent)) > 0.5f
                     ? other.LocalHalfSize.x : other.LocalHalfSize.y;
-                float beside = width * 0.5f + otherDepth + NeighbourGap;
+                float beside = width * 0.5f + otherHalfAlong + NeighbourGap;
                 float gap = Mathf.Abs(along) - beside;
 
                 // A positive gap means a space between facades; a negative gap down to -beside

@@ -107,7 +107,7 @@ namespace QuaveLor.Building
             var root = b.transform;
             // Parts are baked into the building's local space, because the merged object sits
             // under the root with an identity local transform.
-            var world = root.worldToLocalMatrix;
+            var worldToLocal = root.worldToLocalMatrix;
             // [Schattenwurf][Werkstoff]: Teilnetze je Gruppe
             var groups = new Dictionary<ShadowCastingMode, Dictionary<Material, List<CombineInstance>>>();
             var used = new List<MeshRenderer>();
@@ -123,7 +123,7 @@ namespace QuaveLor.Building
                 {
                     if (mats[i] == null) continue;
                     if (!byMat.TryGetValue(mats[i], out var list)) byMat[mats[i]] = list = new List<CombineInstance>();
-                    list.Add(new CombineInstance { mesh = mesh, subMeshIndex = i, transform = world * r.localToWorldMatrix });
+                    list.Add(new CombineInstance { mesh = mesh, subMeshIndex = i, transform = worldToLocal * r.localToWorldMatrix });
                     any = true;
                 }
                 // Only renderers with at least one merged submesh are switched off later; the

@@ -58,7 +58,7 @@ namespace QuaveLor.Building
                 {
                     roleParsed = true;
                     // Parsed only once per loaded instance; renaming the asset at runtime does not
-                    // change the result. If the name matches no role, the result stays Auto.
+                    // change the result. If the name matches no role, the result stays Keine.
                     derivedRole = Enum.TryParse(name, out BuildingRole r) ? r : BuildingRole.Keine;
                 }
                 return derivedRole;

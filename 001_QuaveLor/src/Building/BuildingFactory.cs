@@ -278,9 +278,9 @@ namespace QuaveLor.Building
                         new Vector3(W * 0.52f, 1f, 0.25f), def.wallMaterial, 2f);
                     Box(root, "Glasdach", new Vector3(0f, SlabHeight + 2.8f, 0f),
                         new Vector3(W * 0.6f, 0.12f, D * 0.8f), def.trimMaterial ?? def.roofMaterial, 2f);
-                    foreach (float sz in new[] { -W * 0.28f, W * 0.28f })
-                        foreach (float sx in new[] { -D * 0.38f, D * 0.38f })
-                            Box(root, "Stuetze", new Vector3(sz, SlabHeight + 1.4f, sx),
+                    foreach (float sx in new[] { -W * 0.28f, W * 0.28f })
+                        foreach (float sz in new[] { -D * 0.38f, D * 0.38f })
+                            Box(root, "Stuetze", new Vector3(sx, SlabHeight + 1.4f, sz),
                                 new Vector3(0.12f, 2.8f, 0.12f), def.trimMaterial ?? def.wallMaterial, 2f);
                     Box(root, "U-Mast", new Vector3(-W * 0.42f, SlabHeight + 1.8f, -D * 0.4f),
                         new Vector3(0.12f, 3.6f, 0.12f), def.trimMaterial ?? def.wallMaterial, 2f);
@@ -438,8 +438,8 @@ namespace QuaveLor.Building
                 case 14: // Fernheizkraftwerk
                     Volume(root, def, new Vector3(0f, 0f, D * 0.08f),
                            new Vector3(W * 0.7f, H, D * 0.5f), false);
-                    foreach (float zo in new[] { -W * 0.2f, W * 0.2f })
-                        Cylinder(root, "Abgaskamin", new Vector3(zo, 0f, D * 0.38f),
+                    foreach (float xo in new[] { -W * 0.2f, W * 0.2f })
+                        Cylinder(root, "Abgaskamin", new Vector3(xo, 0f, D * 0.38f),
                                  1.8f, H * 2.2f, def.trimMaterial ?? def.wallMaterial, topDiameter: -1f);
                     Box(root, "Rohrbruecke", new Vector3(0f, SlabHeight + H * 0.7f, D * 0.36f),
                         new Vector3(W * 0.5f, 0.8f, 0.8f), def.trimMaterial ?? def.wallMaterial, 2f);
@@ -520,11 +520,11 @@ namespace QuaveLor.Building
                     }
                     Volume(root, def, new Vector3(W * 0.32f, 0f, D * 0.05f),
                            new Vector3(W * 0.22f, 4f, D * 0.3f), false);
-                    foreach (var (z, s) in new[] { (new Vector3(0f, 1f, -D * 0.48f), new Vector3(W * 0.96f, 2f, 0.05f)),
+                    foreach (var (pos, extent) in new[] { (new Vector3(0f, 1f, -D * 0.48f), new Vector3(W * 0.96f, 2f, 0.05f)),
                                                    (new Vector3(0f, 1f, D * 0.48f), new Vector3(W * 0.96f, 2f, 0.05f)),
                                                    (new Vector3(-W * 0.48f, 1f, 0f), new Vector3(0.05f, 2f, D * 0.96f)),
                                                    (new Vector3(W * 0.48f, 1f, 0f), new Vector3(0.05f, 2f, D * 0.96f)) })
-                        Box(root, "Zaun", z + Vector3.up * SlabHeight, s, def.trimMaterial ?? def.wallMaterial, 2f);
+                        Box(root, "Zaun", pos + Vector3.up * SlabHeight, extent, def.trimMaterial ?? def.wallMaterial, 2f);
                     break;
                 }
 
@@ -562,11 +562,11 @@ namespace QuaveLor.Building
                             .transform.localRotation = Quaternion.Euler(sz * 0.9f, 0f, -sx * 0.9f);
                     // A ring of four struts every 4 m, stopping below the top.
                     for (float ring = 4f; ring < hh; ring += 4f)
-                        foreach (var (px, pz) in new[] { (new Vector3(0, ring, -bw * 0.55f), new Vector3(bw * 1.2f, 0.08f, 0.08f)),
+                        foreach (var (pos, extent) in new[] { (new Vector3(0, ring, -bw * 0.55f), new Vector3(bw * 1.2f, 0.08f, 0.08f)),
                                                          (new Vector3(0, ring, bw * 0.55f), new Vector3(bw * 1.2f, 0.08f, 0.08f)),
                                                          (new Vector3(-bw * 0.55f, ring, 0f), new Vector3(0.08f, 0.08f, bw * 1.2f)),
                                                          (new Vector3(bw * 0.55f, ring, 0f), new Vector3(0.08f, 0.08f, bw * 1.2f)) })
-                            Box(root, "Strebe", px + Vector3.up * SlabHeight, pz, def.trimMaterial ?? def.wallMaterial, 2f);
+                            Box(root, "Strebe", pos + Vector3.up * SlabHeight, extent, def.trimMaterial ?? def.wallMaterial, 2f);
                     // Antennen + Richtfunkschüsseln
                     for (int a = 0; a < 3; a++)
                     {
@@ -619,11 +619,11 @@ namespace QuaveLor.Building
                         Box(root, "Notstromaggregat", new Vector3(-W * 0.3f + d * 6f, SlabHeight + 1.4f, -D * 0.38f),
                             new Vector3(4.5f, 2.8f, 2.4f), def.plinthMaterial ?? def.wallMaterial, 2f);
                     // Zaun rundum
-                    foreach (var (z, s) in new[] { (new Vector3(0f, 1.2f, -D * 0.48f), new Vector3(W * 0.96f, 2.4f, 0.05f)),
+                    foreach (var (pos, extent) in new[] { (new Vector3(0f, 1.2f, -D * 0.48f), new Vector3(W * 0.96f, 2.4f, 0.05f)),
                                                    (new Vector3(0f, 1.2f, D * 0.48f), new Vector3(W * 0.96f, 2.4f, 0.05f)),
                                                    (new Vector3(-W * 0.48f, 1.2f, 0f), new Vector3(0.05f, 2.4f, D * 0.96f)),
                                                    (new Vector3(W * 0.48f, 1.2f, 0f), new Vector3(0.05f, 2.4f, D * 0.96f)) })
-                        Box(root, "Zaun", z + Vector3.up * SlabHeight, s, def.trimMaterial ?? def.wallMaterial, 2f);
+                        Box(root, "Zaun", pos + Vector3.up * SlabHeight, extent, def.trimMaterial ?? def.wallMaterial, 2f);
                     break;
                 }
 
@@ -639,9 +639,9 @@ namespace QuaveLor.Building
                         // The crane frame stands 12 m inside the quay edge. Its 56 m boom reaches
                         // out past the lot toward the water.
                         pk.localPosition = new Vector3(kx, 0f, D * 0.5f - FacadeTile);
-                        foreach (float zz in new[] { -7f, 7f })
-                            foreach (float hh in new[] { 0f, 10f })
-                                Box(pk, "Bein", new Vector3(zz, SlabHeight + 15f, hh), new Vector3(1f, 30f, 1f), def.trimMaterial ?? def.wallMaterial, 2f);
+                        foreach (float cx in new[] { -7f, 7f })
+                            foreach (float cz in new[] { 0f, 10f })
+                                Box(pk, "Bein", new Vector3(cx, SlabHeight + 15f, cz), new Vector3(1f, 30f, 1f), def.trimMaterial ?? def.wallMaterial, 2f);
                         Tinted(Box(pk, "Ausleger", new Vector3(0f, SlabHeight + 31f, 18f), new Vector3(5f, 2f, 56f),
                                def.wallMaterial, 2f), new Color(0.9f, 0.55f, 0.1f));
                         Box(pk, "Maschinenhaus", new Vector3(0f, SlabHeight + 33.5f, -2f), new Vector3(8f, 3f, 8f), def.plinthMaterial ?? def.wallMaterial, 2f);
@@ -651,7 +651,7 @@ namespace QuaveLor.Building
                         // The trolley carries the rope as its child, so the rope moves with it.
                         crab.AddComponent<CraneTrolley>().Configure(36f);
                     }
-                    var boxEnt = new[] { new Color(0.75f, 0.2f, 0.15f), new Color(0.15f, 0.35f, 0.65f),
+                    var containerColors = new[] { new Color(0.75f, 0.2f, 0.15f), new Color(0.15f, 0.35f, 0.65f),
                                          new Color(0.2f, 0.5f, 0.3f), new Color(0.85f, 0.6f, 0.15f), new Color(0.55f, 0.55f, 0.55f) };
                     // The container yard covers x from -0.42·W to 0.3·W in 7 m steps and z from
                     // -0.35·D to 0.1·D in 3 m steps. Each stack draws 1 to 4 containers, then one
@@ -663,7 +663,7 @@ namespace QuaveLor.Building
                             for (int s2 = 0; s2 < stack; s2++)
                                 Tinted(Box(root, "Container", new Vector3(x, SlabHeight + 1.3f + s2 * 2.6f, z),
                                        new Vector3(6.1f, 2.55f, 2.45f), def.wallMaterial, 2f),
-                                       boxEnt[rng.Next(boxEnt.Length)]);
+                                       containerColors[rng.Next(containerColors.Length)]);
                         }
                     Volume(root, def, new Vector3(W * 0.4f, 0f, -D * 0.3f), new Vector3(W * 0.16f, 10f, D * 0.3f), false);
                     break;
@@ -794,11 +794,11 @@ namespace QuaveLor.Building
                     for (int row = 0; row < 3; row++)
                         for (int i = 0; i < 4 - row; i++)
                         {
-                            var umbrella = Cylinder(root, "Stamm", Vector3.zero, 0.7f, 9f, def.wallMaterial, -1f);
-                            umbrella.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
-                            umbrella.transform.localPosition = new Vector3(W * 0.22f + (i + row * 0.5f) * 0.72f,
+                            var log = Cylinder(root, "Stamm", Vector3.zero, 0.7f, 9f, def.wallMaterial, -1f);
+                            log.transform.localRotation = Quaternion.Euler(90f, 0f, 0f);
+                            log.transform.localPosition = new Vector3(W * 0.22f + (i + row * 0.5f) * 0.72f,
                                 SlabHeight + 0.35f + row * 0.62f, -D * 0.1f);
-                            Tinted(umbrella, new Color(0.45f, 0.3f, 0.18f));
+                            Tinted(log, new Color(0.45f, 0.3f, 0.18f));
                         }
                     break;
 
@@ -883,11 +883,11 @@ namespace QuaveLor.Building
                         }
                     Box(root, "Wechselrichter", new Vector3(W * 0.38f, SlabHeight + 1f, -D * 0.38f),
                         new Vector3(2.4f, 2f, 1.6f), def.plinthMaterial ?? def.wallMaterial, 2f);
-                    foreach (var (z, s) in new[] { (new Vector3(0f, 1f, -D * 0.48f), new Vector3(W * 0.96f, 2f, 0.05f)),
+                    foreach (var (pos, extent) in new[] { (new Vector3(0f, 1f, -D * 0.48f), new Vector3(W * 0.96f, 2f, 0.05f)),
                                                    (new Vector3(0f, 1f, D * 0.48f), new Vector3(W * 0.96f, 2f, 0.05f)),
                                                    (new Vector3(-W * 0.48f, 1f, 0f), new Vector3(0.05f, 2f, D * 0.96f)),
                                                    (new Vector3(W * 0.48f, 1f, 0f), new Vector3(0.05f, 2f, D * 0.96f)) })
-                        Box(root, "Zaun", z + Vector3.up * SlabHeight, s, def.trimMaterial ?? def.wallMaterial, 2f);
+                        Box(root, "Zaun", pos + Vector3.up * SlabHeight, extent, def.trimMaterial ?? def.wallMaterial, 2f);
                     break;
                 }
 

@@ -119,16 +119,16 @@ namespace QuaveLor.Building
                 silo.transform.localPosition = new Vector3(-halfX + 3.2f + i * 4.6f, Slab + 6f, halfZ - 3.5f);
                 silo.transform.localScale = new Vector3(3.8f, 6f, 3.8f);
                 silo.GetComponent<Renderer>().sharedMaterial = style.metal;
-                var cone = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+                var dome = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                 // Only the collider is removed from the cap; the silo body keeps its primitive
                 // collider.
-                Object.DestroyImmediate(cone.GetComponent<Collider>());
-                cone.transform.SetParent(silo.transform, false);
+                Object.DestroyImmediate(dome.GetComponent<Collider>());
+                dome.transform.SetParent(silo.transform, false);
                 // Local y 1.0 is the cylinder's top face in unit space, so the flattened sphere
                 // sits on it as a dome.
-                cone.transform.localPosition = new Vector3(0, 1.0f, 0);
-                cone.transform.localScale = new Vector3(1.0f, 0.25f, 1.0f);
-                cone.GetComponent<Renderer>().sharedMaterial = style.metal;
+                dome.transform.localPosition = new Vector3(0, 1.0f, 0);
+                dome.transform.localScale = new Vector3(1.0f, 0.25f, 1.0f);
+                dome.GetComponent<Renderer>().sharedMaterial = style.metal;
             }
 
             // Weide vorne rechts

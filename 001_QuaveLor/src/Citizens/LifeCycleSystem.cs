@@ -225,7 +225,7 @@ namespace QuaveLor.Citizens
             if (partner != null)
             {
                 partner.PartnerId = 0;
-                // Only a spouse becomes widowed; a partner falls back to Kein.
+                // Only a spouse becomes widowed; a partner falls back to Ledig.
                 partner.Relation = partner.Relation == Relationship.Verheiratet ? Relationship.Verwitwet : Relationship.Ledig;
                 partner.GriefUntil = t + 180;
                 partner.Remember(today_date, $"{c.FirstName} ist gestorben");

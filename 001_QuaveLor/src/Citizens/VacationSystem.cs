@@ -107,7 +107,7 @@ namespace QuaveLor.Citizens
             {
                 // Households without members or a home never travel and add nothing to AwayNow.
                 if (hh.Count == 0 || hh[0].Home == null) continue;
-                bool anyoneAway = false, children = false, elderOnly = true, poorOrSick = false;
+                bool anyoneAway = false, children = false, elderOnly = true, anyoneInHospital = false;
                 int adults = 0, income = 0, lastTrip = int.MinValue;
 
                 foreach (var c in hh)
@@ -120,7 +120,7 @@ namespace QuaveLor.Citizens
                     if (c.IsAway(today)) { anyoneAway = true; away++; }
                     if (c.Stage == LifeStage.Kitakind || c.Stage == LifeStage.Schulkind) children = true;
                     if (c.Age >= 18) { adults++; if (c.Stage != LifeStage.Rentner) elderOnly = false; }
-                    if (c.HospitalDays > 0) poorOrSick = true;
+                    if (c.HospitalDays > 0) anyoneInHospital = true;
                     income += HousingMarket.IncomeOf(c);
                     lastTrip = Mathf.Max(lastTrip, c.LastTripDay);
                 }
@@ -128,7 +128,7 @@ namespace QuaveLor.Citizens
                 // Skips the household while any member is away, a member has hospital days, there
                 // is no adult, or the most recent trip ended under 45 days ago. LastTripDay is set
                 // to the return day, so the 45 days count from coming home.
-                if (anyoneAway || poorOrSick || adults == 0 || today - lastTrip < 45) continue;
+                if (anyoneAway || anyoneInHospital || adults == 0 || today - lastTrip < 45) continue;
 
                 // Wer wenig hat, reist wenig.
                 float wealth = income < 1500 ? 0.3f : income < 3000 ? 0.9f : income < 6000 ? 1.4f : 2.2f;

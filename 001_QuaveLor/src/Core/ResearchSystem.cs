@@ -54,10 +54,7 @@ namespace QuaveLor.Core
         public const string Medizin = "medizin";
         public const string Glasfaser = "glasfaser";
         public const string Industrie = "industrie";
-        /// <summary>
-        /// Both Medizin and Industrie require this id, so renaming it changes the unlock order of
-        /// three projects.
-        /// </summary>
+        /// <summary>No other project requires this id; Verwaltung itself requires glasfaser.</summary>
         public const string Verwaltung = "verwaltung";
         public const string Landwirtschaft = "landwirtschaft";
         public const string DigitaleMuseen = "museen";

@@ -210,7 +210,7 @@ namespace QuaveLor.Modding
                             target = UnityEngine.Object.Instantiate(baseDef);
                             target.name = QualifiedName(req.Mod, req.Id);
                             // Reads Role from the base after cloning; this line only acts when the
-                            // clone's role is Residential.
+                            // clone's role is Keine.
                             if (target.role == BuildingRole.Keine) target.role = baseDef.Role;
                             created.Add(target);
                         }
