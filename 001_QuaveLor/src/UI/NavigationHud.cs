@@ -258,7 +258,7 @@ namespace QuaveLor.UI
             mapClip.RegisterCallback<PointerUpEvent>(e =>
             {
                 dragging = false;
-                if (mapClip.HasPointerCapture(e.pointerId)) mapClip.ReleasePointer(e.pointerId);
+                mapClip.ReleasePointer(e.pointerId);
             });
             mapClip.RegisterCallback<WheelEvent>(OnMapWheel);
             // Fit the whole city once the canvas has a size; geometry isn't known at build time.

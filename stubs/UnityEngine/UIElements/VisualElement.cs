@@ -333,11 +333,6 @@ namespace UnityEngine.UIElements
             if (Panel.shared.capturedPointer == this) Panel.shared.capturedPointer = null;
         }
 
-        public bool HasPointerCapture(int pointerId)
-        {
-            return Panel.shared.capturedPointer == this;
-        }
-
         // ---- Layout (from inline sizes and offsets; no flex layout pass) ----------
 
         /// The element's rectangle relative to its parent.
