@@ -53,7 +53,6 @@ namespace QuaveLor.Traffic
         Material bodyMaterial;
         RailNetwork rail;
         UtilityNetwork utilities;
-        TransitLine transferSecond;
 
         public static TransitSystem Instance { get; private set; }
         RailNetwork Rail => rail ??= new RailNetwork(this, concrete, metal);
@@ -684,7 +683,7 @@ namespace QuaveLor.Traffic
             if (lines.Count == 0 || Vector3.Distance(from, to) < 300f) return false;
             TransitLine best = null;
             TransitStop board = null;
-            transferSecond = null;
+            TransitLine transfer = null;
             float bestWalk = float.MaxValue;
             foreach (var line in lines)
             {
@@ -700,16 +699,7 @@ namespace QuaveLor.Traffic
                     board = start;
                 }
             }
-            if (best == null)
-            {
-                best = TransferRoute(from, to, out board);
-                if (best != null)
-                {
-                    NearestOnLine(best, from, out float walkFrom);
-                    NearestOnLine(transferSecond, to, out float walkTo);
-                    bestWalk = walkFrom + walkTo;
-                }
-            }
+            if (best == null) best = TransferRoute(from, to, out board, out bestWalk, out transfer);
             if (best == null) return false;
             if (hasCar)
             {
@@ -719,7 +709,7 @@ namespace QuaveLor.Traffic
                 if (UnityEngine.Random.value > chance) return false;
             }
             board.Waiting++;
-            if (transferSecond != null) { transferSecond.RidersMonth++; transferSecond.RidersToday++; }
+            if (transfer != null) { transfer.RidersMonth++; transfer.RidersToday++; }
             best.RidersToday++;
             best.RidersMonth++;
             // 60% pay the full fare, the rest half. Example: a bus fare of 1.8 rounds to 2, and
@@ -747,25 +737,28 @@ namespace QuaveLor.Traffic
         }
 
         /// <summary>Two lines count as a route when they have stops within 150m of each other; the second line is credited with the rider.</summary>
-        TransitLine TransferRoute(Vector3 from, Vector3 to, out TransitStop board)
+        TransitLine TransferRoute(Vector3 from, Vector3 to, out TransitStop board, out float walk, out TransitLine transfer)
         {
             board = null;
+            walk = float.MaxValue;
+            transfer = null;
             foreach (var first in lines)
             {
-                var start = NearestOnLine(first, from, out float walk);
+                var start = NearestOnLine(first, from, out float walkFrom);
                 if (start == null) continue;
                 foreach (var second in lines)
                 {
-                    if (ReferenceEquals(second, first) || NearestOnLine(second, to, out walk) == null) continue;
+                    if (ReferenceEquals(second, first) || NearestOnLine(second, to, out float walkTo) == null) continue;
                     foreach (var a in first.Stops)
                         foreach (var b in second.Stops)
                             if ((a.Position - b.Position).sqrMagnitude < 22500f)
                             {
                                 board = start;
-                                // The second line is kept for the caller, which counts the
+                                walk = walkFrom + walkTo;
+                                // The second line goes back to the caller, which counts the
                                 // rider on it and again on the first line it returns once the
                                 // trip is made.
-                                transferSecond = second;
+                                transfer = second;
                                 return first;
                             }
                 }
