@@ -103,6 +103,14 @@ namespace QuaveLor.Tests
             Game.Run("click Fertig");
             Assert.Equal("1.250 € · 1,5 km · 18:30",
                 GameSettings.Money(1250) + " · " + GameSettings.Distance(1500) + " · " + GameSettings.ClockText(18.5f));
+
+            // A close callback that reopens the options leaves them open and shown.
+            PauseMenu.Instance.OpenOptions(() => PauseMenu.Instance.OpenOptions(null));
+            Game.Run("click Fertig");
+            Assert.True(PauseMenu.IsOpen);
+            Assert.Contains("[Fertig]", Game.Ui);
+            Game.Run("click Fertig");
+            Assert.False(PauseMenu.IsOpen);
         }
 
         /// <summary>Also "save and reload brings the same city back".</summary>

@@ -137,10 +137,10 @@ namespace QuaveLor.UI
         {
             IsOpen = false;
             // The callback is copied and cleared before it is invoked. This way it runs at most
-            // once, even if it reopens the options and sets a new callback.
+            // once, even if it reopens the options and sets a new callback. It is invoked last, so
+            // such a reopen is not undone by the rest of the close.
             var left = onClosed;
             onClosed = null;
-            left?.Invoke();
             if (overlay != null) overlay.style.display = DisplayStyle.None;
             // The time scale is restored only while it is still 0. If pause is off, or something
             // else changed the scale while the menu was open, that value is kept.
@@ -158,6 +158,7 @@ namespace QuaveLor.UI
             // Settings are saved on every close, so changes made in the options tab persist even
             // without pressing "Fertig".
             GameSettings.Save();
+            left?.Invoke();
         }
 
         void Show(string p)
